@@ -1,0 +1,41 @@
+using System.Linq;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Ink;
+using System.Windows.Media.Animation;
+using System.Windows.Navigation;
+using Microsoft.Phone.Controls;
+using WelbeNex.WP7;
+namespace WP7Audiobook.Pages
+{
+  public partial class EditInfo : PhoneApplicationPage
+  {
+    // Constructor
+    public EditInfo()
+    {
+      InitializeComponent();
+      Helpers.SetTransition(this);
+    }
+    protected override void OnNavigatedTo(NavigationEventArgs e)
+    {
+      base.OnNavigatedTo(e);
+      string indexString;
+      // selectedItem carries the book id. int.Parse throws if it is not a whole number.
+      if (NavigationContext.QueryString.TryGetValue("selectedItem", out indexString))
+      {
+        int index = int.Parse(indexString);
+        BookDataContext dc = new BookDataContext();
+        DataContext = dc.Books.Where(b=> b.BookId == index);
+      }
+    }
+    protected override void OnNavigatedFrom(NavigationEventArgs e)
+    {
+      base.OnNavigatedFrom(e);
+      // TextBox bindings update their source on lost focus. Moving focus between the boxes pushes
+      // pending edits into the book before the settings are saved.
+      tbTitle.Focus();
+      tbAuthor.Focus();
+      BookDataContext.UpdateSettings();
+    }
+  }
+}

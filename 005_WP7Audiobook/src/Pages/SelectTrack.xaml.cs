@@ -1,0 +1,65 @@
+using System;
+using System.Collections.Generic;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Documents;
+using System.Windows.Ink;
+using System.Windows.Media.Animation;
+using Microsoft.Phone.Controls;
+using MangoAudiobookPlayback;
+
+namespace WP7Audiobook.Pages
+{
+    public class TrackSelectionTrack
+    {
+        public BookFileInfo Book { get; set; }
+        public int Index { get; set; }
+        public TrackSelectionTrack(int Index, BookFileInfo Book)
+        {
+            this.Index = Index;
+            this.Book = Book;
+        }
+
+        public override string ToString()
+        {
+            return string.Format("Track {0}", Index);
+        }
+        public string FileName { get { return "Filename: " + Book.FileName; } }
+        public string Description { get { return "Desc: " + Book.Description; } }
+
+    }
+
+	public partial class SelectTrack : PhoneApplicationPage
+	{
+		public SelectTrack()
+		{
+			InitializeComponent();
+		}
+
+        protected override void OnNavigatedTo(System.Windows.Navigation.NavigationEventArgs e)
+        {
+
+            base.OnNavigatedTo(e);
+            using (BookDataContext bdc = new BookDataContext())
+            {
+                BookInfo bi = bdc.GetCurrentBook();
+                
+                List<TrackSelectionTrack> list = new List<TrackSelectionTrack>();
+                List<BookFileInfo> bfis = bdc.GetFilesForBook(bi.BookId);
+                for (int i = 0; i < bfis.Count; i++)
+                {
+                    list.Add(new TrackSelectionTrack(i + 1, bfis[i]));
+                }
+                lbFiles.DataContext = list;
+                lbFiles.SelectedIndex = bi.CurrentFile;
+                lbFiles.SelectionChanged += new SelectionChangedEventHandler(lbFiles_SelectionChanged);
+            }
+        }
+
+        void lbFiles_SelectionChanged(object sender, SelectionChangedEventArgs e)
+        {
+            MangoAudiobookPlayback.AudioPlayer.SetNewTrack(lbFiles.SelectedIndex);
+            NavigationService.GoBack();
+        }
+    }
+}
