@@ -1,0 +1,518 @@
+// Stand-in for the core of System.Windows (Silverlight for Windows Phone 7.1): the dependency
+// property store, UIElement/FrameworkElement with parent links, inherited DataContext, names
+// for FindName and simple bindings, Application and Deployment.
+using System.Collections.Generic;
+using System.ComponentModel;
+using System.Windows.Data;
+using System.Windows.Threading;
+
+namespace System.Windows
+{
+    public delegate void PropertyChangedCallback(DependencyObject d, DependencyPropertyChangedEventArgs e);
+
+    public class DependencyPropertyChangedEventArgs : EventArgs
+    {
+        public DependencyPropertyChangedEventArgs(DependencyProperty property, object oldValue, object newValue)
+        {
+            Property = property;
+            OldValue = oldValue;
+            NewValue = newValue;
+        }
+
+        public DependencyProperty Property { get; private set; }
+        public object OldValue { get; private set; }
+        public object NewValue { get; private set; }
+    }
+
+    public class PropertyMetadata
+    {
+        public PropertyMetadata(object defaultValue) : this(defaultValue, null) { }
+
+        public PropertyMetadata(PropertyChangedCallback propertyChangedCallback) : this(null, propertyChangedCallback) { }
+
+        public PropertyMetadata(object defaultValue, PropertyChangedCallback propertyChangedCallback)
+        {
+            DefaultValue = defaultValue;
+            PropertyChangedCallback = propertyChangedCallback;
+        }
+
+        public object DefaultValue { get; private set; }
+        public PropertyChangedCallback PropertyChangedCallback { get; private set; }
+    }
+
+    public sealed class DependencyProperty
+    {
+        public static readonly object UnsetValue = new object();
+
+        internal static readonly List<DependencyProperty> All = new List<DependencyProperty>();
+
+        DependencyProperty(string name, Type propertyType, Type ownerType, PropertyMetadata metadata, bool attached)
+        {
+            Name = name;
+            PropertyType = propertyType;
+            OwnerType = ownerType;
+            Metadata = metadata ?? new PropertyMetadata(null);
+            IsAttached = attached;
+            lock (All)
+                All.Add(this);
+        }
+
+        public string Name { get; private set; }
+        public Type PropertyType { get; private set; }
+        public Type OwnerType { get; private set; }
+        internal PropertyMetadata Metadata { get; private set; }
+        internal bool IsAttached { get; private set; }
+
+        internal object DefaultValue
+        {
+            get
+            {
+                if (Metadata.DefaultValue != null)
+                    return Metadata.DefaultValue;
+                return PropertyType.IsValueType ? Activator.CreateInstance(PropertyType) : null;
+            }
+        }
+
+        public static DependencyProperty Register(string name, Type propertyType, Type ownerType, PropertyMetadata typeMetadata)
+        {
+            return new DependencyProperty(name, propertyType, ownerType, typeMetadata, false);
+        }
+
+        public static DependencyProperty RegisterAttached(string name, Type propertyType, Type ownerType, PropertyMetadata defaultMetadata)
+        {
+            return new DependencyProperty(name, propertyType, ownerType, defaultMetadata, true);
+        }
+
+        /// <summary>The property that owner type (or a base of it) registered under the name.</summary>
+        internal static DependencyProperty Find(Type ownerType, string name)
+        {
+            lock (All)
+            {
+                for (var t = ownerType; t != null; t = t.BaseType)
+                    foreach (var p in All)
+                        if (p.OwnerType == t && p.Name == name)
+                            return p;
+            }
+            return null;
+        }
+
+        public override string ToString()
+        {
+            return OwnerType.Name + "." + Name;
+        }
+    }
+
+    public class DependencyObject
+    {
+        readonly Dictionary<DependencyProperty, object> values = new Dictionary<DependencyProperty, object>();
+
+        public Dispatcher Dispatcher { get { return Dispatcher.UIThread; } }
+
+        public bool CheckAccess()
+        {
+            return Dispatcher.CheckAccess();
+        }
+
+        public object GetValue(DependencyProperty dp)
+        {
+            object value;
+            if (values.TryGetValue(dp, out value))
+                return value;
+            return dp.DefaultValue;
+        }
+
+        public void SetValue(DependencyProperty dp, object value)
+        {
+            object old = GetValue(dp);
+            values[dp] = value;
+            if (!Equals(old, value))
+            {
+                var args = new DependencyPropertyChangedEventArgs(dp, old, value);
+                if (dp.Metadata.PropertyChangedCallback != null)
+                    dp.Metadata.PropertyChangedCallback(this, args);
+                OnPropertyChanged(args);
+            }
+        }
+
+        public void ClearValue(DependencyProperty dp)
+        {
+            if (values.ContainsKey(dp))
+            {
+                object old = values[dp];
+                values.Remove(dp);
+                if (!Equals(old, GetValue(dp)))
+                    OnPropertyChanged(new DependencyPropertyChangedEventArgs(dp, old, GetValue(dp)));
+            }
+        }
+
+        public object ReadLocalValue(DependencyProperty dp)
+        {
+            object value;
+            return values.TryGetValue(dp, out value) ? value : DependencyProperty.UnsetValue;
+        }
+
+        internal virtual void OnPropertyChanged(DependencyPropertyChangedEventArgs e)
+        {
+        }
+    }
+
+    public enum Visibility
+    {
+        Visible,
+        Collapsed
+    }
+
+    public enum HorizontalAlignment { Left, Center, Right, Stretch }
+
+    public enum VerticalAlignment { Top, Center, Bottom, Stretch }
+
+    public struct Thickness
+    {
+        public Thickness(double uniformLength) : this(uniformLength, uniformLength, uniformLength, uniformLength) { }
+
+        public Thickness(double left, double top, double right, double bottom)
+        {
+            Left = left;
+            Top = top;
+            Right = right;
+            Bottom = bottom;
+        }
+
+        public double Left { get; set; }
+        public double Top { get; set; }
+        public double Right { get; set; }
+        public double Bottom { get; set; }
+    }
+
+    public struct Size
+    {
+        public Size(double width, double height)
+        {
+            Width = width;
+            Height = height;
+        }
+
+        public double Width { get; set; }
+        public double Height { get; set; }
+    }
+
+    public struct Point
+    {
+        public Point(double x, double y)
+        {
+            X = x;
+            Y = y;
+        }
+
+        public double X { get; set; }
+        public double Y { get; set; }
+    }
+
+    public class RoutedEventArgs : EventArgs
+    {
+        public object OriginalSource { get; internal set; }
+    }
+
+    public delegate void RoutedEventHandler(object sender, RoutedEventArgs e);
+
+    public class UIElement : DependencyObject
+    {
+        public static readonly DependencyProperty VisibilityProperty =
+            DependencyProperty.Register("Visibility", typeof(Visibility), typeof(UIElement), new PropertyMetadata(Visibility.Visible));
+        public static readonly DependencyProperty OpacityProperty =
+            DependencyProperty.Register("Opacity", typeof(double), typeof(UIElement), new PropertyMetadata(1.0));
+
+        public Visibility Visibility
+        {
+            get { return (Visibility)GetValue(VisibilityProperty); }
+            set { SetValue(VisibilityProperty, value); }
+        }
+
+        public double Opacity
+        {
+            get { return (double)GetValue(OpacityProperty); }
+            set { SetValue(OpacityProperty, value); }
+        }
+
+        public bool IsHitTestVisible { get; set; } = true;
+    }
+
+    public class FrameworkElement : UIElement
+    {
+        public static readonly DependencyProperty DataContextProperty =
+            DependencyProperty.Register("DataContext", typeof(object), typeof(FrameworkElement), null);
+        public static readonly DependencyProperty MarginProperty =
+            DependencyProperty.Register("Margin", typeof(Thickness), typeof(FrameworkElement), null);
+        public static readonly DependencyProperty WidthProperty =
+            DependencyProperty.Register("Width", typeof(double), typeof(FrameworkElement), new PropertyMetadata(double.NaN));
+        public static readonly DependencyProperty HeightProperty =
+            DependencyProperty.Register("Height", typeof(double), typeof(FrameworkElement), new PropertyMetadata(double.NaN));
+
+        readonly Dictionary<string, object> names = new Dictionary<string, object>();
+        readonly Dictionary<DependencyProperty, Binding> bindings = new Dictionary<DependencyProperty, Binding>();
+        ResourceDictionary resources;
+        bool loaded;
+
+        public string Name { get; set; }
+        public object Tag { get; set; }
+        public Style Style { get; set; }
+        public HorizontalAlignment HorizontalAlignment { get; set; }
+        public VerticalAlignment VerticalAlignment { get; set; }
+        public double ActualWidth { get { return double.IsNaN(Width) ? 480 : Width; } }
+        public double ActualHeight { get { return double.IsNaN(Height) ? 800 : Height; } }
+
+        /// <summary>The element (or page, or control) that holds this one.</summary>
+        public DependencyObject Parent { get; private set; }
+
+        public ResourceDictionary Resources
+        {
+            get { return resources ?? (resources = new ResourceDictionary()); }
+            set { resources = value; }
+        }
+
+        public object DataContext
+        {
+            get
+            {
+                object local = ReadLocalValue(DataContextProperty);
+                if (local != DependencyProperty.UnsetValue)
+                    return local;
+                var parent = Parent as FrameworkElement;
+                return parent != null ? parent.DataContext : null;
+            }
+            set { SetValue(DataContextProperty, value); }
+        }
+
+        public Thickness Margin
+        {
+            get { return (Thickness)GetValue(MarginProperty); }
+            set { SetValue(MarginProperty, value); }
+        }
+
+        public double Width
+        {
+            get { return (double)GetValue(WidthProperty); }
+            set { SetValue(WidthProperty, value); }
+        }
+
+        public double Height
+        {
+            get { return (double)GetValue(HeightProperty); }
+            set { SetValue(HeightProperty, value); }
+        }
+
+        public event RoutedEventHandler Loaded;
+        public event RoutedEventHandler Unloaded;
+        public event SizeChangedEventHandler SizeChanged;
+        public event EventHandler<DependencyPropertyChangedEventArgs> DataContextChanged;
+
+        /// <summary>Children of this element, for walking the tree (name lookup, loading, bindings).</summary>
+        internal virtual IEnumerable<object> LogicalChildren
+        {
+            get { yield break; }
+        }
+
+        /// <summary>Links a child into the tree under this element (content, children, items).</summary>
+        internal void Adopt(object child)
+        {
+            var element = child as FrameworkElement;
+            if (element == null || element.Parent == this)
+                return;
+            object oldContext = element.DataContext;
+            element.Parent = this;
+            element.InheritedContextChanged(oldContext);
+            if (loaded)
+                element.RaiseLoaded();
+        }
+
+        internal void Disown(object child)
+        {
+            var element = child as FrameworkElement;
+            if (element == null || element.Parent != this)
+                return;
+            object oldContext = element.DataContext;
+            element.Parent = null;
+            element.InheritedContextChanged(oldContext);
+        }
+
+        internal override void OnPropertyChanged(DependencyPropertyChangedEventArgs e)
+        {
+            if (e.Property == DataContextProperty)
+                OnDataContextChanged(e.OldValue);
+        }
+
+        void InheritedContextChanged(object oldContext)
+        {
+            if (ReadLocalValue(DataContextProperty) == DependencyProperty.UnsetValue && !ReferenceEquals(oldContext, DataContext))
+                OnDataContextChanged(oldContext);
+        }
+
+        void OnDataContextChanged(object oldContext)
+        {
+            foreach (var binding in new List<KeyValuePair<DependencyProperty, Binding>>(bindings))
+                binding.Value.Attach(this, binding.Key);
+            if (DataContextChanged != null)
+                DataContextChanged(this, new DependencyPropertyChangedEventArgs(DataContextProperty, oldContext, DataContext));
+            foreach (var child in LogicalChildren)
+            {
+                var element = child as FrameworkElement;
+                if (element != null)
+                    element.InheritedContextChanged(oldContext);
+            }
+        }
+
+        public BindingExpressionBase SetBinding(DependencyProperty dp, Binding binding)
+        {
+            Binding old;
+            if (bindings.TryGetValue(dp, out old))
+                old.Detach(this, dp);
+            bindings[dp] = binding;
+            binding.Attach(this, dp);
+            return new BindingExpressionBase();
+        }
+
+        /// <summary>Writes TwoWay bindings of the element back to their source (a TextBox losing focus).</summary>
+        internal void WriteBackBindings()
+        {
+            foreach (var binding in bindings)
+                binding.Value.WriteBack(this, binding.Key);
+        }
+
+        internal void RegisterNameInScope(string name, object element)
+        {
+            names[name] = element;
+        }
+
+        public object FindName(string name)
+        {
+            object found;
+            if (names.TryGetValue(name, out found))
+                return found;
+            foreach (var child in LogicalChildren)
+            {
+                var element = child as FrameworkElement;
+                if (element == null)
+                    continue;
+                if (element.Name == name)
+                    return element;
+                // a child that is a name scope of its own (a user control) keeps its names to itself
+                if (element.names.Count > 0)
+                    continue;
+                found = element.FindName(name);
+                if (found != null)
+                    return found;
+            }
+            return null;
+        }
+
+        /// <summary>Raises Loaded on this element and then on its children, once.</summary>
+        internal void RaiseLoaded()
+        {
+            if (loaded)
+                return;
+            loaded = true;
+            if (Loaded != null)
+                Loaded(this, new RoutedEventArgs { OriginalSource = this });
+            foreach (var child in LogicalChildren)
+            {
+                var element = child as FrameworkElement;
+                if (element != null)
+                    element.RaiseLoaded();
+            }
+        }
+
+        internal void RaiseUnloaded()
+        {
+            if (!loaded)
+                return;
+            loaded = false;
+            if (Unloaded != null)
+                Unloaded(this, new RoutedEventArgs { OriginalSource = this });
+            foreach (var child in LogicalChildren)
+            {
+                var element = child as FrameworkElement;
+                if (element != null)
+                    element.RaiseUnloaded();
+            }
+        }
+    }
+
+    public class SizeChangedEventArgs : RoutedEventArgs
+    {
+        public Size NewSize { get; internal set; }
+        public Size PreviousSize { get; internal set; }
+    }
+
+    public delegate void SizeChangedEventHandler(object sender, SizeChangedEventArgs e);
+
+    public class ResourceDictionary : Dictionary<object, object>
+    {
+        public bool Contains(object key)
+        {
+            return ContainsKey(key);
+        }
+    }
+
+    public class Style
+    {
+        public Type TargetType { get; set; }
+    }
+
+    public class ApplicationUnhandledExceptionEventArgs : EventArgs
+    {
+        public ApplicationUnhandledExceptionEventArgs(Exception ex, bool handled)
+        {
+            ExceptionObject = ex;
+            Handled = handled;
+        }
+
+        public Exception ExceptionObject { get; set; }
+        public bool Handled { get; set; }
+    }
+
+    public class Application
+    {
+        static Application current;
+
+        public Application()
+        {
+            current = this;
+            Resources = new ResourceDictionary();
+            ApplicationLifetimeObjects = new List<object>();
+        }
+
+        public static Application Current { get { return current; } }
+
+        public ResourceDictionary Resources { get; set; }
+
+        public UIElement RootVisual { get; set; }
+
+        public IList<object> ApplicationLifetimeObjects { get; private set; }
+
+        public event EventHandler<ApplicationUnhandledExceptionEventArgs> UnhandledException;
+
+        /// <summary>Hands an exception of the UI thread to the app's UnhandledException; true if handled.</summary>
+        internal static bool ReportUnhandled(Exception ex)
+        {
+            var app = current;
+            if (app == null || app.UnhandledException == null)
+                return false;
+            var args = new ApplicationUnhandledExceptionEventArgs(ex, false);
+            app.UnhandledException(app, args);
+            return args.Handled;
+        }
+
+        /// <summary>Fills the component from its XAML (an embedded resource of the component's assembly).</summary>
+        public static void LoadComponent(object component, Uri resourceLocator)
+        {
+            System.Windows.Markup.XamlLoader.Load(component, resourceLocator);
+        }
+    }
+
+    public class Deployment : DependencyObject
+    {
+        static readonly Deployment current = new Deployment();
+
+        public static Deployment Current { get { return current; } }
+    }
+}
