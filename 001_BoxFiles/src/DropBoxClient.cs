@@ -636,7 +636,8 @@ namespace BoxFiles
                 MemoryStream stream = new MemoryStream();
                 stream.Write(response.ResponseBytes, 0, response.ResponseBytes.Length); 
                 BitmapImage thumbnail = new BitmapImage();
-                // The stream is filled before SetSource and not rewound.
+                // The stream is filled, then rewound so SetSource reads the image from its start.
+                stream.Position = 0;
                 thumbnail.SetSource(stream);
                 if (FileThumbnail != null)
                     FileThumbnail(thumbnail);});

@@ -15,7 +15,10 @@ namespace SkydriveSDK
         Photo,
         Album,
         Other,
-        Parent
+        Parent,
+        Video,
+        Audio,
+        MyDocumentsFolder
     }
 
     public class LiveFileObject

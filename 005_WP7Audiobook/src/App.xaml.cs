@@ -39,7 +39,7 @@ namespace WP7Audiobook
             // The download settings are rebuilt from the XML saved by saveDownloadSettings, so
             // anything set below overrides the persisted values.
             DownloadSettings.CreateDownloadSettings(BookDataContext.ActiveSettings.DownloadSettingsXml);
-            DownloadSettings.Instance.WhichDropbox = DropboxClient.LorvoDor;
+            DownloadSettings.Instance.WhichDropbox = DropboxClient.Dropboxy;
             DownloadSettings.Current.SendZipToQueue = true;
         }
 
@@ -226,9 +226,9 @@ namespace WP7Audiobook
                 }
             }
 
-            // RootVisual is passed in here; when this runs from the App constructor, RootVisual
-            // has not been set yet.
-            DownloadManager.CreateDownloadManager(Application.Current.RootVisual);
+            // The frame is passed in, since RootVisual is not set yet when this runs from the App
+            // constructor.
+            DownloadManager.CreateDownloadManager(_rootFrame);
 
             // The paused state saved by saveDownloadSettings is honoured, so the manager does not
             // start by itself if the user paused downloads.

@@ -224,7 +224,7 @@ namespace WP7Audiobook
             item.Uri = newSource;
             item.Destination = path;
             // Queued on hold; QueueNextAvailalableDownload decides when a download starts.
-            item.Status = DownloadStatus.OnHold;
+            item.Status = DownloadStatus.New;
             item.BookFileId = BookFileId;
             item.BookId = BookId;
             item.Size = Size;

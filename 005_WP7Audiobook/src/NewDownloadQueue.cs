@@ -105,7 +105,7 @@ namespace WP7Audiobook
                         {
                             int startIndex = d.Destination.LastIndexOf("/");
                             string name = d.Destination.Substring(startIndex + 1);
-                            d.Status = DownloadStatus.Downloading;
+                            d.Status = DownloadStatus.InProgress;
                             var dqi = new DownloadQueueItem(d.Uri)
                             {
                                 Destination = d.Destination,
@@ -172,7 +172,7 @@ namespace WP7Audiobook
                 prefs = TransferPreferences.AllowCellularAndBattery;
             }
             NewDownloadQueue.addRequest(new Uri(fileUri), d.DownloadId.ToString(), prefs);
-            d.Status = DownloadStatus.Downloading;
+            d.Status = DownloadStatus.InProgress;
         }
         /// <summary>
         /// Called for every status change, but it only acts on Completed. A successful transfer

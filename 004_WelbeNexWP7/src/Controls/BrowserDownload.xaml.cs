@@ -116,6 +116,11 @@ namespace WelbeNex.WP7.Controls
                 {
                     navigatingBack = false;
                 }
+                else if ( wbDownload.Source != null )
+                {
+                    // The page being left is kept for the Back quick link.
+                    history.Push( wbDownload.Source );
+                }
             }
             
 

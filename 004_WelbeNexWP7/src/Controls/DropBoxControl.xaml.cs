@@ -14,7 +14,6 @@ using System.Threading.Tasks;
 using AppLimit.CloudComputing.SharpBox.StorageProvider.WP7;
 using AppLimit.CloudComputing.SharpBox;
 using WelbeNex.WP7.Downloads;
-using WelbeNex.WP7.Utility;
 using System.Windows.Media.Imaging;
 using DropBoxy;
 using DropBoxy.Models;

@@ -163,6 +163,7 @@ namespace WelbeNex.WP7.Controls
 
         private void btn_Tap(object sender, EventArgs e)
         {
+            _shuttleTimer.Stop();
             // Any sender other than btnFF is treated as rewind, so these handlers suit only the
             // two shuttle buttons.
             if (sender == btnFF)
@@ -176,6 +177,9 @@ namespace WelbeNex.WP7.Controls
         }
         private void btn_HoldStarted(object sender, EventArgs e)
         {
+            // The shuttle runs until the press ends, as a tap or a completed hold.
+            shuttleDirection = sender == btnFF ? 1 : -1;
+            _shuttleTimer.Start();
             if (sender == btnFF)
             {
                 OnMediaControlEvent(MediaControlType.FastForward, MediaControlEventType.HoldStarted);
@@ -187,6 +191,7 @@ namespace WelbeNex.WP7.Controls
         }
         private void btn_HoldCompleted(object sender, EventArgs e)
         {
+            _shuttleTimer.Stop();
             if (sender == btnFF)
             {
                 OnMediaControlEvent(MediaControlType.FastForward, MediaControlEventType.HoldCompleted);

@@ -6,6 +6,7 @@ using Microsoft.Phone.Net.NetworkInformation;
 using Microsoft.Phone.Info;
 using System.IO.IsolatedStorage;
 using Microsoft.Phone.Shell;
+using System.Threading.Tasks;
 
 namespace WelbeNex.WP7.Controls
 {

@@ -81,7 +81,7 @@ namespace WelbeNex.WP7.Controls
                                 break;
                             case LiveObjectType.Folder:
                             case LiveObjectType.Album:
-                            case LiveObjectType.OneLevelUp:
+                            case LiveObjectType.Parent:
                             case LiveObjectType.MyDocumentsFolder:
                                 break;
                         }

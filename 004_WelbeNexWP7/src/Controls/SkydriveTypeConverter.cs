@@ -20,7 +20,7 @@ namespace WelbeNex.WP7.Controls
                 string uri = null;
                 switch (type)
                 {
-                    case LiveObjectType.OneLevelUp:
+                    case LiveObjectType.Parent:
                         uri = "/images/dark/appbar.back.rest.png";
                         break;
                     case LiveObjectType.Album:

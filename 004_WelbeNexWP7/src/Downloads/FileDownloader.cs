@@ -13,7 +13,6 @@ using System.ComponentModel;
 using System.Diagnostics.Contracts;
 using AppLimit.CloudComputing.SharpBox.WP7;
 using Microsoft.Live.Controls;
-using LiveSDKHelper;
 using Microsoft.Live;
 using System.Net.NetworkInformation;
 

@@ -366,7 +366,7 @@ namespace WelbeNex.WP7.Downloads
                     filename = filename.Substring(0, otherstuffindex);
                 }
 
-                var dropboxy = new WP7_Mango_Tombstoning_SaveAppState.MyDropBoxClient_DropBoxy();
+                var dropboxy = new MyDropBoxClient_DropBoxy();
 
                 realsource = dropboxy.GetPathForDownload(filename);
             }

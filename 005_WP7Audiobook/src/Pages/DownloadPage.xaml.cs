@@ -14,9 +14,7 @@ using System.IO;
 using System.Xml.Serialization;
 
 using AudiobookHelper.BookSchema;
-using phloc.Schedule;
 using WelbeNex.WP7.Controls;
-using WelbeNex.WP7.Zip;
 
 namespace WP7Audiobook.Pages
 {
@@ -43,7 +41,7 @@ namespace WP7Audiobook.Pages
         public DownloadPage()
         {
             InitializeComponent();
-            Helpers.SetTransition(this);
+            WelbeNex.WP7.Helpers.SetTransition(this);
             _button = this.ApplicationBar.Buttons[0] as Microsoft.Phone.Shell.ApplicationBarIconButton;
             // The XAML starts the button on the pause icon, so it is switched to play here when no
             // download is active. After that, pause_Click keeps the icon in step.

@@ -14,8 +14,9 @@ namespace WP7Audiobook.Pages
     public EditInfo()
     {
       InitializeComponent();
-      Helpers.SetTransition(this);
+      WelbeNex.WP7.Helpers.SetTransition(this);
     }
+    BookDataContext dc;
     protected override void OnNavigatedTo(NavigationEventArgs e)
     {
       base.OnNavigatedTo(e);
@@ -24,18 +25,18 @@ namespace WP7Audiobook.Pages
       if (NavigationContext.QueryString.TryGetValue("selectedItem", out indexString))
       {
         int index = int.Parse(indexString);
-        BookDataContext dc = new BookDataContext();
-        DataContext = dc.Books.Where(b=> b.BookId == index);
+        dc = new BookDataContext();
+        DataContext = dc.Books.Where(b=> b.BookId == index).FirstOrDefault();
       }
     }
     protected override void OnNavigatedFrom(NavigationEventArgs e)
     {
       base.OnNavigatedFrom(e);
       // TextBox bindings update their source on lost focus. Moving focus between the boxes pushes
-      // pending edits into the book before the settings are saved.
+      // pending edits into the book before it is saved.
       tbTitle.Focus();
       tbAuthor.Focus();
-      BookDataContext.UpdateSettings();
+      dc.SubmitChanges();
     }
   }
 }

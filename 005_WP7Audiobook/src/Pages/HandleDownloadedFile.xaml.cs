@@ -11,7 +11,6 @@ using WelbeNex.WP7.Downloads;
 using System.IO.IsolatedStorage;
 using System.ComponentModel;
 using WelbeNex.WP7;
-using AudiobookHelper;
 namespace WP7Audiobook.Pages
 {
   public partial class HandleDownloadedFile : PhoneApplicationPage

@@ -14,7 +14,7 @@ namespace WP7Audiobook.Pages
         {
             InitializeComponent();
             // Uses the same page transition as the other pages.
-            Helpers.SetTransition(this);
+            WelbeNex.WP7.Helpers.SetTransition(this);
         }
     }
 }

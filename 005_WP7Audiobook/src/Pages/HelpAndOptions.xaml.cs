@@ -15,7 +15,7 @@ namespace WP7Audiobook.Pages
         public HelpAndOptions()
         {
             InitializeComponent();
-            Helpers.SetTransition(this);
+            WelbeNex.WP7.Helpers.SetTransition(this);
             // The purchase button is visible only in the free or trial edition. A full licence
             // collapses it.
             if (CurrentInstanceSettings.Current.IsFree || CurrentInstanceSettings.Current.IsTrial)

@@ -20,7 +20,7 @@ using Microsoft.Phone.Shell;
 using System.Device.Location;
 using WelbeNex.WP7;
 using WelbeNex.WP7.Downloads;
-using WelbeNex;
+using System.Threading.Tasks;
 
 namespace WP7Audiobook.Pages
 {

@@ -319,7 +319,7 @@ namespace WP7Audiobook.Pages
 
         void meControls_MediaControlEvent(object sender, MediaEventArgs e)
         {
-            if (e.EventType == MediaControlEventType.Click)
+            if (e.EventType == MediaControlEventType.Tap)
             {
                 int currentFile = _book.CurrentFile;
                 switch (e.Type)
@@ -342,7 +342,7 @@ namespace WP7Audiobook.Pages
                         }
                         BackgroundAudioPlayer.Instance.Position = new TimeSpan(0, 0, lenBack);
                         break;
-                    case MediaControlType.Back:
+                    case MediaControlType.Prev:
                         BackgroundAudioPlayer.Instance.SkipPrevious();
                         break;
                     case MediaControlType.Play:
@@ -363,7 +363,7 @@ namespace WP7Audiobook.Pages
                             autoStart = false;
                             break;
                         }
-                    case MediaControlType.Stop:
+                    case MediaControlType.FastForward:
                         TimeSpan ts2 = BackgroundAudioPlayer.Instance.Position;
                         double total2 = ts2.TotalSeconds % skipLen;
                         int lenForward = Convert.ToInt32(ts2.TotalSeconds - total2 + skipLen);
@@ -373,27 +373,27 @@ namespace WP7Audiobook.Pages
                             BackgroundAudioPlayer.Instance.Position = ts2;
                         }
                         break;
-                    case MediaControlType.Forward:
+                    case MediaControlType.Next:
                         BackgroundAudioPlayer.Instance.SkipNext();
                         break;
                 }
             }
-            else if (e.EventType == MediaControlEventType.Down)
+            else if (e.EventType == MediaControlEventType.HoldContinue)
             {
             }
-            else if (e.EventType == MediaControlEventType.Up)
+            else if (e.EventType == MediaControlEventType.HoldStarted)
             {
                 switch (e.Type)
                 {
                     case MediaControlType.Rewind:
                         BackgroundAudioPlayer.Instance.Rewind();
                         break;
-                    case MediaControlType.Stop:
+                    case MediaControlType.FastForward:
                         BackgroundAudioPlayer.Instance.FastForward();
                         break;
                 }
             }
-            else if (e.EventType == MediaControlEventType.Drag)
+            else if (e.EventType == MediaControlEventType.HoldCompleted)
             {
                 BackgroundAudioPlayer.Instance.Play();
             }
@@ -473,7 +473,7 @@ namespace WP7Audiobook.Pages
 
         private void abPlay_Click(object sender, EventArgs e)
         {
-            meControls_MediaControlEvent(this, new MediaEventArgs(MediaControlType.Play, MediaControlEventType.Click));
+            meControls_MediaControlEvent(this, new MediaEventArgs(MediaControlType.Play, MediaControlEventType.Tap));
         }
 
         private void imgCover_MouseLeftButtonDown(object sender, System.Windows.Input.MouseButtonEventArgs e)

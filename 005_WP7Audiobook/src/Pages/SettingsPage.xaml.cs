@@ -24,7 +24,7 @@ namespace WP7Audiobook.Pages
             // it while the page is built.
             Resources.Add("appSettings", BookDataContext.ActiveSettings);
             InitializeComponent();
-            this.SetTransition();
+            WelbeNex.WP7.Helpers.SetTransition(this);
             this.Loaded += SettingsPage_Loaded;
 
             if (CurrentInstanceSettings.Current.UseDropbox) { cdc.Visibility = Visibility.Visible; }
@@ -98,6 +98,8 @@ namespace WP7Audiobook.Pages
             // The stored token and the flag are cleared together; the message tells the user a
             // restart is needed before this takes effect.
             DownloadSettings.Current.DropBoxToken = null;
+            DownloadSettings.Current.DropBoxUserToken = null;
+            DownloadSettings.Current.DropBoxUserSecret = null;
             DownloadSettings.Current.UseDropbox = false;
             MessageBox.Show("Cleared Dropbox credentials. Please restart for this to take effect.");
         }

@@ -4,6 +4,7 @@
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Windows.Data;
+using System.Windows.Input;
 using System.Windows.Threading;
 
 namespace System.Windows
@@ -86,6 +87,9 @@ namespace System.Windows
         /// <summary>The property that owner type (or a base of it) registered under the name.</summary>
         internal static DependencyProperty Find(Type ownerType, string name)
         {
+            // static DP fields register on first use of the type; make sure they have
+            for (var t = ownerType; t != null; t = t.BaseType)
+                System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(t.TypeHandle);
             lock (All)
             {
                 for (var t = ownerType; t != null; t = t.BaseType)
@@ -94,6 +98,13 @@ namespace System.Windows
                             return p;
             }
             return null;
+        }
+
+        /// <summary>The registered property, or one registered now (XAML bindings to plain CLR properties).</summary>
+        internal static DependencyProperty FindOrRegister(Type ownerType, string name, Type propertyType)
+        {
+            lock (All)
+                return Find(ownerType, name) ?? new DependencyProperty(name, propertyType, ownerType, null, false);
         }
 
         public override string ToString()
@@ -235,6 +246,79 @@ namespace System.Windows
         }
 
         public bool IsHitTestVisible { get; set; } = true;
+
+        public System.Windows.Media.Geometry Clip { get; set; }
+
+        public event MouseButtonEventHandler MouseLeftButtonDown;
+        public event MouseButtonEventHandler MouseLeftButtonUp;
+        public event KeyEventHandler KeyDown;
+        public event EventHandler<ManipulationStartedEventArgs> ManipulationStarted;
+        public event EventHandler<ManipulationCompletedEventArgs> ManipulationCompleted;
+
+        UIElement ParentElement
+        {
+            get
+            {
+                var element = this as FrameworkElement;
+                return element == null ? null : element.Parent as UIElement;
+            }
+        }
+
+        internal virtual void OnManipulationStartedCore(ManipulationStartedEventArgs e)
+        {
+        }
+
+        internal virtual void OnManipulationCompletedCore(ManipulationCompletedEventArgs e)
+        {
+        }
+
+        // The user's touch or key on this element; the events bubble up to the parents.
+        internal void RaiseMouseLeftButtonDown()
+        {
+            var e = new MouseButtonEventArgs { OriginalSource = this };
+            for (var el = this; el != null; el = el.ParentElement)
+                if (el.MouseLeftButtonDown != null)
+                    el.MouseLeftButtonDown(el, e);
+        }
+
+        internal void RaiseMouseLeftButtonUp()
+        {
+            var e = new MouseButtonEventArgs { OriginalSource = this };
+            for (var el = this; el != null; el = el.ParentElement)
+                if (el.MouseLeftButtonUp != null)
+                    el.MouseLeftButtonUp(el, e);
+        }
+
+        internal void RaiseManipulationStarted()
+        {
+            var e = new ManipulationStartedEventArgs { OriginalSource = this };
+            for (var el = this; el != null; el = el.ParentElement)
+            {
+                el.OnManipulationStartedCore(e);
+                if (el.ManipulationStarted != null)
+                    el.ManipulationStarted(el, e);
+            }
+        }
+
+        internal void RaiseManipulationCompleted()
+        {
+            var e = new ManipulationCompletedEventArgs { OriginalSource = this };
+            for (var el = this; el != null; el = el.ParentElement)
+            {
+                el.OnManipulationCompletedCore(e);
+                if (el.ManipulationCompleted != null)
+                    el.ManipulationCompleted(el, e);
+            }
+        }
+
+        /// <summary>A key of the on-screen keyboard (Enter comes as Key.Enter, platform code 10).</summary>
+        internal void RaiseKeyDown(Key key, int platformKeyCode)
+        {
+            var e = new KeyEventArgs { OriginalSource = this, Key = key, PlatformKeyCode = platformKeyCode };
+            for (var el = this; el != null; el = el.ParentElement)
+                if (el.KeyDown != null)
+                    el.KeyDown(el, e);
+        }
     }
 
     public class FrameworkElement : UIElement
@@ -381,6 +465,9 @@ namespace System.Windows
         internal void RegisterNameInScope(string name, object element)
         {
             names[name] = element;
+            var timeline = element as System.Windows.Media.Animation.Timeline;
+            if (timeline != null)
+                timeline.NameScope = this;
         }
 
         public object FindName(string name)

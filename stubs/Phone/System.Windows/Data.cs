@@ -153,6 +153,9 @@ namespace System.Windows.Data
                 return Enum.Parse(underlying, (string)value);
             if (value is IConvertible && typeof(IConvertible).IsAssignableFrom(underlying))
                 return System.Convert.ChangeType(value, underlying, CultureInfo.InvariantCulture);
+            // a path bound to Image.Source becomes an image of that uri, as the phone converts it
+            if (type == typeof(System.Windows.Media.ImageSource) && (value is string || value is Uri))
+                return new System.Windows.Media.Imaging.BitmapImage(value as Uri ?? new Uri((string)value, UriKind.RelativeOrAbsolute));
             return value;
         }
     }

@@ -1,0 +1,22 @@
+// Stand-in for Microsoft.Live.Controls (Live SDK 5.x for Windows Phone): SignInButton. The user's tap
+// signs in and raises SessionChanged with a connected session.
+using System;
+using System.Windows.Controls;
+
+namespace Microsoft.Live.Controls
+{
+    public class SignInButton : Control
+    {
+        public string ClientId { get; set; }
+        public string Scopes { get; set; }
+
+        public event EventHandler<LiveConnectSessionChangedEventArgs> SessionChanged;
+
+        /// <summary>The user's tap on the button.</summary>
+        internal void RaiseClick()
+        {
+            if (SessionChanged != null)
+                SessionChanged(this, new LiveConnectSessionChangedEventArgs(new LiveConnectSession(LiveConnectSessionStatus.Connected)));
+        }
+    }
+}
