@@ -4,7 +4,6 @@
 using System;
 using System.ComponentModel;
 using System.Net.Http;
-using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Navigation;
 using Microsoft.Phone.Shell;

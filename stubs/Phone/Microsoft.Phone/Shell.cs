@@ -10,10 +10,7 @@ namespace Microsoft.Phone.Shell
 {
     public interface IApplicationBar
     {
-        bool IsVisible { get; set; }
-        bool IsMenuEnabled { get; set; }
         IList Buttons { get; }
-        IList MenuItems { get; }
     }
 
     [System.Windows.Markup.ContentProperty("Buttons")]
@@ -96,19 +93,9 @@ namespace Microsoft.Phone.Shell
             element.SetValue(IsVisibleProperty, isVisible);
         }
 
-        public static bool GetIsVisible(DependencyObject element)
-        {
-            return (bool)element.GetValue(IsVisibleProperty);
-        }
-
         public static void SetProgressIndicator(DependencyObject element, ProgressIndicator progressIndicator)
         {
             element.SetValue(ProgressIndicatorProperty, progressIndicator);
-        }
-
-        public static ProgressIndicator GetProgressIndicator(DependencyObject element)
-        {
-            return (ProgressIndicator)element.GetValue(ProgressIndicatorProperty);
         }
     }
 

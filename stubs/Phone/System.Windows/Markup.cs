@@ -6,11 +6,12 @@
 using System.Collections;
 using System.Collections.Generic;
 using System.Globalization;
-using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Runtime.ExceptionServices;
 using System.Windows.Data;
 using System.Windows.Markup;
+using System.Windows.Media;
 using System.Xml;
 using System.Xml.Linq;
 
@@ -160,25 +161,20 @@ namespace System.Windows.Markup
                 var n = s.Split(new[] { ',', ' ' }, StringSplitOptions.RemoveEmptyEntries).Select(v => double.Parse(v, CultureInfo.InvariantCulture)).ToArray();
                 return n.Length == 1 ? new Thickness(n[0]) : n.Length == 2 ? new Thickness(n[0], n[1], n[0], n[1]) : new Thickness(n[0], n[1], n[2], n[3]);
             }
-            switch (t.FullName)
+            if (t == typeof(GridLength))
             {
-                case "System.Windows.GridLength":
-                    if (s == "Auto")
-                        return t.GetProperty("Auto").GetValue(null);
-                    var ctor = t.GetConstructors().First(c => c.GetParameters().Length == 2);
-                    if (!s.EndsWith("*"))
-                        return ctor.Invoke(new[] { Convert(s, typeof(double)), Enum.Parse(ctor.GetParameters()[1].ParameterType, "Pixel") });
-                    double stars = s.Length == 1 ? 1 : double.Parse(s.TrimEnd('*'), CultureInfo.InvariantCulture);
-                    return ctor.Invoke(new[] { stars, Enum.Parse(ctor.GetParameters()[1].ParameterType, "Star") });
-                case "System.Windows.Media.Color":
-                    return Color(s, t);
+                if (s == "Auto")
+                    return GridLength.Auto;
+                if (!s.EndsWith("*"))
+                    return new GridLength(double.Parse(s, CultureInfo.InvariantCulture), GridUnitType.Pixel);
+                return new GridLength(s.Length == 1 ? 1 : double.Parse(s.TrimEnd('*'), CultureInfo.InvariantCulture), GridUnitType.Star);
             }
-            var brush = t.Assembly.GetType("System.Windows.Media.SolidColorBrush");
-            var color = t.Assembly.GetType("System.Windows.Media.Color");
-            if (brush != null && color != null && t.IsAssignableFrom(brush))
+            if (t == typeof(Color))
+                return Color(s);
+            if (t.IsAssignableFrom(typeof(SolidColorBrush)))
             {
-                object c = Color(s, color);
-                return c == NotConvertible ? c : Activator.CreateInstance(brush, c);
+                object c = Color(s);
+                return c == NotConvertible ? c : new SolidColorBrush((Color)c);
             }
             var timeSpanCtor = t.GetConstructor(new[] { typeof(TimeSpan) });
             if (timeSpanCtor != null)
@@ -192,26 +188,19 @@ namespace System.Windows.Markup
             return NotConvertible;
         }
 
-        static object Color(string s, Type color)
+        static object Color(string s)
         {
-            var fromArgb = color.GetMethod("FromArgb");
             uint argb;
             if (s.StartsWith("#"))
-            {
-                argb = uint.Parse(s.Substring(1), NumberStyles.HexNumber);
-                if (s.Length <= 7)
-                    argb |= 0xFF000000;
-            }
+                argb = uint.Parse(s.Substring(1), NumberStyles.HexNumber) | (s.Length <= 7 ? 0xFF000000 : 0);
             else
             {
                 var known = typeof(System.Drawing.Color).GetProperty(s, BindingFlags.Public | BindingFlags.Static | BindingFlags.IgnoreCase);
-                if (known == null || fromArgb == null)
+                if (known == null)
                     return NotConvertible;
                 argb = (uint)((System.Drawing.Color)known.GetValue(null)).ToArgb();
             }
-            if (fromArgb == null)
-                return NotConvertible;
-            return fromArgb.Invoke(null, new object[] { (byte)(argb >> 24), (byte)(argb >> 16), (byte)(argb >> 8), (byte)argb });
+            return Media.Color.FromArgb((byte)(argb >> 24), (byte)(argb >> 16), (byte)(argb >> 8), (byte)argb);
         }
 
         static PropertyInfo Property(Type type, string name)
@@ -322,7 +311,7 @@ namespace System.Windows.Markup
                 catch (TargetInvocationException ex)
                 {
                     if (ex.InnerException is XamlParseException)
-                        throw ex.InnerException;
+                        ExceptionDispatchInfo.Capture(ex.InnerException).Throw();
                     throw Error(e, "creating " + type.FullName + " failed: " + ex.InnerException.Message, ex.InnerException);
                 }
                 catch (MissingMethodException ex)

@@ -138,7 +138,7 @@ namespace System.Windows.Navigation
                     if (ex is TargetInvocationException && ex.InnerException != null)
                         ex = ex.InnerException;
                     if (!frame.OnNavigationFailed(new NavigationFailedEventArgs(uri, ex)))
-                        throw ex;
+                        System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(ex).Throw();
                     return;
                 }
                 page.NavigationService = this;
@@ -155,16 +155,16 @@ namespace System.Windows.Navigation
             frame.OnNavigated(navigated);
             if (old != null)
             {
-                old.OnNavigatedFrom(new NavigationEventArgs(page, uri, mode));
+                old.OnNavigatedFrom(navigated);
                 old.RaiseUnloaded();
             }
-            page.OnNavigatedTo(navigated);
             PhoneStandIn.PhoneHost.ShowPage(uri);
             frame.Dispatcher.BeginInvoke(new Action(() =>
             {
                 if (frame.Content == page)
                     page.RaiseLoaded();
             }));
+            page.OnNavigatedTo(navigated);
         }
 
         /// <summary>Leaving the app (Start, or back from the first page): the current page is told it goes away.</summary>

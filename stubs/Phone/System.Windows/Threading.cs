@@ -100,7 +100,7 @@ namespace System.Windows.Threading
                 catch (System.Reflection.TargetInvocationException ex)
                 {
                     op.Completion.TrySetException(ex.InnerException);
-                    throw ex.InnerException;
+                    System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(ex.InnerException).Throw();
                 }
             });
             return op;

@@ -1,0 +1,108 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Windows;
+using System.Windows.Threading;
+using PhoneStandIn;
+using WelbeNex.WP7.Downloads;
+using Xunit;
+
+namespace WP7Audiobook.Tests
+{
+    /// <summary>
+    /// The app started once for the test run, as the phone starts it, on a storage folder that an
+    /// earlier run of an older version left behind (the database, its book state, leftovers).
+    /// </summary>
+    public class AppFixture
+    {
+        public const string SavedUrl = "http://books.test/saved";
+        public readonly string Root = Directory.CreateTempSubdirectory("wp7-app-").FullName;
+        public readonly string FirstPage;
+        public readonly bool NoBooksShown;
+
+        public AppFixture()
+        {
+            Storage.Root = Root;
+            File.WriteAllText(Path.Combine(Root, "temp.bin"), "x");
+            File.WriteAllText(Path.Combine(Root, "temp.queue1"), "x");
+            File.WriteAllText(Path.Combine(Root, "notes.txt"), "x");
+            Directory.CreateDirectory(Path.Combine(Root, "Gone"));
+            File.WriteAllText(Path.Combine(Root, "Gone", "delete.txt"), "");
+            File.WriteAllText(Path.Combine(Root, "Gone", "part1.mp3"), "x");
+            Directory.CreateDirectory(Path.Combine(Root, "Kept"));
+            File.WriteAllText(Path.Combine(Root, "Kept", "part1.mp3"), "x");
+
+            DownloadSettings.Current.LastUrl = SavedUrl;
+            var settings = BookDataContext.ActiveSettings;
+            settings.DownloadSettingsXml = DownloadSettings.Current.GetXmlString();
+            DownloadSettings.Current.LastUrl = null;
+            settings.DownloadsPaused = true;
+            settings.LastVersion = 1.6;
+            BookDataContext.UpdateSettings();
+
+            PhoneHost.Start(Root);
+            PhoneHost.WaitUntil(() => PhoneHost.CurrentPage.GetType().Name == "UpgradeInfo", 3000);
+            FirstPage = Dispatcher.UIThread.Invoke(() => PhoneHost.CurrentPage.GetType().Name);
+            User.BackKey();
+            NoBooksShown = Named<UIElement>("tbNoFiles").Visibility == Visibility.Visible;
+        }
+
+        public static T Named<T>(string name) where T : class
+        {
+            return Dispatcher.UIThread.Invoke(() => PhoneHost.CurrentPage.FindName(name) as T);
+        }
+
+        public static string PageName
+        {
+            get { return Dispatcher.UIThread.Invoke(() => PhoneHost.CurrentPage.GetType().Name); }
+        }
+
+        /// <summary>Back to the library, shown anew (as after returning to it).</summary>
+        public static void Library()
+        {
+            while (PageName != "MainPage")
+                User.BackKey();
+            User.Click(PhoneHost.CurrentPage.ApplicationBar.Buttons[1]);
+            Assert.True(PhoneHost.WaitUntil(() => PhoneHost.CurrentPage.GetType().Name == "HelpAndOptions"));
+            User.BackKey();
+        }
+
+        public static BookInfo AddBook(string name, DateTime lastPlayed, int files = 1)
+        {
+            var store = System.IO.IsolatedStorage.IsolatedStorageFile.GetUserStoreForApplication();
+            store.CreateDirectory(name);
+            using (var cover = store.CreateFile(name + "/cover.jpg"))
+                cover.WriteByte(1);
+            using (var db = new BookDataContext())
+            {
+                var book = new BookInfo { Name = name, Title = name + " title", Author = name + " author", Source = "http://books.test/" + name, Cover = name + "/cover.jpg", LastPlayed = lastPlayed };
+                db.Books.InsertOnSubmit(book);
+                db.SubmitChanges();
+                for (int i = 0; i < files; i++)
+                {
+                    using (var part = store.CreateFile(name + "/part" + i + ".mp3"))
+                        part.WriteByte(1);
+                    db.BookFiles.InsertOnSubmit(new BookFileInfo { BookId = book.BookId, FileName = "part" + i + ".mp3", Source = "http://books.test/" + name + "/part" + i + ".mp3", OriginalSource = "http://books.test/" + name + "/part" + i + ".mp3", Description = "Part " + i, Index = i, Downloaded = true });
+                }
+                db.SubmitChanges();
+                return book;
+            }
+        }
+
+        public static void RemoveAll()
+        {
+            using (var db = new BookDataContext())
+            {
+                db.Downloads.DeleteAllOnSubmit(db.Downloads.ToList());
+                db.BookFiles.DeleteAllOnSubmit(db.BookFiles.ToList());
+                db.Books.DeleteAllOnSubmit(db.Books.ToList());
+                db.SubmitChanges();
+            }
+        }
+    }
+
+    [CollectionDefinition("app")]
+    public class AppCollection : ICollectionFixture<AppFixture>
+    {
+    }
+}
