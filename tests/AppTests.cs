@@ -222,5 +222,25 @@ namespace WP7Audiobook.Tests
             Assert.Equal(2, PhoneHost.Tasks.Count - tasks);
             Assert.Contains("Marketplace", PhoneHost.Tasks.Last());
         }
+
+        [Fact]
+        public void EveryPageAndControlOpens()
+        {
+            var book = AppFixture.AddBook("Opened", DateTime.Now);
+            var parts = new[] { typeof(App).Assembly, typeof(WelbeNex.WP7.Helpers).Assembly };
+            foreach (var type in parts.SelectMany(a => a.GetTypes()).Where(t => t.GetMethod("InitializeComponent") != null && t != typeof(App)))
+            {
+                if (typeof(PhoneApplicationPage).IsAssignableFrom(type))
+                {
+                    string assembly = type.Assembly.GetName().Name;
+                    string path = type.FullName.Replace(assembly + ".", "").Replace('.', '/');
+                    var uri = new Uri("/" + assembly + ";component/" + path + ".xaml?selectedItem=" + book.BookId, UriKind.Relative);
+                    Dispatcher.UIThread.Invoke(() => PhoneHost.CurrentPage.NavigationService.Navigate(uri));
+                    Assert.True(PhoneHost.WaitUntil(() => PhoneHost.CurrentPage.GetType() == type), type.Name);
+                }
+                else
+                    Assert.NotNull(Dispatcher.UIThread.Invoke(() => Activator.CreateInstance(type)));
+            }
+        }
     }
 }

@@ -82,6 +82,17 @@ namespace Microsoft.Phone.Controls
     {
         public object Header { get; set; }
 
+        public new object SelectedItem
+        {
+            get { return base.SelectedItem; }
+            set
+            {
+                if (Items.Count > 0 && !Items.Contains(value))
+                    throw new System.InvalidOperationException("SelectedItem must always be set to a valid value.");
+                base.SelectedItem = value;
+            }
+        }
+
         internal override void OnItemsChanged()
         {
             base.OnItemsChanged();
