@@ -5,6 +5,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Threading;
 using Microsoft.Advertising.Mobile.UI;
+using Microsoft.Phone.BackgroundAudio;
 using Microsoft.Phone.Controls;
 using Microsoft.Phone.Shell;
 using PhoneStandIn;
@@ -57,15 +58,22 @@ namespace WP7Audiobook.Tests
             Assert.Equal("MainPage", AppFixture.PageName);
 
             DownloadSettings.Current.LastUrl = "http://books.test/closing";
+            BackgroundAudioPlayer.Instance.Track = new AudioTrack(new Uri("Kept/part1.mp3", UriKind.Relative), "part1", null, null, null, null, EnabledPlayerControls.Pause);
             PhoneHost.Close();
+            Assert.Null(BackgroundAudioPlayer.Instance.Track);
             using (var db = new BookDataContext())
             {
                 var row = db.Settings.Single();
                 Assert.True(row.DownloadsPaused);
                 Assert.Contains("http://books.test/closing", row.DownloadSettingsXml);
             }
+            PhoneHost.SetTrial(false);
             PhoneHost.Start(app.Root);
             Assert.Equal("MainPage", AppFixture.PageName);
+            Assert.Empty(User.Find<AdControl>(PhoneHost.CurrentPage));
+            PhoneHost.SetTrial(true);
+            PhoneHost.Start(app.Root);
+            Assert.Single(User.Find<AdControl>(PhoneHost.CurrentPage));
         }
 
         [Fact]

@@ -452,7 +452,7 @@ namespace BoxFiles
 
             // The local file is attached from sourceFolder, under fileName as both its name and
             // its field name.
-            request.AddFile(fileName, fileName, sourceFolder);
+            request.AddFile(fileName, fileName, sourceFolder + "/" + fileName);
             request.AddParameter("file", fileName);
             restClient.BeginRequest(request, new RestCallback(putFileCallback));
         }

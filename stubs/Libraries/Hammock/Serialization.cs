@@ -1,6 +1,5 @@
 // Stand-in for Hammock.Serialization (Hammock REST library): writes a request's attached files as
-// a multipart/form-data body. Files are read from the phone's isolated storage; a file path that
-// names a folder there (BoxFiles passes its source folder) means the file of that name in it.
+// a multipart/form-data body. Files are read from the phone's isolated storage.
 using System.Collections.Generic;
 using System.IO;
 using System.IO.IsolatedStorage;
@@ -37,8 +36,7 @@ namespace Hammock.Serialization
         private byte[] Read()
         {
             IsolatedStorageFile store = IsolatedStorageFile.GetUserStoreForApplication();
-            string path = store.DirectoryExists(FilePath) ? FilePath + "/" + FileName : FilePath;
-            using (IsolatedStorageFileStream stream = store.OpenFile(path, FileMode.Open, FileAccess.Read))
+            using (IsolatedStorageFileStream stream = store.OpenFile(FilePath, FileMode.Open, FileAccess.Read))
             {
                 var copy = new MemoryStream();
                 stream.CopyTo(copy);
