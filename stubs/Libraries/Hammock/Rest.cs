@@ -66,14 +66,9 @@ namespace Hammock
         {
             string authority = Authority;
             OAuthCredentials credentials = request.Credentials ?? Credentials;
-            int attempts = 1 + (RetryPolicy != null ? Math.Max(RetryPolicy.RetryCount, 0) : 0);
             Task.Run(async () =>
             {
-                RestResponse response = null;
-                for (int i = 0; i < attempts && (response == null || response.StatusCode == 0); i++)
-                {
-                    response = await Execute(authority, request, credentials).ConfigureAwait(false);
-                }
+                RestResponse response = await Execute(authority, request, credentials).ConfigureAwait(false);
                 callback(request, response, null);
             });
         }

@@ -1,5 +1,5 @@
-// Stand-in for Hammock.Retries (Hammock REST library): a request without a response is sent again
-// up to RetryCount more times.
+// Stand-in for Hammock.Retries (Hammock REST library): the retry policy BoxFiles sets (it asks for
+// no retries, so requests are sent once).
 namespace Hammock.Retries
 {
     public class RetryPolicy

@@ -12,7 +12,6 @@ namespace Microsoft.Live.Controls
 
         public event EventHandler<LiveConnectSessionChangedEventArgs> SessionChanged;
 
-        /// <summary>The user's tap on the button.</summary>
         internal void RaiseClick()
         {
             if (SessionChanged != null)

@@ -15,7 +15,6 @@ namespace Microsoft.Live
 {
     public enum LiveConnectSessionStatus
     {
-        Unknown,
         Connected
     }
 
@@ -60,7 +59,6 @@ namespace Microsoft.Live
 
         public event EventHandler<LiveOperationCompletedEventArgs> GetCompleted;
 
-        /// <summary>The SkyDrive stand-in's folder.</summary>
         internal static string Folder
         {
             get

@@ -10,21 +10,13 @@ namespace Microsoft.Phone.BackgroundTransfer
         None,
         Transferring,
         Waiting,
-        WaitingForWiFi,
-        WaitingForExternalPower,
-        WaitingForExternalPowerDueToBatterySaverMode,
-        WaitingForNonVoiceBlockingNetwork,
-        Paused,
-        Completed,
-        Unknown
+        Completed
     }
 
     [Flags]
     public enum TransferPreferences
     {
         None = 0,
-        AllowCellular = 1,
-        AllowBattery = 2,
         AllowCellularAndBattery = 3
     }
 

@@ -12,20 +12,12 @@ namespace Microsoft.Phone.Controls
 {
     public enum PageOrientation
     {
-        None = 0,
-        Portrait = 1,
-        Landscape = 2,
-        PortraitUp = 5,
-        PortraitDown = 9,
-        LandscapeLeft = 18,
-        LandscapeRight = 34
+        Portrait = 1
     }
 
     public enum SupportedPageOrientation
     {
-        Portrait = 1,
-        Landscape = 2,
-        PortraitOrLandscape = 3
+        Portrait = 1
     }
 
     public class PhoneApplicationPage : Page
@@ -50,12 +42,6 @@ namespace Microsoft.Phone.Controls
 
     public class ObscuredEventArgs : EventArgs
     {
-        internal ObscuredEventArgs(bool isLocked)
-        {
-            IsLocked = isLocked;
-        }
-
-        public bool IsLocked { get; private set; }
     }
 
     public class PhoneApplicationFrame : ContentControl
@@ -79,24 +65,10 @@ namespace Microsoft.Phone.Controls
                 Navigated(this, e);
         }
 
-        /// <summary>Raises NavigationFailed; true if a handler handled it.</summary>
-        internal bool OnNavigationFailed(NavigationFailedEventArgs e)
+        internal void OnNavigationFailed()
         {
             if (NavigationFailed != null)
-                NavigationFailed(this, e);
-            return e.Handled;
-        }
-
-        internal void RaiseObscured(bool locked)
-        {
-            if (Obscured != null)
-                Obscured(this, new ObscuredEventArgs(locked));
-        }
-
-        internal void RaiseUnobscured()
-        {
-            if (Unobscured != null)
-                Unobscured(this, EventArgs.Empty);
+                NavigationFailed(this, new NavigationFailedEventArgs());
         }
     }
 
@@ -159,7 +131,7 @@ namespace Microsoft.Phone.Controls
                 html = page;
                 Source = uri;
                 if (Navigated != null)
-                    Navigated(this, new NavigationEventArgs(null, uri, NavigationMode.New));
+                    Navigated(this, new NavigationEventArgs(NavigationMode.New));
             }));
         }
 
@@ -173,7 +145,7 @@ namespace Microsoft.Phone.Controls
                 html = text ?? "";
                 Source = null;
                 if (Navigated != null)
-                    Navigated(this, new NavigationEventArgs(null, null, NavigationMode.New));
+                    Navigated(this, new NavigationEventArgs(NavigationMode.New));
             }));
         }
 

@@ -18,7 +18,6 @@ namespace Microsoft.Phone.Net.NetworkInformation
             get { return GetInternetInterface(); }
         }
 
-        /// <summary>The type of the interface the phone reaches the internet through.</summary>
         public static NetworkInterfaceType GetInternetInterface()
         {
             var up = System.Net.NetworkInformation.NetworkInterface.GetAllNetworkInterfaces()

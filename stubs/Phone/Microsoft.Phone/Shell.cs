@@ -87,16 +87,6 @@ namespace Microsoft.Phone.Shell
             DependencyProperty.RegisterAttached("IsVisible", typeof(bool), typeof(SystemTray), new PropertyMetadata(true));
         public static readonly DependencyProperty ProgressIndicatorProperty =
             DependencyProperty.RegisterAttached("ProgressIndicator", typeof(ProgressIndicator), typeof(SystemTray), null);
-
-        public static void SetIsVisible(DependencyObject element, bool isVisible)
-        {
-            element.SetValue(IsVisibleProperty, isVisible);
-        }
-
-        public static void SetProgressIndicator(DependencyObject element, ProgressIndicator progressIndicator)
-        {
-            element.SetValue(ProgressIndicatorProperty, progressIndicator);
-        }
     }
 
     public class StandardTileData

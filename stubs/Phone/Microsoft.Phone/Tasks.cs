@@ -4,8 +4,7 @@ namespace Microsoft.Phone.Tasks
 {
     public enum MarketplaceContentType
     {
-        Applications = 1,
-        Music = 2
+        Applications = 1
     }
 
     public sealed class EmailComposeTask

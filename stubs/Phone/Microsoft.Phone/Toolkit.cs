@@ -42,11 +42,6 @@ namespace Microsoft.Phone.Controls
             return (ContextMenu)element.GetValue(ContextMenuProperty);
         }
 
-        public static void SetContextMenu(DependencyObject element, ContextMenu value)
-        {
-            element.SetValue(ContextMenuProperty, value);
-        }
-
         static void ContextMenuChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
         {
             var old = e.OldValue as ContextMenu;
@@ -120,19 +115,15 @@ namespace Microsoft.Phone.Controls
         BackwardOut
     }
 
-    public abstract class TransitionElement : DependencyObject
-    {
-    }
-
-    public class TurnstileTransition : TransitionElement
+    public class TurnstileTransition : DependencyObject
     {
         public TurnstileTransitionMode Mode { get; set; }
     }
 
     public abstract class NavigationTransition : DependencyObject
     {
-        public TransitionElement Forward { get; set; }
-        public TransitionElement Backward { get; set; }
+        public TurnstileTransition Forward { get; set; }
+        public TurnstileTransition Backward { get; set; }
     }
 
     public class NavigationInTransition : NavigationTransition

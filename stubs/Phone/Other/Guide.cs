@@ -11,10 +11,7 @@ namespace Microsoft.Xna.Framework.GamerServices
 {
     public enum MessageBoxIcon
     {
-        None,
-        Error,
-        Warning,
-        Alert
+        None
     }
 
     public static class Guide

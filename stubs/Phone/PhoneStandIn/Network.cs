@@ -1,10 +1,9 @@
 // Stand-in for the phone's network stack: the one way stand-ins make HTTP requests. With a proxy
-// (Network.Proxy, else http_proxy / HTTP_PROXY) every request goes to it in proxy form, https URLs
+// (http_proxy / HTTP_PROXY) every request goes to it in proxy form, https URLs
 // sent as plain http (Host kept); without one, requests go direct.
 using System;
 using System.Net;
 using System.Net.Http;
-using System.Threading;
 using System.Threading.Tasks;
 
 namespace PhoneStandIn
@@ -12,7 +11,6 @@ namespace PhoneStandIn
     public static class Network
     {
         private static readonly object sync = new object();
-        private static Uri proxy;
         private static Uri clientProxy;
         private static HttpClient client;
 
@@ -20,10 +18,6 @@ namespace PhoneStandIn
         {
             get
             {
-                if (proxy != null)
-                {
-                    return proxy;
-                }
                 string value = Environment.GetEnvironmentVariable("http_proxy");
                 if (string.IsNullOrEmpty(value))
                 {
@@ -38,10 +32,6 @@ namespace PhoneStandIn
                     value = "http://" + value;
                 }
                 return new Uri(value);
-            }
-            set
-            {
-                proxy = value;
             }
         }
 
@@ -86,10 +76,10 @@ namespace PhoneStandIn
             return builder.Uri;
         }
 
-        public static Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, HttpCompletionOption option = HttpCompletionOption.ResponseContentRead, CancellationToken cancellationToken = default)
+        public static Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, HttpCompletionOption option = HttpCompletionOption.ResponseContentRead)
         {
             request.RequestUri = Rewrite(request.RequestUri);
-            return Client.SendAsync(request, option, cancellationToken);
+            return Client.SendAsync(request, option);
         }
     }
 }

@@ -27,9 +27,6 @@ namespace PhoneStandIn
         static bool deactivated, closed;
         static volatile bool trial = true;
 
-        /// <summary>The frame the app navigates in (the first one it creates).</summary>
-        public static PhoneApplicationFrame Frame { get { return frame; } }
-
         public static PhoneApplicationPage CurrentPage
         {
             get { return frame == null ? null : frame.Content as PhoneApplicationPage; }
@@ -149,18 +146,7 @@ namespace PhoneStandIn
 
         public static bool IsClosed { get { return closed; } }
 
-        /// <summary>The lock screen (or a call) covers the app.</summary>
-        public static void Obscure(bool locked)
-        {
-            OnUIThread(() => frame.RaiseObscured(locked));
-        }
-
-        public static void Unobscure()
-        {
-            OnUIThread(() => frame.RaiseUnobscured());
-        }
-
-        /// <summary>The answer the next message box gets (OK for the first button, Cancel for the second, None for the back key).</summary>
+        /// <summary>The answer the next message box gets (OK for the first button, Cancel for the second).</summary>
         public static void AnswerNext(MessageBoxResult answer)
         {
             lock (sync)
@@ -173,7 +159,6 @@ namespace PhoneStandIn
             trial = isTrial;
         }
 
-        /// <summary>Waits until the work queued on the UI thread so far (and what it queued) has run.</summary>
         public static void Flush()
         {
             Dispatcher.UIThread.Flush();
@@ -222,7 +207,7 @@ namespace PhoneStandIn
                 if (answers.Count > 0)
                 {
                     var given = answers.Dequeue();
-                    answer = given == MessageBoxResult.None ? (int?)null : given == MessageBoxResult.OK || given == MessageBoxResult.Yes ? 0 : 1;
+                    answer = given == MessageBoxResult.OK ? 0 : 1;
                     if (answer >= buttons.Length)
                         answer = null;
                 }

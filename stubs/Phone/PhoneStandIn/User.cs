@@ -7,7 +7,6 @@ using System.Threading;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
-using System.Windows.Input;
 using Microsoft.Phone.Controls;
 using Microsoft.Phone.Shell;
 
@@ -26,8 +25,8 @@ namespace PhoneStandIn
             });
         }
 
-        /// <summary>Press and hold for the given time; the element's context menu (if any) opens and is returned.</summary>
-        public static ContextMenu Hold(UIElement element, int milliseconds = 1200)
+        /// <summary>Press and hold; the element's context menu (if any) opens and is returned.</summary>
+        public static ContextMenu Hold(UIElement element)
         {
             var button = Ancestor<ButtonBase>(element);
             ContextMenu menu = null;
@@ -37,7 +36,7 @@ namespace PhoneStandIn
                     menu = ContextMenuService.GetContextMenu(e);
                 Press(element, button);
             });
-            Thread.Sleep(milliseconds);
+            Thread.Sleep(1200);
             PhoneHost.OnUIThread(() =>
             {
                 Release(element, button, menu == null);
@@ -47,7 +46,6 @@ namespace PhoneStandIn
             return menu;
         }
 
-        /// <summary>Clicks a button, an application bar button or menu item, or a context menu item.</summary>
         public static void Click(object target)
         {
             if (target is UIElement && !(target is MenuItem))
@@ -68,7 +66,6 @@ namespace PhoneStandIn
             });
         }
 
-        /// <summary>Picks an item of a list (ListBox, ListPicker).</summary>
         public static void Select(Selector list, object item)
         {
             PhoneHost.OnUIThread(() =>
@@ -94,21 +91,6 @@ namespace PhoneStandIn
             });
         }
 
-        public static void Type(PasswordBox passwordBox, string password)
-        {
-            PhoneHost.OnUIThread(() =>
-            {
-                passwordBox.UserType(password);
-                Control.ClearFocus();
-            });
-        }
-
-        /// <summary>The Enter key of the on-screen keyboard, in the box that has the focus.</summary>
-        public static void Enter(UIElement element)
-        {
-            PhoneHost.OnUIThread(() => element.RaiseKeyDown(Key.Enter, 10));
-        }
-
         public static void Check(ToggleSwitch toggle, bool isChecked)
         {
             PhoneHost.OnUIThread(() => toggle.IsChecked = isChecked);
@@ -129,7 +111,6 @@ namespace PhoneStandIn
             });
         }
 
-        /// <summary>The elements of type T under root (root included), in order, that match.</summary>
         public static IList<T> Find<T>(FrameworkElement root, Func<T, bool> match = null) where T : class
         {
             var found = new List<T>();
@@ -179,7 +160,6 @@ namespace PhoneStandIn
                 SelectContainer(element);
         }
 
-        /// <summary>A tap on an item of a list selects that item.</summary>
         static void SelectContainer(UIElement element)
         {
             for (var e = element as FrameworkElement; e != null; e = e.Parent as FrameworkElement)

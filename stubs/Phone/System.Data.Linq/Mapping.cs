@@ -4,7 +4,6 @@ namespace System.Data.Linq.Mapping
 {
     public enum AutoSync
     {
-        Default = 0,
         OnInsert = 3
     }
 

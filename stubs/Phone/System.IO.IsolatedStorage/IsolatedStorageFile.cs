@@ -85,7 +85,7 @@ namespace System.IO.IsolatedStorage
 
         public IsolatedStorageFileStream OpenFile(string path, FileMode mode)
         {
-            return OpenFile(path, mode, mode == FileMode.Append ? FileAccess.Write : FileAccess.ReadWrite);
+            return OpenFile(path, mode, FileAccess.ReadWrite);
         }
 
         public IsolatedStorageFileStream OpenFile(string path, FileMode mode, FileAccess access)

@@ -61,12 +61,6 @@ namespace System.Windows.Media.Animation
                 var dp = DependencyProperty.Find(target.GetType(), path.Path);
                 if (dp != null)
                     target.SetValue(dp, animation.To.Value);
-                else
-                {
-                    var property = target.GetType().GetProperty(path.Path);
-                    if (property != null)
-                        property.SetValue(target, animation.To.Value);
-                }
             }
         }
     }

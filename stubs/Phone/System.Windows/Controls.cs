@@ -14,7 +14,6 @@ namespace System.Windows
     public enum GridUnitType
     {
         Auto,
-        Pixel,
         Star
     }
 
@@ -185,26 +184,11 @@ namespace System.Windows.Controls
             owner.Adopt(item);
         }
 
-        protected override void SetItem(int index, UIElement item)
-        {
-            owner.Disown(this[index]);
-            base.SetItem(index, item);
-            owner.Adopt(item);
-        }
-
         protected override void RemoveItem(int index)
         {
             UIElement item = this[index];
             base.RemoveItem(index);
             owner.Disown(item);
-        }
-
-        protected override void ClearItems()
-        {
-            var items = new List<UIElement>(this);
-            base.ClearItems();
-            foreach (var item in items)
-                owner.Disown(item);
         }
     }
 
@@ -311,11 +295,6 @@ namespace System.Windows.Controls
             set { password = value ?? ""; }
         }
 
-        internal void UserType(string password)
-        {
-            Focus();
-            Password = password;
-        }
     }
 
     public sealed class Image : FrameworkElement
@@ -352,14 +331,12 @@ namespace System.Windows.Controls
 
     public class SelectionChangedEventArgs : RoutedEventArgs
     {
-        public SelectionChangedEventArgs(IList removedItems, IList addedItems)
+        internal SelectionChangedEventArgs(IList addedItems)
         {
-            RemovedItems = removedItems;
             AddedItems = addedItems;
         }
 
         public IList AddedItems { get; private set; }
-        public IList RemovedItems { get; private set; }
     }
 
     public delegate void SelectionChangedEventHandler(object sender, SelectionChangedEventArgs e);
@@ -378,12 +355,6 @@ namespace System.Windows.Controls
         {
             base.InsertItem(index, item);
             owner.ItemInserted(index, item);
-        }
-
-        protected override void SetItem(int index, object item)
-        {
-            RemoveItem(index);
-            InsertItem(index, item);
         }
 
         protected override void RemoveItem(int index)
@@ -520,19 +491,14 @@ namespace System.Windows.Controls.Primitives
     {
         public event RoutedEventHandler Click;
 
-        protected virtual void OnClick()
-        {
-            if (Click != null)
-                Click(this, new RoutedEventArgs { OriginalSource = this });
-        }
-
         /// <summary>The user's tap on the button (nothing happens while it is disabled).</summary>
         internal void RaiseClick()
         {
             if (!IsEnabled)
                 return;
             Focus();
-            OnClick();
+            if (Click != null)
+                Click(this, new RoutedEventArgs { OriginalSource = this });
         }
     }
 
@@ -603,15 +569,12 @@ namespace System.Windows.Controls.Primitives
             selectedIndex = index;
             if (Equals(item, selectedItem))
                 return;
-            var removed = new List<object>();
             var added = new List<object>();
-            if (selectedItem != null)
-                removed.Add(selectedItem);
             if (item != null)
                 added.Add(item);
             selectedItem = item;
             if (SelectionChanged != null)
-                SelectionChanged(this, new SelectionChangedEventArgs(removed, added) { OriginalSource = this });
+                SelectionChanged(this, new SelectionChangedEventArgs(added) { OriginalSource = this });
         }
 
         internal override void OnItemsChanged()

@@ -47,13 +47,12 @@ namespace System.Windows
 
         internal static readonly List<DependencyProperty> All = new List<DependencyProperty>();
 
-        DependencyProperty(string name, Type propertyType, Type ownerType, PropertyMetadata metadata, bool attached)
+        DependencyProperty(string name, Type propertyType, Type ownerType, PropertyMetadata metadata)
         {
             Name = name;
             PropertyType = propertyType;
             OwnerType = ownerType;
             Metadata = metadata ?? new PropertyMetadata(null);
-            IsAttached = attached;
             lock (All)
                 All.Add(this);
         }
@@ -62,7 +61,6 @@ namespace System.Windows
         public Type PropertyType { get; private set; }
         public Type OwnerType { get; private set; }
         internal PropertyMetadata Metadata { get; private set; }
-        internal bool IsAttached { get; private set; }
 
         internal object DefaultValue
         {
@@ -76,15 +74,14 @@ namespace System.Windows
 
         public static DependencyProperty Register(string name, Type propertyType, Type ownerType, PropertyMetadata typeMetadata)
         {
-            return new DependencyProperty(name, propertyType, ownerType, typeMetadata, false);
+            return new DependencyProperty(name, propertyType, ownerType, typeMetadata);
         }
 
         public static DependencyProperty RegisterAttached(string name, Type propertyType, Type ownerType, PropertyMetadata defaultMetadata)
         {
-            return new DependencyProperty(name, propertyType, ownerType, defaultMetadata, true);
+            return new DependencyProperty(name, propertyType, ownerType, defaultMetadata);
         }
 
-        /// <summary>The property that owner type (or a base of it) registered under the name.</summary>
         internal static DependencyProperty Find(Type ownerType, string name)
         {
             // static DP fields register on first use of the type; make sure they have
@@ -104,12 +101,7 @@ namespace System.Windows
         internal static DependencyProperty FindOrRegister(Type ownerType, string name, Type propertyType)
         {
             lock (All)
-                return Find(ownerType, name) ?? new DependencyProperty(name, propertyType, ownerType, null, false);
-        }
-
-        public override string ToString()
-        {
-            return OwnerType.Name + "." + Name;
+                return Find(ownerType, name) ?? new DependencyProperty(name, propertyType, ownerType, null);
         }
     }
 
@@ -145,17 +137,6 @@ namespace System.Windows
             }
         }
 
-        public void ClearValue(DependencyProperty dp)
-        {
-            if (values.ContainsKey(dp))
-            {
-                object old = values[dp];
-                values.Remove(dp);
-                if (!Equals(old, GetValue(dp)))
-                    OnPropertyChanged(new DependencyPropertyChangedEventArgs(dp, old, GetValue(dp)));
-            }
-        }
-
         public object ReadLocalValue(DependencyProperty dp)
         {
             object value;
@@ -173,9 +154,9 @@ namespace System.Windows
         Collapsed
     }
 
-    public enum HorizontalAlignment { Left, Center, Right, Stretch }
+    public enum HorizontalAlignment { Left, Right }
 
-    public enum VerticalAlignment { Top, Center, Bottom, Stretch }
+    public enum VerticalAlignment { Top, Center }
 
     public struct Thickness
     {
@@ -197,26 +178,8 @@ namespace System.Windows
 
     public struct Size
     {
-        public Size(double width, double height)
-        {
-            Width = width;
-            Height = height;
-        }
-
         public double Width { get; set; }
         public double Height { get; set; }
-    }
-
-    public struct Point
-    {
-        public Point(double x, double y)
-        {
-            X = x;
-            Y = y;
-        }
-
-        public double X { get; set; }
-        public double Y { get; set; }
     }
 
     public class RoutedEventArgs : EventArgs
@@ -245,8 +208,6 @@ namespace System.Windows
             set { SetValue(OpacityProperty, value); }
         }
 
-        public bool IsHitTestVisible { get; set; } = true;
-
         public System.Windows.Media.Geometry Clip { get; set; }
 
         public event MouseButtonEventHandler MouseLeftButtonDown;
@@ -272,7 +233,7 @@ namespace System.Windows
         {
         }
 
-        // The user's touch or key on this element; the events bubble up to the parents.
+        // The user's touch on this element; the events bubble up to the parents.
         internal void RaiseMouseLeftButtonDown()
         {
             var e = new MouseButtonEventArgs { OriginalSource = this };
@@ -311,14 +272,6 @@ namespace System.Windows
             }
         }
 
-        /// <summary>A key of the on-screen keyboard (Enter comes as Key.Enter, platform code 10).</summary>
-        internal void RaiseKeyDown(Key key, int platformKeyCode)
-        {
-            var e = new KeyEventArgs { OriginalSource = this, Key = key, PlatformKeyCode = platformKeyCode };
-            for (var el = this; el != null; el = el.ParentElement)
-                if (el.KeyDown != null)
-                    el.KeyDown(el, e);
-        }
     }
 
     public class FrameworkElement : UIElement
@@ -339,19 +292,14 @@ namespace System.Windows
 
         public string Name { get; set; }
         public object Tag { get; set; }
-        public Style Style { get; set; }
         public HorizontalAlignment HorizontalAlignment { get; set; }
         public VerticalAlignment VerticalAlignment { get; set; }
-        public double ActualWidth { get { return double.IsNaN(Width) ? 480 : Width; } }
-        public double ActualHeight { get { return double.IsNaN(Height) ? 800 : Height; } }
 
-        /// <summary>The element (or page, or control) that holds this one.</summary>
         public DependencyObject Parent { get; private set; }
 
         public ResourceDictionary Resources
         {
             get { return resources ?? (resources = new ResourceDictionary()); }
-            set { resources = value; }
         }
 
         public object DataContext
@@ -445,17 +393,15 @@ namespace System.Windows
             }
         }
 
-        public BindingExpressionBase SetBinding(DependencyProperty dp, Binding binding)
+        internal void SetBinding(DependencyProperty dp, Binding binding)
         {
             Binding old;
             if (bindings.TryGetValue(dp, out old))
-                old.Detach(this, dp);
+                old.Detach();
             bindings[dp] = binding;
             binding.Attach(this, dp);
-            return new BindingExpressionBase();
         }
 
-        /// <summary>Writes TwoWay bindings of the element back to their source (a TextBox losing focus).</summary>
         internal void WriteBackBindings()
         {
             foreach (var binding in bindings)
@@ -527,7 +473,6 @@ namespace System.Windows
     public class SizeChangedEventArgs : RoutedEventArgs
     {
         public Size NewSize { get; internal set; }
-        public Size PreviousSize { get; internal set; }
     }
 
     public delegate void SizeChangedEventHandler(object sender, SizeChangedEventArgs e);
@@ -538,11 +483,6 @@ namespace System.Windows
         {
             return ContainsKey(key);
         }
-    }
-
-    public class Style
-    {
-        public Type TargetType { get; set; }
     }
 
     public class ApplicationUnhandledExceptionEventArgs : EventArgs
@@ -570,7 +510,7 @@ namespace System.Windows
 
         public static Application Current { get { return current; } }
 
-        public ResourceDictionary Resources { get; set; }
+        public ResourceDictionary Resources { get; private set; }
 
         public UIElement RootVisual { get; set; }
 

@@ -1,5 +1,5 @@
 // Stand-in for System.Windows.Data (Silverlight for Windows Phone 7.1): plain bindings. A binding
-// reads its path from the element's inherited DataContext (or its Source), follows
+// reads its path from the element's inherited DataContext, follows
 // INotifyPropertyChanged, and with Mode=TwoWay writes back what the element's code reports.
 using System.ComponentModel;
 using System.Globalization;
@@ -10,7 +10,6 @@ namespace System.Windows.Data
     public enum BindingMode
     {
         OneWay,
-        OneTime,
         TwoWay
     }
 
@@ -30,68 +29,40 @@ namespace System.Windows.Data
         public string Path { get; private set; }
     }
 
-    public class BindingExpressionBase
-    {
-    }
-
     public class Binding
     {
         object source;
         INotifyPropertyChanged listened;
         PropertyChangedEventHandler listener;
 
-        public Binding() { }
-
-        public Binding(string path)
-        {
-            Path = new PropertyPath(path);
-        }
-
         public PropertyPath Path { get; set; }
         public BindingMode Mode { get; set; }
         public IValueConverter Converter { get; set; }
-        public object ConverterParameter { get; set; }
-        public object Source { get; set; }
 
         static PropertyInfo TargetProperty(FrameworkElement element, DependencyProperty dp)
         {
             return element.GetType().GetProperty(dp.Name, BindingFlags.Public | BindingFlags.Instance);
         }
 
-        object SourceObject(FrameworkElement element)
+        /// <summary>The source's property the path names; null for "{Binding}".</summary>
+        PropertyInfo Resolve()
         {
-            return Source ?? element.DataContext;
-        }
-
-        /// <summary>The object that holds the path's last property, and that property.</summary>
-        PropertyInfo Resolve(object root, out object owner)
-        {
-            owner = root;
-            if (Path == null || string.IsNullOrEmpty(Path.Path) || Path.Path == ".")
+            if (Path == null || string.IsNullOrEmpty(Path.Path) || source == null)
                 return null;
-            string[] parts = Path.Path.Split('.');
-            for (int i = 0; i < parts.Length - 1 && owner != null; i++)
-            {
-                var p = owner.GetType().GetProperty(parts[i]);
-                owner = p == null ? null : p.GetValue(owner, null);
-            }
-            return owner == null ? null : owner.GetType().GetProperty(parts[parts.Length - 1]);
+            return source.GetType().GetProperty(Path.Path);
         }
 
         internal void Attach(FrameworkElement element, DependencyProperty dp)
         {
-            Detach(element, dp);
-            source = SourceObject(element);
+            Detach();
+            source = element.DataContext;
             Update(element, dp);
-            object owner;
-            Resolve(source, out owner);
-            listened = owner as INotifyPropertyChanged;
-            if (listened != null && Mode != BindingMode.OneTime)
+            listened = Resolve() != null ? source as INotifyPropertyChanged : null;
+            if (listened != null)
             {
                 listener = (s, e) =>
                 {
-                    string last = Path == null ? null : Path.Path.Substring(Path.Path.LastIndexOf('.') + 1);
-                    if (string.IsNullOrEmpty(e.PropertyName) || e.PropertyName == last)
+                    if (string.IsNullOrEmpty(e.PropertyName) || e.PropertyName == Path.Path)
                     {
                         if (element.CheckAccess())
                             Update(element, dp);
@@ -103,7 +74,7 @@ namespace System.Windows.Data
             }
         }
 
-        internal void Detach(FrameworkElement element, DependencyProperty dp)
+        internal void Detach()
         {
             if (listened != null)
                 listened.PropertyChanged -= listener;
@@ -113,11 +84,10 @@ namespace System.Windows.Data
 
         void Update(FrameworkElement element, DependencyProperty dp)
         {
-            object owner;
-            var p = Resolve(source, out owner);
-            object value = p != null ? p.GetValue(owner, null) : (Path == null || string.IsNullOrEmpty(Path.Path) || Path.Path == "." ? source : null);
+            var p = Resolve();
+            object value = p != null ? p.GetValue(source, null) : (Path == null || string.IsNullOrEmpty(Path.Path) ? source : null);
             if (Converter != null)
-                value = Converter.Convert(value, dp.PropertyType, ConverterParameter, CultureInfo.CurrentCulture);
+                value = Converter.Convert(value, dp.PropertyType, null, CultureInfo.CurrentCulture);
             value = ConvertTo(value, dp.PropertyType);
             var target = TargetProperty(element, dp);
             if (target != null && target.CanWrite)
@@ -126,33 +96,24 @@ namespace System.Windows.Data
                 element.SetValue(dp, value);
         }
 
-        /// <summary>Writes the element's value back to the source (TwoWay bindings).</summary>
         internal void WriteBack(FrameworkElement element, DependencyProperty dp)
         {
             if (Mode != BindingMode.TwoWay)
                 return;
-            object owner;
-            var p = Resolve(source, out owner);
+            var p = Resolve();
             if (p == null || !p.CanWrite)
                 return;
             var target = TargetProperty(element, dp);
             object value = target != null ? target.GetValue(element, null) : element.GetValue(dp);
-            if (Converter != null)
-                value = Converter.ConvertBack(value, p.PropertyType, ConverterParameter, CultureInfo.CurrentCulture);
-            p.SetValue(owner, ConvertTo(value, p.PropertyType), null);
+            p.SetValue(source, ConvertTo(value, p.PropertyType), null);
         }
 
-        internal static object ConvertTo(object value, Type type)
+        static object ConvertTo(object value, Type type)
         {
             if (value == null || type.IsInstanceOfType(value))
                 return value;
             if (type == typeof(string))
                 return value.ToString();
-            var underlying = Nullable.GetUnderlyingType(type) ?? type;
-            if (underlying.IsEnum && value is string)
-                return Enum.Parse(underlying, (string)value);
-            if (value is IConvertible && typeof(IConvertible).IsAssignableFrom(underlying))
-                return System.Convert.ChangeType(value, underlying, CultureInfo.InvariantCulture);
             // a path bound to Image.Source becomes an image of that uri, as the phone converts it
             if (type == typeof(System.Windows.Media.ImageSource) && (value is string || value is Uri))
                 return new System.Windows.Media.Imaging.BitmapImage(value as Uri ?? new Uri((string)value, UriKind.RelativeOrAbsolute));

@@ -23,10 +23,6 @@ namespace System.Windows
         readonly object root;
         readonly string file;
 
-        public DataTemplate()
-        {
-        }
-
         internal DataTemplate(XElement content, object root, string file)
         {
             this.content = content;
@@ -37,8 +33,6 @@ namespace System.Windows
         /// <summary>A fresh element tree from the template; its events go to the component that loaded it.</summary>
         public DependencyObject LoadContent()
         {
-            if (content == null)
-                return null;
             return (DependencyObject)new XamlLoader.Builder(root, file, null).Create(content);
         }
     }
@@ -68,8 +62,6 @@ namespace System.Windows.Markup
     {
         const string Presentation = "http://schemas.microsoft.com/winfx/2006/xaml/presentation";
         const string X = "http://schemas.microsoft.com/winfx/2006/xaml";
-        static readonly string[] Preferred = { "System.Windows.Controls", "System.Windows", "System.Windows.Media", "System.Windows.Media.Animation", "System.Windows.Shapes", "System.Windows.Documents" };
-        static readonly string[] ContentFallback = { "Content", "Children", "Items", "Child", "Buttons" };
         static readonly Dictionary<string, Type> types = new Dictionary<string, Type>();
         static readonly object NotConvertible = new object();
 
@@ -125,9 +117,7 @@ namespace System.Windows.Markup
                     return type;
                 if (ns == Presentation)
                     type = typeof(XamlLoader).Assembly.GetExportedTypes()
-                        .Where(t => t.Name == name && t.Namespace != null && t.Namespace.StartsWith("System.Windows"))
-                        .OrderBy(t => { int i = Array.IndexOf(Preferred, t.Namespace); return i < 0 ? Preferred.Length : i; })
-                        .FirstOrDefault();
+                        .FirstOrDefault(t => t.Name == name && t.Namespace != null && t.Namespace.StartsWith("System.Windows"));
                 else if (ns.StartsWith("clr-namespace:"))
                 {
                     string full = ns.Substring(14).Split(';')[0] + "." + name;
@@ -148,12 +138,8 @@ namespace System.Windows.Markup
                 return Enum.Parse(t, s, true);
             if (t == typeof(bool))
                 return bool.Parse(s);
-            if (t == typeof(double) && s == "Auto")
-                return double.NaN;
-            if (t.IsPrimitive || t == typeof(decimal))
+            if (t.IsPrimitive)
                 return System.Convert.ChangeType(s, t, CultureInfo.InvariantCulture);
-            if (t == typeof(TimeSpan))
-                return TimeSpan.Parse(s, CultureInfo.InvariantCulture);
             if (t == typeof(Uri))
                 return new Uri(s, UriKind.RelativeOrAbsolute);
             if (t == typeof(Thickness))
@@ -162,45 +148,20 @@ namespace System.Windows.Markup
                 return n.Length == 1 ? new Thickness(n[0]) : n.Length == 2 ? new Thickness(n[0], n[1], n[0], n[1]) : new Thickness(n[0], n[1], n[2], n[3]);
             }
             if (t == typeof(GridLength))
-            {
-                if (s == "Auto")
-                    return GridLength.Auto;
-                if (!s.EndsWith("*"))
-                    return new GridLength(double.Parse(s, CultureInfo.InvariantCulture), GridUnitType.Pixel);
-                return new GridLength(s.Length == 1 ? 1 : double.Parse(s.TrimEnd('*'), CultureInfo.InvariantCulture), GridUnitType.Star);
-            }
-            if (t == typeof(Color))
-                return Color(s);
+                return s == "Auto" ? GridLength.Auto : s == "*" ? new GridLength(1, GridUnitType.Star) : NotConvertible;
             if (t.IsAssignableFrom(typeof(SolidColorBrush)))
-            {
-                object c = Color(s);
-                return c == NotConvertible ? c : new SolidColorBrush((Color)c);
-            }
-            var timeSpanCtor = t.GetConstructor(new[] { typeof(TimeSpan) });
-            if (timeSpanCtor != null)
-                return timeSpanCtor.Invoke(new object[] { TimeSpan.Parse(s, CultureInfo.InvariantCulture) });
-            var parse = t.GetMethod("Parse", BindingFlags.Public | BindingFlags.Static, null, new[] { typeof(string) }, null);
-            if (parse != null)
-                return parse.Invoke(null, new object[] { s });
-            var stringCtor = t.GetConstructor(new[] { typeof(string) });
-            if (stringCtor != null)
-                return stringCtor.Invoke(new object[] { s });
-            return NotConvertible;
-        }
-
-        static object Color(string s)
-        {
-            uint argb;
-            if (s.StartsWith("#"))
-                argb = uint.Parse(s.Substring(1), NumberStyles.HexNumber) | (s.Length <= 7 ? 0xFF000000 : 0);
-            else
             {
                 var known = typeof(System.Drawing.Color).GetProperty(s, BindingFlags.Public | BindingFlags.Static | BindingFlags.IgnoreCase);
                 if (known == null)
                     return NotConvertible;
-                argb = (uint)((System.Drawing.Color)known.GetValue(null)).ToArgb();
+                uint argb = (uint)((System.Drawing.Color)known.GetValue(null)).ToArgb();
+                return new SolidColorBrush(Media.Color.FromArgb((byte)(argb >> 24), (byte)(argb >> 16), (byte)(argb >> 8), (byte)argb));
             }
-            return Media.Color.FromArgb((byte)(argb >> 24), (byte)(argb >> 16), (byte)(argb >> 8), (byte)argb);
+            if (t == typeof(Duration))
+                return new Duration(TimeSpan.Parse(s, CultureInfo.InvariantCulture));
+            if (t == typeof(PropertyPath))
+                return new PropertyPath(s);
+            return NotConvertible;
         }
 
         static PropertyInfo Property(Type type, string name)
@@ -296,13 +257,8 @@ namespace System.Windows.Markup
                 var type = TypeOf(e, e.Name);
                 if (type == typeof(DataTemplate))
                     return new DataTemplate(e.Elements().FirstOrDefault(c => !c.Name.LocalName.Contains(".")), root, file);
-                if (!e.HasElements && (type.IsPrimitive || type == typeof(string) || type.GetConstructor(Type.EmptyTypes) == null))
-                {
-                    object value = Convert(e.Value.Trim(), type);
-                    if (value == NotConvertible)
-                        throw Error(e, "cannot create <" + e.Name.LocalName + "> from text");
-                    return value;
-                }
+                if (type == typeof(string))
+                    return e.Value.Trim();
                 object obj;
                 try
                 {
@@ -327,7 +283,7 @@ namespace System.Windows.Markup
                 if (parents.Count == 0 && scope == null)
                     scope = obj as FrameworkElement;
                 parents.Add(obj);
-                string name = (string)e.Attribute(XName.Get("Name", X)) ?? (string)e.Attribute("Name");
+                string name = (string)e.Attribute(XName.Get("Name", X));
                 if (name != null)
                 {
                     var p = Property(obj.GetType(), "Name");
@@ -338,7 +294,7 @@ namespace System.Windows.Markup
                 }
                 foreach (var a in e.Attributes())
                 {
-                    if (a.IsNamespaceDeclaration || (a.Name.Namespace == XNamespace.None && a.Name.LocalName == "Name"))
+                    if (a.IsNamespaceDeclaration)
                         continue;
                     string ns = a.Name.NamespaceName;
                     if (ns != "" && ns != Presentation && !ns.StartsWith("clr-namespace:"))
@@ -353,16 +309,8 @@ namespace System.Windows.Markup
                     }
                 }
                 var content = new List<KeyValuePair<object, XElement>>();
-                foreach (var node in e.Nodes())
+                foreach (var child in e.Elements())
                 {
-                    var child = node as XElement;
-                    if (child == null)
-                    {
-                        var text = node as XText;
-                        if (text != null && text.Value.Trim().Length > 0)
-                            content.Add(new KeyValuePair<object, XElement>(text.Value.Trim(), e));
-                        continue;
-                    }
                     int dot = child.Name.LocalName.IndexOf('.');
                     if (dot < 0)
                     {
@@ -382,17 +330,10 @@ namespace System.Windows.Markup
                 }
                 if (content.Count > 0)
                 {
-                    if (obj is IDictionary || obj is IList)
-                        AddItems(obj, content, e);
-                    else
-                    {
-                        var attribute = (ContentPropertyAttribute)Attribute.GetCustomAttribute(obj.GetType(), typeof(ContentPropertyAttribute), true);
-                        var property = attribute != null ? Property(obj.GetType(), attribute.Name)
-                            : ContentFallback.Select(n => Property(obj.GetType(), n)).FirstOrDefault(p => p != null);
-                        if (property == null)
-                            throw Error(e, obj.GetType().FullName + " takes no content (no [ContentProperty] nor Content/Children/Items/Child)");
-                        Add(obj, property, content, e);
-                    }
+                    var attribute = (ContentPropertyAttribute)Attribute.GetCustomAttribute(obj.GetType(), typeof(ContentPropertyAttribute), true);
+                    if (attribute == null)
+                        throw Error(e, obj.GetType().FullName + " takes no content (no [ContentProperty])");
+                    Add(obj, Property(obj.GetType(), attribute.Name), content, e);
                 }
                 parents.RemoveAt(parents.Count - 1);
             }
@@ -422,19 +363,12 @@ namespace System.Windows.Markup
                         if (dictionary != null)
                         {
                             object key = (string)v.Value.Attribute(XName.Get("Key", X)) ?? (string)v.Value.Attribute(XName.Get("Name", X));
-                            var style = v.Key as Style;
-                            dictionary[key ?? (style != null ? (object)style.TargetType : v.Key.GetType())] = v.Key;
+                            dictionary[key ?? v.Key.GetType()] = v.Key;
                         }
                         else if (list != null)
                             list.Add(v.Key);
                         else
-                        {
-                            var add = target.GetType().GetMethods().FirstOrDefault(m => m.Name == "Add" && m.GetParameters().Length == 1
-                                && (v.Key == null || m.GetParameters()[0].ParameterType.IsInstanceOfType(v.Key)));
-                            if (add == null)
-                                throw Error(v.Value, target.GetType().FullName + " cannot take " + (v.Key == null ? "null" : v.Key.GetType().Name));
-                            add.Invoke(target, new[] { v.Key });
-                        }
+                            throw Error(v.Value, target.GetType().FullName + " cannot take " + (v.Key == null ? "null" : v.Key.GetType().Name));
                     }
                     catch (Exception ex) when (!(ex is XamlParseException))
                     {
@@ -477,11 +411,9 @@ namespace System.Windows.Markup
                 return null;
             }
 
-            /// <summary>The value of "{StaticResource k}" or "{x:Null}"; NotConvertible for what is ignored (styles, themes).</summary>
+            /// <summary>The value of "{StaticResource k}"; NotConvertible for what is ignored (styles, themes).</summary>
             object Value(string kind, string argument)
             {
-                if (kind == "x:Null")
-                    return null;
                 if (kind == "StaticResource")
                     return Resource(argument) ?? NotConvertible;
                 return NotConvertible;
@@ -508,12 +440,6 @@ namespace System.Windows.Markup
                             break;
                         case "Converter":
                             binding.Converter = value as IValueConverter;
-                            break;
-                        case "ConverterParameter":
-                            binding.ConverterParameter = value == NotConvertible ? null : value;
-                            break;
-                        case "Source":
-                            binding.Source = value == NotConvertible ? null : value;
                             break;
                     }
                 }
@@ -589,30 +515,16 @@ namespace System.Windows.Markup
                         return;
                     text = null;
                 }
-                var setter = owner.GetMethod("Set" + name, BindingFlags.Public | BindingFlags.Static);
-                var dp = setter == null ? DependencyProperty.Find(owner, name) : null;
-                if (setter == null && (dp == null || !(obj is DependencyObject)))
-                    throw Error(at, owner.FullName + " has no attached property '" + name + "' (static Set" + name + ")");
+                var dp = DependencyProperty.Find(owner, name);
+                if (dp == null || !(obj is DependencyObject))
+                    throw Error(at, owner.FullName + " has no attached property '" + name + "'");
                 if (text != null)
                 {
-                    value = ConvertFor(text, setter != null ? setter.GetParameters()[1].ParameterType : dp.PropertyType, at, owner.Name + "." + name);
+                    value = ConvertFor(text, dp.PropertyType, at, owner.Name + "." + name);
                     if (value == NotConvertible)
                         return;
                 }
-                if (dp != null)
-                {
-                    ((DependencyObject)obj).SetValue(dp, value);
-                    return;
-                }
-                try
-                {
-                    setter.Invoke(null, new[] { obj, value });
-                }
-                catch (Exception ex) when (ex is TargetInvocationException || ex is ArgumentException)
-                {
-                    var inner = ex.InnerException ?? ex;
-                    throw Error(at, "setting " + owner.Name + "." + name + " failed: " + inner.Message, inner);
-                }
+                ((DependencyObject)obj).SetValue(dp, value);
             }
             Delegate Handler(Type handlerType, string method, XObject at)
             {

@@ -1,6 +1,5 @@
 // Stand-in for System.Windows.Media.ImageSource and System.Windows.Media.Imaging (Silverlight for
-// Windows Phone 7.1): images keep their source uri or the bytes read from their stream; nothing is
-// decoded or drawn.
+// Windows Phone 7.1): images are neither decoded nor drawn.
 using System;
 using System.IO;
 
@@ -13,19 +12,7 @@ namespace System.Windows.Media
 
 namespace System.Windows.Media.Imaging
 {
-    public abstract class BitmapSource : ImageSource
-    {
-        internal byte[] Data { get; private set; }
-
-        public void SetSource(Stream streamSource)
-        {
-            var copy = new MemoryStream();
-            streamSource.CopyTo(copy);
-            Data = copy.ToArray();
-        }
-    }
-
-    public sealed class BitmapImage : BitmapSource
+    public sealed class BitmapImage : ImageSource
     {
         public BitmapImage()
         {
@@ -33,9 +20,10 @@ namespace System.Windows.Media.Imaging
 
         public BitmapImage(Uri uriSource)
         {
-            UriSource = uriSource;
         }
 
-        public Uri UriSource { get; set; }
+        public void SetSource(Stream streamSource)
+        {
+        }
     }
 }

@@ -36,8 +36,6 @@ namespace System.Windows.Media
 
     public enum Stretch
     {
-        None,
-        Fill,
         Uniform,
         UniformToFill
     }
@@ -60,10 +58,7 @@ namespace System.Windows.Media
     {
         public FontFamily(string familyName)
         {
-            Source = familyName;
         }
-
-        public string Source { get; private set; }
     }
 
     public abstract class Geometry : DependencyObject

@@ -12,9 +12,7 @@ namespace System.Windows
     {
         None = 0,
         OK = 1,
-        Cancel = 2,
-        Yes = 6,
-        No = 7
+        Cancel = 2
     }
 
     public static class MessageBox

@@ -14,23 +14,16 @@ namespace System.Windows.Navigation
     public enum NavigationMode
     {
         New,
-        Back,
-        Forward,
-        Refresh,
-        Reset
+        Back
     }
 
     public class NavigationEventArgs : EventArgs
     {
-        internal NavigationEventArgs(object content, Uri uri, NavigationMode mode)
+        internal NavigationEventArgs(NavigationMode mode)
         {
-            Content = content;
-            Uri = uri;
             NavigationMode = mode;
         }
 
-        public object Content { get; private set; }
-        public Uri Uri { get; private set; }
         public NavigationMode NavigationMode { get; private set; }
     }
 
@@ -38,13 +31,11 @@ namespace System.Windows.Navigation
 
     public class NavigatingCancelEventArgs : CancelEventArgs
     {
-        internal NavigatingCancelEventArgs(Uri uri, NavigationMode mode)
+        internal NavigatingCancelEventArgs(NavigationMode mode)
         {
-            Uri = uri;
             NavigationMode = mode;
         }
 
-        public Uri Uri { get; private set; }
         public NavigationMode NavigationMode { get; private set; }
     }
 
@@ -52,15 +43,6 @@ namespace System.Windows.Navigation
 
     public class NavigationFailedEventArgs : EventArgs
     {
-        internal NavigationFailedEventArgs(Uri uri, Exception exception)
-        {
-            Uri = uri;
-            Exception = exception;
-        }
-
-        public Uri Uri { get; private set; }
-        public Exception Exception { get; private set; }
-        public bool Handled { get; set; }
     }
 
     public delegate void NavigationFailedEventHandler(object sender, NavigationFailedEventArgs e);
@@ -77,8 +59,6 @@ namespace System.Windows.Navigation
 
     public sealed class NavigationService
     {
-        internal static readonly Uri External = new Uri("app://external/");
-
         readonly PhoneApplicationFrame frame;
         readonly Stack<KeyValuePair<Uri, Page>> backStack = new Stack<KeyValuePair<Uri, Page>>();
 
@@ -116,7 +96,7 @@ namespace System.Windows.Navigation
         void Go(Uri uri, NavigationMode mode)
         {
             var old = CurrentPage;
-            var navigating = new NavigatingCancelEventArgs(uri, mode);
+            var navigating = new NavigatingCancelEventArgs(mode);
             if (Navigating != null)
                 Navigating(this, navigating);
             if (old != null && !navigating.Cancel)
@@ -137,8 +117,8 @@ namespace System.Windows.Navigation
                 {
                     if (ex is TargetInvocationException && ex.InnerException != null)
                         ex = ex.InnerException;
-                    if (!frame.OnNavigationFailed(new NavigationFailedEventArgs(uri, ex)))
-                        System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(ex).Throw();
+                    frame.OnNavigationFailed();
+                    System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(ex).Throw();
                     return;
                 }
                 page.NavigationService = this;
@@ -149,7 +129,7 @@ namespace System.Windows.Navigation
 
             CurrentSource = uri;
             frame.Content = page;
-            var navigated = new NavigationEventArgs(page, uri, mode);
+            var navigated = new NavigationEventArgs(mode);
             if (Navigated != null)
                 Navigated(this, navigated);
             frame.OnNavigated(navigated);
@@ -173,8 +153,8 @@ namespace System.Windows.Navigation
             var page = CurrentPage;
             if (page == null)
                 return;
-            page.OnNavigatingFrom(new NavigatingCancelEventArgs(External, mode));
-            page.OnNavigatedFrom(new NavigationEventArgs(null, External, mode));
+            page.OnNavigatingFrom(new NavigatingCancelEventArgs(mode));
+            page.OnNavigatedFrom(new NavigationEventArgs(mode));
         }
 
         /// <summary>Coming back to the app after Deactivated: the current page is navigated to again.</summary>
@@ -182,7 +162,7 @@ namespace System.Windows.Navigation
         {
             var page = CurrentPage;
             if (page != null)
-                page.OnNavigatedTo(new NavigationEventArgs(page, CurrentSource, NavigationMode.Back));
+                page.OnNavigatedTo(new NavigationEventArgs(NavigationMode.Back));
         }
 
         /// <summary>Creates the x:Class of the XAML the URI names (in the app's assembly, or the one named by ";component/").</summary>

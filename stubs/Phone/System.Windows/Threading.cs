@@ -11,8 +11,6 @@ namespace System.Windows.Threading
     {
         internal readonly TaskCompletionSource<object> Completion = new TaskCompletionSource<object>(TaskCreationOptions.RunContinuationsAsynchronously);
 
-        public Task Task { get { return Completion.Task; } }
-
         public System.Runtime.CompilerServices.TaskAwaiter GetAwaiter()
         {
             return ((Task)Completion.Task).GetAwaiter();
@@ -47,9 +45,6 @@ namespace System.Windows.Threading
             }
         }
 
-        /// <summary>Raised on the UI thread when queued work throws.</summary>
-        public static event EventHandler<UnhandledExceptionEventArgs> WorkFailed;
-
         void Run()
         {
             SynchronizationContext.SetSynchronizationContext(new DispatcherSynchronizationContext(this));
@@ -62,13 +57,7 @@ namespace System.Windows.Threading
                 catch (Exception ex)
                 {
                     if (!Application.ReportUnhandled(ex))
-                    {
-                        var failed = WorkFailed;
-                        if (failed != null)
-                            failed(this, new UnhandledExceptionEventArgs(ex, false));
-                        else
-                            Console.Error.WriteLine("Unhandled exception on the UI thread: " + ex);
-                    }
+                        Console.Error.WriteLine("Unhandled exception on the UI thread: " + ex);
                 }
             }
         }
@@ -85,22 +74,18 @@ namespace System.Windows.Threading
 
         public DispatcherOperation BeginInvoke(Action a)
         {
-            return BeginInvoke((Delegate)a);
-        }
-
-        public DispatcherOperation BeginInvoke(Delegate d, params object[] args)
-        {
             var op = new DispatcherOperation();
             Post(() =>
             {
                 try
                 {
-                    op.Completion.TrySetResult(d.DynamicInvoke(args));
+                    a();
+                    op.Completion.TrySetResult(null);
                 }
-                catch (System.Reflection.TargetInvocationException ex)
+                catch (Exception ex)
                 {
-                    op.Completion.TrySetException(ex.InnerException);
-                    System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(ex.InnerException).Throw();
+                    op.Completion.TrySetException(ex);
+                    throw;
                 }
             });
             return op;
@@ -150,16 +135,6 @@ namespace System.Windows.Threading
         public override void Post(SendOrPostCallback d, object state)
         {
             dispatcher.Post(() => d(state));
-        }
-
-        public override void Send(SendOrPostCallback d, object state)
-        {
-            dispatcher.Invoke(() => d(state));
-        }
-
-        public override SynchronizationContext CreateCopy()
-        {
-            return this;
         }
     }
 
