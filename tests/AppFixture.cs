@@ -60,7 +60,7 @@ namespace WP7Audiobook.Tests
         /// <summary>Back to the library, shown anew (as after returning to it).</summary>
         public static void Library()
         {
-            while (PageName != "MainPage")
+            while (Dispatcher.UIThread.Invoke(() => PhoneHost.CurrentPage.NavigationService.CanGoBack))
                 User.BackKey();
             User.Click(PhoneHost.CurrentPage.ApplicationBar.Buttons[1]);
             Assert.True(PhoneHost.WaitUntil(() => PhoneHost.CurrentPage.GetType().Name == "HelpAndOptions"));

@@ -184,6 +184,14 @@ namespace WP7Audiobook.Tests
             Assert.StartsWith("Confirm Exit: There are active downloads.", PhoneHost.Messages.Last());
             Assert.False(PhoneHost.IsClosed);
             Assert.Equal("MainPage", AppFixture.PageName);
+
+            BookDataContext.ActiveSettings.DisableExitPrompt = true;
+            int messages = PhoneHost.Messages.Count;
+            User.BackKey();
+            BookDataContext.ActiveSettings.DisableExitPrompt = false;
+            Assert.Equal(messages, PhoneHost.Messages.Count);
+            Assert.True(PhoneHost.IsClosed, AppFixture.PageName + string.Join("|", PhoneHost.Messages));
+            PhoneHost.Start(app.Root);
         }
 
         [Fact]
@@ -249,6 +257,7 @@ namespace WP7Audiobook.Tests
                 else
                     Assert.NotNull(Dispatcher.UIThread.Invoke(() => Activator.CreateInstance(type)));
             }
+            Assert.DoesNotContain(PhoneHost.Messages, m => m.StartsWith("Unhandled Exception"));
         }
     }
 }
