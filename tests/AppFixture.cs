@@ -1,9 +1,11 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Net;
 using System.Windows;
 using System.Windows.Threading;
 using PhoneStandIn;
+using Servers;
 using WelbeNex.WP7.Downloads;
 using Xunit;
 
@@ -19,9 +21,13 @@ namespace WP7Audiobook.Tests
         public readonly string Root = Directory.CreateTempSubdirectory("wp7-app-").FullName;
         public readonly string FirstPage;
         public readonly bool NoBooksShown;
+        /// <summary>The replacement server, on a folder of its own, that every request of the run goes to.</summary>
+        public readonly Server Server = Server.Start(Directory.CreateTempSubdirectory("wp7-served-").FullName);
 
         public AppFixture()
         {
+            Environment.SetEnvironmentVariable("http_proxy", Server.Url.ToString());
+            WebRequest.DefaultWebProxy = new WebProxy(Server.Url);
             Storage.Root = Root;
             File.WriteAllText(Path.Combine(Root, "temp.bin"), "x");
             File.WriteAllText(Path.Combine(Root, "temp.queue1"), "x");
