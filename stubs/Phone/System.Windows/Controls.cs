@@ -59,6 +59,7 @@ namespace System.Windows.Controls
 
         public Thickness Padding { get; set; }
         public Thickness BorderThickness { get; set; }
+        public Brush Foreground { get; set; }
         public HorizontalAlignment HorizontalContentAlignment { get; set; }
         protected object DefaultStyleKey { get; set; }
 

@@ -505,6 +505,7 @@ namespace System.Windows
         {
             current = this;
             Resources = new ResourceDictionary();
+            ThemeResources.AddTo(Resources);
             ApplicationLifetimeObjects = new List<object>();
         }
 
