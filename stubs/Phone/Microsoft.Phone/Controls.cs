@@ -3,7 +3,9 @@
 // fetches pages through the phone's network stack (PhoneStandIn.Network).
 using System;
 using System.ComponentModel;
+using System.Net;
 using System.Net.Http;
+using System.Text.RegularExpressions;
 using System.Windows.Controls;
 using System.Windows.Navigation;
 using Microsoft.Phone.Shell;
@@ -152,6 +154,19 @@ namespace Microsoft.Phone.Controls
         public string SaveToString()
         {
             return html;
+        }
+
+        /// <summary>The user taps the page's link with this text: the browser navigates to its address, resolved against the page's.</summary>
+        internal void TapLink(string text)
+        {
+            foreach (Match link in Regex.Matches(html, "<a\\s[^>]*?href=[\"']([^\"']*)[\"'][^>]*>(.*?)</a>", RegexOptions.IgnoreCase | RegexOptions.Singleline))
+                if (link.Groups[2].Value.Trim() == text)
+                {
+                    string href = WebUtility.HtmlDecode(link.Groups[1].Value);
+                    Navigate(Source == null ? new Uri(href) : new Uri(Source, href));
+                    return;
+                }
+            throw new ArgumentException("The page has no link " + text);
         }
     }
 }

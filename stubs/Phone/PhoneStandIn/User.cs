@@ -91,6 +91,12 @@ namespace PhoneStandIn
             });
         }
 
+        /// <summary>Taps the link with this text on the page the browser shows.</summary>
+        public static void TapLink(WebBrowser browser, string text)
+        {
+            PhoneHost.OnUIThread(() => browser.TapLink(text));
+        }
+
         public static void Check(ToggleSwitch toggle, bool isChecked)
         {
             PhoneHost.OnUIThread(() => toggle.IsChecked = isChecked);
