@@ -30,7 +30,8 @@ namespace WP7Audiobook.Tests
             File.WriteAllText(Path.Combine(web, "index.html"), "<html><body>\n"
                 + "<a href=\"http://librivox.org/bookfeeds/the-time-machine-by-herbert-wells.xml\">Feed</a><br />\n"
                 + "<a href=\"emma.xml\">Manifest</a><br />\n<a href=\"empty.xml\">Empty</a><br />\n<a href=\"half.xml\">Half</a><br />\n"
-                + "<a href=\"other.xml\">Other</a><br />\n<a href=\"emma.zip\">Zip</a><br />\n</body></html>");
+                + "<a href=\"other.xml\">Other</a><br />\n<a href=\"emma.zip\">Zip</a><br />\n<a href=\"two.html\">Page two</a>\n</body></html>");
+            File.WriteAllText(Path.Combine(web, "two.html"), "<html><body><a href=\"index.html\">Index</a> <a href=\"emma.zip\">Zip</a></body></html>");
             File.WriteAllText(Path.Combine(web, "emma.xml"), "<?xml version=\"1.0\"?><book><Title>Emma: A Novel</Title><Author>Jane Austen</Author>"
                 + "<CoverImage><Source>emma/cover.jpg</Source></CoverImage><Files><File><Name>one</Name><Source>emma/one.mp3</Source><Size>4</Size></File>"
                 + "<File><Name>two</Name><Source>emma/two.mp3</Source><Size>4</Size></File></Files></book>");
@@ -76,14 +77,24 @@ namespace WP7Audiobook.Tests
             User.Click(Dispatcher.UIThread.Invoke(() => web.FindName("btnGo")));
         }
 
-        static WebBrowser ServedPage()
+        static WebBrowser Browser(BrowserDownload web)
+        {
+            return Dispatcher.UIThread.Invoke(() => (WebBrowser)web.FindName("wbDownload"));
+        }
+
+        /// <summary>The Web pivot once its home page shows (with the text given).</summary>
+        static BrowserDownload Home(string shows)
         {
             var web = User.Find<BrowserDownload>(PhoneHost.CurrentPage).Single();
-            var browser = Dispatcher.UIThread.Invoke(() => (WebBrowser)web.FindName("wbDownload"));
-            Assert.True(PhoneHost.WaitUntil(() => browser.SaveToString().Contains("Enter a url")));
+            Assert.True(PhoneHost.WaitUntil(() => Browser(web).SaveToString().Contains(shows)));
+            return web;
+        }
+
+        static WebBrowser ServedPage(BrowserDownload web)
+        {
             Go(web, "books.test/web/index.html");
-            Assert.True(PhoneHost.WaitUntil(() => browser.SaveToString().Contains("Manifest")));
-            return browser;
+            Assert.True(PhoneHost.WaitUntil(() => Browser(web).SaveToString().Contains("Manifest")));
+            return Browser(web);
         }
 
         [Fact]
@@ -154,7 +165,9 @@ namespace WP7Audiobook.Tests
         [Fact]
         public void WebPivotQueuesTheBookOfALinkedFeedAndManifest()
         {
-            var browser = ServedPage();
+            var web = Home("Enter a url");
+            Assert.DoesNotContain("Snark as RSS", Browser(web).SaveToString());
+            var browser = ServedPage(web);
             Assert.Equal(new[] { "Queued Files: Adding 2 files to queue." }, Says(() => User.TapLink(browser, "Feed")));
             Assert.Equal(new[] { "Queued Files: Adding 3 files to queue." }, Says(() => User.TapLink(browser, "Manifest")));
             using (var db = new BookDataContext())
@@ -168,7 +181,7 @@ namespace WP7Audiobook.Tests
         [Fact]
         public void WebPivotRefusesManifestsWithoutFilesOrSizesOtherXmlAndZip()
         {
-            var browser = ServedPage();
+            var browser = ServedPage(Home("Enter a url"));
             Assert.Equal(new[] { "No files found!" }, Says(() => User.TapLink(browser, "Empty")));
             Assert.StartsWith("This manifest file is incomplete.", Says(() => User.TapLink(browser, "Half")).Single());
             Assert.Equal(new[] { "The downloaded file was not a valid book file" }, Says(() => User.TapLink(browser, "Other")));
@@ -178,21 +191,24 @@ namespace WP7Audiobook.Tests
         }
 
         [Fact]
-        public void AboutDebugTogglesTheDebugLinksOfTheWebHomePage()
+        public void AboutDebugShowsDebugLinksAndQuickLinksWhoseBackSkipsDownloads()
         {
-            var web = User.Find<BrowserDownload>(PhoneHost.CurrentPage).Single();
-            var browser = Dispatcher.UIThread.Invoke(() => (WebBrowser)web.FindName("wbDownload"));
-            Assert.True(PhoneHost.WaitUntil(() => browser.SaveToString().Contains("Enter a url")));
-            Assert.DoesNotContain("Snark as RSS", browser.SaveToString());
             try
             {
-                Assert.Equal(new[] { "Debug Setting:True" }, Says(() => Go(web, "about:debug")));
+                Assert.Equal(new[] { "Debug Setting:True" }, Says(() => Go(Home("Enter a url"), "about:debug")));
                 User.BackKey();
                 User.Click(PhoneHost.CurrentPage.ApplicationBar.Buttons[0]);
                 Assert.True(PhoneHost.WaitUntil(() => PhoneHost.CurrentPage.GetType().Name == "DownloadPage"));
-                web = User.Find<BrowserDownload>(PhoneHost.CurrentPage).Single();
-                browser = Dispatcher.UIThread.Invoke(() => (WebBrowser)web.FindName("wbDownload"));
-                Assert.True(PhoneHost.WaitUntil(() => browser.SaveToString().Contains("Snark as RSS")));
+                var web = Home("Snark as RSS");
+                var browser = ServedPage(web);
+                var picker = Dispatcher.UIThread.Invoke(() => (ListPicker)web.FindName("lpQuickLinks"));
+                Assert.Equal(System.Windows.Visibility.Visible, Dispatcher.UIThread.Invoke(() => picker.Visibility));
+                Action<string> pick = text => User.Select(picker, Dispatcher.UIThread.Invoke(() => picker.Items.Cast<QuickLink>().Single(l => l.Display == text)));
+                pick("Page two");
+                Assert.True(PhoneHost.WaitUntil(() => browser.SaveToString().Contains("Index")));
+                Assert.Equal(new[] { "Zip downloads disabled" }, Says(() => pick("Zip")));
+                pick("Back");
+                Assert.True(PhoneHost.WaitUntil(() => browser.Source != null && browser.Source.AbsolutePath == "/web/index.html"));
             }
             finally
             {

@@ -116,9 +116,9 @@ namespace WelbeNex.WP7.Controls
                 {
                     navigatingBack = false;
                 }
-                else if ( wbDownload.Source != null )
+                else if ( wbDownload.Source != null && !DownloadSettings.Instance.CheckForValidExtension( e.Uri.ToString() ) )
                 {
-                    // The page being left is kept for the Back quick link.
+                    // The page being left is kept for the Back quick link; a file link leaves no page.
                     history.Push( wbDownload.Source );
                 }
             }
@@ -147,6 +147,7 @@ namespace WelbeNex.WP7.Controls
                 // navigation is cancelled.
                 startDownload( e.Uri.ToString(), this.eta );
                 e.Cancel = true;
+                navigateInProgress = false;
             }
             else
             {
