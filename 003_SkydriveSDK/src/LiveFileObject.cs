@@ -6,7 +6,7 @@ using SkydriveSDK.Json;
 namespace SkydriveSDK
 {
     /// <summary>
-    /// Folder, Album and Parent count as folders in IsFolder; File, Photo and Other do not.
+    /// Folder, Album and Parent count as folders in IsFolder; File, Photo, Audio, Video and Other do not.
     /// </summary>
     public enum LiveObjectType : short
     {
@@ -89,6 +89,14 @@ namespace SkydriveSDK
                     Type = LiveObjectType.Album;
                     break;
 
+                case "audio":
+                    Type = LiveObjectType.Audio;
+                    break;
+
+                case "video":
+                    Type = LiveObjectType.Video;
+                    break;
+
                 default:
                     Type = LiveObjectType.Other;
                     break;
@@ -106,11 +114,13 @@ namespace SkydriveSDK
  
                 case LiveObjectType.File:
                 case LiveObjectType.Photo:
+                case LiveObjectType.Audio:
+                case LiveObjectType.Video:
      
                 case LiveObjectType.Other:
                     return false;
                  
-                // Only reached by a value cast into the enum that is none of the six members.
+                // Only reached by MyDocumentsFolder, which nothing sets, or a value cast into the enum.
                 default:
                     throw new ArgumentException("Should never get here!");
             }

@@ -47,6 +47,7 @@ namespace Servers
         Task Handle(HttpContext context)
         {
             string host = context.Request.Host.Host.ToLowerInvariant();
+            if (host == SkyDrive.Host) return SkyDrive.Handle(context, Folder);
             return SendFile(context, Path.Combine(Folder, Relative(context.Request.Path)));
         }
 

@@ -1,5 +1,5 @@
 // Stand-in for Microsoft.Live.Controls (Live SDK 5.x for Windows Phone): SignInButton. The user's tap
-// signs in and raises SessionChanged with a connected session.
+// (touch up on it) signs in and raises SessionChanged with a connected session.
 using System;
 using System.Windows.Controls;
 
@@ -12,7 +12,12 @@ namespace Microsoft.Live.Controls
 
         public event EventHandler<LiveConnectSessionChangedEventArgs> SessionChanged;
 
-        internal void RaiseClick()
+        public SignInButton()
+        {
+            MouseLeftButtonUp += (s, e) => SignIn();
+        }
+
+        void SignIn()
         {
             if (SessionChanged != null)
                 SessionChanged(this, new LiveConnectSessionChangedEventArgs(new LiveConnectSession(LiveConnectSessionStatus.Connected)));

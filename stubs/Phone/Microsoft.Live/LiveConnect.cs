@@ -1,8 +1,10 @@
 // Stand-in for Microsoft.Live (Live SDK 5.x for Windows Phone): a session and LiveConnectClient.
 // GetAsync lists the SkyDrive stand-in, a folder on disk (WP7_SKYDRIVE, else "skydrive" under the
 // storage root), as Live's JSON: "me/skydrive" is its root, "folder.skydrive!<path>" a subfolder,
-// files carry a "source" URL https://storage.live.com/items/<path> followed by ":Binary", the part
-// after the last colon that SkydriveControl cuts off.
+// files carry a Live type by extension and a "source" URL http://storage.live.com/items/<path>
+// followed by ":Binary", the part after the last colon that SkydriveControl cuts off. The source is
+// plain http because the code fetches it with HttpWebRequest, which reaches the replacement server
+// (stubs/Servers, SkyDrive.cs) through http_proxy only for http URLs (https would be tunnelled).
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
@@ -122,7 +124,7 @@ namespace Microsoft.Live
                         ["id"] = (isFolder ? RootId : "file.skydrive") + "!" + itemPath,
                         ["name"] = name,
                         ["parent_id"] = relative.Length == 0 ? RootId : RootId + "!" + relative,
-                        ["type"] = isFolder ? "folder" : "file",
+                        ["type"] = isFolder ? "folder" : Kind(name),
                         ["created_time"] = File.GetCreationTimeUtc(entry).ToString("yyyy-MM-ddTHH:mm:ss+0000"),
                         ["updated_time"] = File.GetLastWriteTimeUtc(entry).ToString("yyyy-MM-ddTHH:mm:ss+0000")
                     };
@@ -131,12 +133,24 @@ namespace Microsoft.Live
                     else
                     {
                         item["size"] = new FileInfo(entry).Length;
-                        item["source"] = "https://storage.live.com/items/" + string.Join("/", itemPath.Split('/').Select(Uri.EscapeDataString)) + ":Binary";
+                        item["source"] = "http://storage.live.com/items/" + string.Join("/", itemPath.Split('/').Select(Uri.EscapeDataString)) + ":Binary";
                     }
                     data.Add(item);
                 }
             }
             return JsonSerializer.Serialize(new Dictionary<string, object> { ["data"] = data });
+        }
+
+        /// <summary>Live's type of a file, by its extension: audio, video, photo, else file.</summary>
+        private static string Kind(string name)
+        {
+            switch (Path.GetExtension(name).ToLowerInvariant())
+            {
+                case ".mp3": case ".wma": case ".m4a": case ".aac": case ".wav": return "audio";
+                case ".mp4": case ".wmv": case ".avi": case ".mov": case ".3gp": return "video";
+                case ".jpg": case ".jpeg": case ".png": case ".gif": case ".bmp": return "photo";
+                default: return "file";
+            }
         }
     }
 }
