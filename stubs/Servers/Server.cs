@@ -48,6 +48,7 @@ namespace Servers
         {
             string host = context.Request.Host.Host.ToLowerInvariant();
             if (host == "librivox.org") return Librivox.Handle(context, Folder);
+            if (host == SkyDrive.Host) return SkyDrive.Handle(context, Folder);
             return SendFile(context, Path.Combine(Folder, Relative(context.Request.Path)));
         }
 
