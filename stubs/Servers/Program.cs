@@ -1,6 +1,5 @@
 // Starts the replacement server (Server.cs) on a folder: dotnet run --project stubs/Servers -- <folder> [port]
 using System;
-using System.Threading;
 
 namespace Servers
 {
@@ -16,9 +15,7 @@ namespace Servers
             using (var server = Server.Start(args[0], args.Length > 1 ? int.Parse(args[1]) : 0))
             {
                 Console.WriteLine("Serving " + server.Folder + " at " + server.Url + " (use it as http_proxy); Ctrl+C ends it.");
-                var end = new ManualResetEventSlim();
-                Console.CancelKeyPress += (s, e) => { e.Cancel = true; end.Set(); };
-                end.Wait();
+                server.WaitForShutdown();
             }
         }
     }

@@ -11,6 +11,7 @@ using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Hosting.Server.Features;
 using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
 
 namespace Servers
@@ -83,6 +84,12 @@ namespace Servers
                 case ".jpg": return "image/jpeg";
                 default: return "application/octet-stream";
             }
+        }
+
+        /// <summary>Blocks until the process is told to end (Ctrl+C, SIGTERM).</summary>
+        public void WaitForShutdown()
+        {
+            app.WaitForShutdown();
         }
 
         public void Dispose()
