@@ -788,5 +788,76 @@ namespace BoxFiles
                 }
             }
         }
+
+        /// <summary>
+        /// A link to share the file (shares), raised through GotUrl.
+        /// </summary>
+        public void getLink(string path)
+        {
+            getUrl("shares", path);
+        }
+
+        /// <summary>
+        /// A direct link to the file's content for streaming (media), raised through GotStream.
+        /// </summary>
+        public void getStream(string path)
+        {
+            getUrl("media", path);
+        }
+
+        private void getUrl(string call, string path)
+        {
+            if (!path.StartsWith("/"))
+                path = "/" + path;
+            if (login == null)
+            {
+                if (DropBoxError != null)
+                    DropBoxError("Token not initialized!");
+                return;
+            }
+
+            gotError = false;
+            restClient.Authority = @"https://api.dropbox.com/";
+            OAuthCredentials credentials = new OAuthCredentials
+            {
+                Type = OAuthType.RequestToken,
+                ConsumerKey = _API_KEY,
+                ConsumerSecret = _API_SECRET,
+                Token = login.Token,
+                TokenSecret = login.Secret,
+                SignatureMethod = OAuthSignatureMethod.HmacSha1,
+                ParameterHandling = OAuthParameterHandling.HttpAuthorizationHeader
+            };
+            RestRequest request = new RestRequest { Path = call + "/dropbox" + path, VersionPath = "0", Credentials = credentials };
+            restClient.BeginRequest(request, new RestCallback(UrlResponse));
+        }
+
+        private void UrlResponse(RestRequest request, RestResponse response, object userState)
+        {
+            if (response.StatusCode == System.Net.HttpStatusCode.OK)
+            {
+                UrlItem item = JsonConvert.DeserializeObject<UrlItem>(response.Content);
+                if (request.Path.StartsWith("media"))
+                {
+                    if (GotStream != null)
+                        GotStream(item.Url);
+                }
+                else if (GotUrl != null)
+                    GotUrl(item);
+            }
+            else
+            {
+                if (DropBoxError != null && !gotError)
+                {
+                    if (response.StatusDescription.CompareTo("") != 0)
+                        DropBoxError(response.StatusDescription);
+                    else if (response.InnerException.Message.CompareTo("") != 0)
+                        DropBoxError(response.InnerException.Message);
+                    else
+                        DropBoxError("There was an error trying to communicate with the dropbox server. Please retry!");
+                    gotError = true;
+                }
+            }
+        }
     }
 }

@@ -47,6 +47,7 @@ namespace Servers
         Task Handle(HttpContext context)
         {
             string host = context.Request.Host.Host.ToLowerInvariant();
+            if (Dropbox.Serves(host)) return Dropbox.Handle(context, Path.Combine(Folder, "dropbox"));
             return SendFile(context, Path.Combine(Folder, Relative(context.Request.Path)));
         }
 

@@ -102,6 +102,8 @@ namespace WelbeNex.WP7.Downloads
                 MemoryStream m = new MemoryStream();
                 await stream.CopyToAsync(m);
                 DownloadSettings.Current.DropBoxToken = m.ToArray();
+                // Opening here leaves login nothing to do, so Root is filled here as well.
+                Root = await storage.GetRootAsync();
 
                 return true;
             }
@@ -163,6 +165,8 @@ namespace WelbeNex.WP7.Downloads
                 s.Position = 0;
                 var data = new MemoryStream();
                 await s.CopyToAsync(data);
+                // Closed so temp.bin can be opened again, by the next large download too.
+                s.Close();
                 return data.ToArray();
             }
 

@@ -93,6 +93,11 @@ namespace WP7Audiobook.Pages
             BookDataContext.UpdateSettings();
         }
 
+        private void cdc_MouseLeftButtonUp(object sender, System.Windows.Input.MouseButtonEventArgs e)
+        {
+            WelbeNex.WP7.Pages.DropBoxCredentials.SetupOrClear(this);
+        }
+
         private void cbDropbox_Click(object sender, RoutedEventArgs e)
         {
             // The stored token and the flag are cleared together; the message tells the user a

@@ -58,12 +58,13 @@ namespace AppLimit.CloudComputing.SharpBox.WP7
             return SendAsync(keys, method, address, body, query).GetAwaiter().GetResult();
         }
 
-        // A GET link carrying its OAuth signature in the query string, for plain downloaders.
+        // A GET link carrying its OAuth signature in the query string, for plain downloaders
+        // (plain http when the network goes through a proxy, as every request of the stand-ins).
         internal static Uri SignedLink(OAuthCredentials keys, string address)
         {
             Uri uri = Address(address, new string[0]);
             string oauth = Authorization(keys, "GET", uri, new string[0]).Substring("OAuth ".Length);
-            return new Uri(address + "?" + oauth.Replace("\"", "").Replace(", ", "&"));
+            return Network.Rewrite(new Uri(address + "?" + oauth.Replace("\"", "").Replace(", ", "&")));
         }
 
         internal static HttpContent Upload(HttpContent file, string fileName)

@@ -91,6 +91,12 @@ namespace PhoneStandIn
             });
         }
 
+        /// <summary>Types a password into the box.</summary>
+        public static void Type(PasswordBox box, string text)
+        {
+            PhoneHost.OnUIThread(() => box.Password = text);
+        }
+
         public static void Check(ToggleSwitch toggle, bool isChecked)
         {
             PhoneHost.OnUIThread(() => toggle.IsChecked = isChecked);
