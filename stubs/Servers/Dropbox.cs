@@ -25,6 +25,7 @@ namespace Servers
     {
         const string Api = "api.dropbox.com", Content = "api-content.dropbox.com", Links = "dl.dropbox.com";
         const long Quota = 2L * 1024 * 1024 * 1024;
+        static readonly JsonSerializerOptions plain = new JsonSerializerOptions { Encoder = System.Text.Encodings.Web.JavaScriptEncoder.UnsafeRelaxedJsonEscaping };
 
         // token -> account folder
         static readonly ConcurrentDictionary<string, string> tokens = new ConcurrentDictionary<string, string>();
@@ -328,7 +329,7 @@ namespace Servers
         static Task Json(HttpContext context, object value)
         {
             context.Response.ContentType = "application/json";
-            return context.Response.WriteAsync(JsonSerializer.Serialize(value));
+            return context.Response.WriteAsync(JsonSerializer.Serialize(value, plain));
         }
     }
 }
