@@ -91,15 +91,15 @@ namespace PhoneStandIn
             });
         }
 
+        public static void Check(ToggleSwitch toggle, bool isChecked)
+        {
+            PhoneHost.OnUIThread(() => toggle.IsChecked = isChecked);
+        }
+
         /// <summary>Types a password into the box.</summary>
         public static void Type(PasswordBox box, string text)
         {
             PhoneHost.OnUIThread(() => box.Password = text);
-        }
-
-        public static void Check(ToggleSwitch toggle, bool isChecked)
-        {
-            PhoneHost.OnUIThread(() => toggle.IsChecked = isChecked);
         }
 
         /// <summary>The back key: the page may cancel it; otherwise back to the previous page, or the app closes.</summary>
