@@ -50,6 +50,7 @@ namespace Servers
             string host = context.Request.Host.Host.ToLowerInvariant();
             if (host == "librivox.org") return Librivox.Handle(context, Folder);
             if (host == SkyDrive.Host) return SkyDrive.Handle(context, Folder);
+            if (Dropbox.Serves(host)) return Dropbox.Handle(context, Path.Combine(Folder, "dropbox"));
             return SendFile(context, Path.Combine(Folder, Relative(context.Request.Path)));
         }
 

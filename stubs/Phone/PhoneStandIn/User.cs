@@ -102,6 +102,12 @@ namespace PhoneStandIn
             PhoneHost.OnUIThread(() => toggle.IsChecked = isChecked);
         }
 
+        /// <summary>Types a password into the box.</summary>
+        public static void Type(PasswordBox box, string text)
+        {
+            PhoneHost.OnUIThread(() => box.Password = text);
+        }
+
         /// <summary>The back key: the page may cancel it; otherwise back to the previous page, or the app closes.</summary>
         public static void BackKey()
         {
