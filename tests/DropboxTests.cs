@@ -115,8 +115,9 @@ namespace WP7Audiobook.Tests
                             queued.AddRange(db.Downloads.Select(d => d.Uri).OrderBy(u => u));
             };
             BookDataContext.TableChanged += snapshot;
+            int before = PhoneHost.Messages.Count;
             Pick(dbc, "Jane Eyre.xml");
-            Assert.True(PhoneHost.WaitUntil(() => PhoneHost.Messages.Any(m => m.Contains("Adding 2 files to queue."))), string.Join("|", PhoneHost.Messages));
+            Assert.True(PhoneHost.WaitUntil(() => PhoneHost.Messages.Skip(before).Any(m => m.Contains("Adding 2 files to queue."))), string.Join("|", PhoneHost.Messages));
             BookDataContext.TableChanged -= snapshot;
 
             using (var db = new BookDataContext())
