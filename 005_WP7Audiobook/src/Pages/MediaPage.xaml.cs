@@ -494,7 +494,7 @@ namespace WP7Audiobook.Pages
                 if (player.PlayerState == PlayState.Playing)
                 {
                     TimeSpan ts = player.Position;
-                    ts = ts.Add(new TimeSpan(0, 0, -7));
+                    ts = ts.Add(new TimeSpan(0, 0, -(int)BookDataContext.ActiveSettings.SkipBackDuration));
                     if (ts.TotalSeconds < 0)
                     {
                         ts = new TimeSpan(0, 0, 0);

@@ -44,6 +44,8 @@ namespace WP7Audiobook.Pages
             {
                 BookInfo bi = bdc.GetCurrentBook();
                 
+                if (bi == null)
+                    return;
                 List<TrackSelectionTrack> list = new List<TrackSelectionTrack>();
                 List<BookFileInfo> bfis = bdc.GetFilesForBook(bi.BookId);
                 for (int i = 0; i < bfis.Count; i++)
