@@ -259,18 +259,20 @@ namespace WP7Audiobook.Tests
         [Fact]
         public void BoxFilesFailuresComeThroughDropBoxError()
         {
+            // each call on a client of its own: a client marks its error handled only after raising it
             var answers = new BlockingCollection<object>();
-            var client = BoxFilesClient(answers);
-            client.ResetToken();
-            Assert.Equal("error: Token not initialized!", Answer<string>(answers, () => client.getFolderFiles("")));
-            Assert.Equal("error: Unauthorized", Answer<string>(answers, () => client.getToken(Email, "wrong")));
-            Assert.Contains("already taken", Answer<string>(answers, () => client.CreateAccount(Email, "A", "B", "pw")));
-            client.login = new UserLogin { Token = "not-issued", Secret = "x" };
-            Assert.Equal("error: Unauthorized", Answer<string>(answers, () => client.getAccountInfo()));
-            Answer<string>(answers, () => client.getToken(Email, Password));
-            Assert.Equal("error: Not Found", Answer<string>(answers, () => client.getFolderFiles("Nowhere")));
-            Assert.Equal("error: Forbidden", Answer<string>(answers, () => client.CreateFolder("Jane Eyre")));
-            client.ResetToken();
+            Func<DropBoxClient> client = () => BoxFilesClient(answers);
+            client().ResetToken();
+            Assert.Equal("error: Token not initialized!", Answer<string>(answers, () => client().getFolderFiles("")));
+            Assert.Equal("error: Unauthorized", Answer<string>(answers, () => client().getToken(Email, "wrong")));
+            Assert.Contains("already taken", Answer<string>(answers, () => client().CreateAccount(Email, "A", "B", "pw")));
+            var forged = client();
+            forged.login = new UserLogin { Token = "not-issued", Secret = "x" };
+            Assert.Equal("error: Unauthorized", Answer<string>(answers, () => forged.getAccountInfo()));
+            Answer<string>(answers, () => client().getToken(Email, Password));
+            Assert.Equal("error: Not Found", Answer<string>(answers, () => client().getFolderFiles("Nowhere")));
+            Assert.Equal("error: Forbidden", Answer<string>(answers, () => client().CreateFolder("Jane Eyre")));
+            client().ResetToken();
         }
 
         [Fact]

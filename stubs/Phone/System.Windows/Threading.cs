@@ -1,6 +1,7 @@
 // Stand-in for System.Windows.Threading of the Windows Phone 7.1 SDK: one UI thread with a
 // queue. BeginInvoke/InvokeAsync run queued work in order on that thread, which carries a
-// SynchronizationContext so that awaits in page code resume on it; DispatcherTimer ticks there.
+// SynchronizationContext so that awaits in page code resume on it; DispatcherTimer ticks there,
+// run by that thread's own loop (not by the thread pool).
 using System.Collections.Concurrent;
 using System.Threading;
 using System.Threading.Tasks;
@@ -23,6 +24,7 @@ namespace System.Windows.Threading
         static Dispatcher ui;
 
         readonly BlockingCollection<Action> queue = new BlockingCollection<Action>();
+        readonly System.Collections.Generic.List<DispatcherTimer> timers = new System.Collections.Generic.List<DispatcherTimer>();
         readonly Thread thread;
 
         Dispatcher()
@@ -48,17 +50,63 @@ namespace System.Windows.Threading
         void Run()
         {
             SynchronizationContext.SetSynchronizationContext(new DispatcherSynchronizationContext(this));
-            foreach (var work in queue.GetConsumingEnumerable())
+            while (true)
             {
-                try
+                // timers that are due tick before queued work, as they would have ticked first
+                DispatcherTimer due;
+                while ((due = NextDue()) != null)
                 {
-                    work();
+                    due.Due = DateTime.UtcNow + (due.Interval > TimeSpan.Zero ? due.Interval : TimeSpan.FromMilliseconds(1));
+                    Do(due.RaiseTick);
                 }
-                catch (Exception ex)
-                {
-                    if (!Application.ReportUnhandled(ex))
-                        Console.Error.WriteLine("Unhandled exception on the UI thread: " + ex);
-                }
+                Action work;
+                if (queue.TryTake(out work, UntilNextTick()))
+                    Do(work);
+            }
+        }
+
+        static void Do(Action work)
+        {
+            try
+            {
+                work();
+            }
+            catch (Exception ex)
+            {
+                if (!Application.ReportUnhandled(ex))
+                    Console.Error.WriteLine("Unhandled exception on the UI thread: " + ex);
+            }
+        }
+
+        internal void Schedule(DispatcherTimer timer, bool enabled)
+        {
+            lock (timers)
+            {
+                timers.Remove(timer);
+                if (enabled)
+                    timers.Add(timer);
+            }
+            // wakes the loop, so that it waits for this timer too
+            Post(() => { });
+        }
+
+        DispatcherTimer NextDue()
+        {
+            lock (timers)
+                return timers.Find(t => t.Due <= DateTime.UtcNow);
+        }
+
+        int UntilNextTick()
+        {
+            lock (timers)
+            {
+                if (timers.Count == 0)
+                    return Timeout.Infinite;
+                DateTime next = DateTime.MaxValue;
+                foreach (var t in timers)
+                    if (t.Due < next)
+                        next = t.Due;
+                return (int)Math.Max(0, Math.Ceiling((next - DateTime.UtcNow).TotalMilliseconds));
             }
         }
 
@@ -140,30 +188,31 @@ namespace System.Windows.Threading
 
     public class DispatcherTimer
     {
-        Timer timer;
+        internal DateTime Due;
 
         public TimeSpan Interval { get; set; }
 
-        public bool IsEnabled { get { return timer != null; } }
+        public bool IsEnabled { get; private set; }
 
         public event EventHandler Tick;
 
         public void Start()
         {
-            Stop();
-            var ms = Math.Max(1, (int)Interval.TotalMilliseconds);
-            timer = new Timer(_ => Dispatcher.UIThread.Post(() =>
-            {
-                if (timer != null && Tick != null)
-                    Tick(this, EventArgs.Empty);
-            }), null, ms, ms);
+            Due = DateTime.UtcNow + Interval;
+            IsEnabled = true;
+            Dispatcher.UIThread.Schedule(this, true);
         }
 
         public void Stop()
         {
-            if (timer != null)
-                timer.Dispose();
-            timer = null;
+            IsEnabled = false;
+            Dispatcher.UIThread.Schedule(this, false);
+        }
+
+        internal void RaiseTick()
+        {
+            if (IsEnabled && Tick != null)
+                Tick(this, EventArgs.Empty);
         }
     }
 }
