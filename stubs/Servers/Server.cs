@@ -38,6 +38,9 @@ namespace Servers
         /// <summary>The server's own address, the proxy to give the code (http://127.0.0.1:port/).</summary>
         public Uri Url { get; private set; }
 
+        /// <summary>Whether files answer byte ranges (true); false makes a server that ignores Range.</summary>
+        public static bool Ranges { get; set; } = true;
+
         /// <summary>Starts serving the folder on the port (0: a free one).</summary>
         public static Server Start(string folder, int port = 0)
         {
@@ -67,7 +70,7 @@ namespace Servers
                 context.Response.StatusCode = StatusCodes.Status404NotFound;
                 return Task.CompletedTask;
             }
-            return Results.File(path, ContentType(path), enableRangeProcessing: true).ExecuteAsync(context);
+            return Results.File(path, ContentType(path), enableRangeProcessing: Ranges).ExecuteAsync(context);
         }
 
         internal static string ContentType(string path)
