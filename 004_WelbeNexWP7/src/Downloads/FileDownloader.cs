@@ -300,6 +300,11 @@ namespace WelbeNex.WP7.Downloads
                 }
             }
             //Abort the process
+            if (_stream != null)
+            {
+                _stream.Dispose();
+                _stream = null;
+            }
             return PartialCallbackResults.Error;
         }
         //Determine the size of the file we are trying to get.

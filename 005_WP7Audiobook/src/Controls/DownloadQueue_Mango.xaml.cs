@@ -169,9 +169,9 @@ namespace WP7Audiobook.Controls
                     if (match != null)
                     {
                         _requests.Remove(match);
-                        // The count comes from the snapshot taken at the last reset, so it may
-                        // still include the request that just completed.
-                        QueuedCount = transferRequests.Count();
+                        // The count comes from the service, not the snapshot taken at the last
+                        // reset, which may still include the request that just completed.
+                        QueuedCount = BackgroundTransferService.Requests.Count();
                         updateCount();
                     }
 
