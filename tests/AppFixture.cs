@@ -4,6 +4,7 @@ using System.Linq;
 using System.Net;
 using System.Windows;
 using System.Windows.Threading;
+using Microsoft.Phone.BackgroundTransfer;
 using PhoneStandIn;
 using Servers;
 using WelbeNex.WP7.Downloads;
@@ -95,14 +96,33 @@ namespace WP7Audiobook.Tests
             }
         }
 
+        /// <summary>
+        /// Removes every book, once the download queue has taken what an earlier test queued (so it
+        /// is not saving rows removed under it); a row the queue changed meanwhile is read again.
+        /// </summary>
         public static void RemoveAll()
         {
-            using (var db = new BookDataContext())
+            PhoneHost.WaitUntil(() =>
             {
-                db.Downloads.DeleteAllOnSubmit(db.Downloads.ToList());
-                db.BookFiles.DeleteAllOnSubmit(db.BookFiles.ToList());
-                db.Books.DeleteAllOnSubmit(db.Books.ToList());
-                db.SubmitChanges();
+                using (var db = new BookDataContext())
+                    return !db.Downloads.Any(d => d.Status == DownloadStatus.New) || BackgroundTransferService.Requests.Count() >= 5;
+            }, 5000);
+            for (int attempt = 0; ; attempt++)
+            {
+                try
+                {
+                    using (var db = new BookDataContext())
+                    {
+                        db.Downloads.DeleteAllOnSubmit(db.Downloads.ToList());
+                        db.BookFiles.DeleteAllOnSubmit(db.BookFiles.ToList());
+                        db.Books.DeleteAllOnSubmit(db.Books.ToList());
+                        db.SubmitChanges();
+                    }
+                    return;
+                }
+                catch (InvalidOperationException) when (attempt < 5)
+                {
+                }
             }
         }
     }
