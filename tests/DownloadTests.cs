@@ -155,7 +155,8 @@ namespace WP7Audiobook.Tests
             Queue("Five", files);
 
             // the small file goes on battery and frees its slot; the others wait for power, five at a time
-            Assert.True(PhoneHost.WaitUntil(() => Rows().Length == 6 && BackgroundTransferService.Requests.Count(r => r.TransferStatus == TransferStatus.Waiting) == 5));
+            Assert.True(PhoneHost.WaitUntil(() => Rows().Length == 6 && BackgroundTransferService.Requests.Count(r => r.TransferStatus == TransferStatus.Waiting) == 5
+                && Rows().Count(r => r.Status == DownloadStatus.InProgress) == 5));
             Assert.Equal(5, BackgroundTransferService.Requests.Count());
             Assert.All(BackgroundTransferService.Requests, r => Assert.Equal(TransferPreferences.None, r.TransferPreferences));
             Assert.Equal(new[] { DownloadStatus.InProgress, DownloadStatus.InProgress, DownloadStatus.InProgress, DownloadStatus.InProgress, DownloadStatus.InProgress, DownloadStatus.New }, Rows().Select(r => r.Status));
