@@ -70,7 +70,7 @@ namespace WP7Audiobook.Tests
             while (Dispatcher.UIThread.Invoke(() => PhoneHost.CurrentPage.NavigationService.CanGoBack))
                 User.BackKey();
             User.Click(PhoneHost.CurrentPage.ApplicationBar.Buttons[1]);
-            Assert.True(PhoneHost.WaitUntil(() => PhoneHost.CurrentPage.GetType().Name == "HelpAndOptions"));
+            Assert.True(PhoneHost.WaitUntil(() => PhoneHost.CurrentPage.GetType().Name == "HelpAndOptions"), PageName + " " + string.Join("|", PhoneHost.Messages));
             User.BackKey();
         }
 
