@@ -259,7 +259,7 @@ namespace WP7Audiobook.Tests
         [Fact]
         public void BoxFilesFailuresComeThroughDropBoxError()
         {
-            // each call on a client of its own: a client marks its error handled only after raising it
+            // each call on a client of its own but the two whose second error must still arrive
             var answers = new BlockingCollection<object>();
             Func<DropBoxClient> client = () => BoxFilesClient(answers);
             client().ResetToken();
@@ -270,7 +270,13 @@ namespace WP7Audiobook.Tests
             forged.login = new UserLogin { Token = "not-issued", Secret = "x" };
             Assert.Equal("error: Unauthorized", Answer<string>(answers, () => forged.getAccountInfo()));
             Answer<string>(answers, () => client().getToken(Email, Password));
-            Assert.Equal("error: Not Found", Answer<string>(answers, () => client().getFolderFiles("Nowhere")));
+            var signedIn = client();
+            Assert.Equal("error: Not Found", Answer<string>(answers, () => signedIn.getFolderFiles("Nowhere")));
+            var store = IsolatedStorageFile.GetUserStoreForApplication();
+            store.CreateDirectory("up");
+            using (var writer = new StreamWriter(store.CreateFile("up/a.txt")))
+                writer.Write("chapter one");
+            Assert.Equal("error: Not Found", Answer<string>(answers, () => signedIn.putFile("a.txt", "up", "Nowhere")));
             Assert.Equal("error: Forbidden", Answer<string>(answers, () => client().CreateFolder("Jane Eyre")));
             client().ResetToken();
         }

@@ -185,6 +185,13 @@ namespace WP7Audiobook.Tests
             Assert.Equal(PlayState.TrackEnded, player.PlayerState);
             Assert.EndsWith("Ended/part2.mp3", player.Track.Source.OriginalString);
             Assert.Equal(player.Track.Duration, player.Position);
+
+            // past the end, Select Track shows the last track, and reopening the book hands the last file to the player
+            User.Click(((ApplicationBar)PhoneHost.CurrentPage.ApplicationBar).MenuItems[0]);
+            Assert.True(PhoneHost.WaitUntil(() => PhoneHost.CurrentPage.GetType().Name == "SelectTrack"));
+            Assert.Equal(2, Dispatcher.UIThread.Invoke(() => AppFixture.Named<ListBox>("lbFiles").SelectedIndex));
+            Open(book);
+            Assert.True(PhoneHost.WaitUntil(() => player.Track != null && player.Track.Source.OriginalString.EndsWith("Ended/part2.mp3")));
         }
 
         [Fact]

@@ -435,6 +435,7 @@ namespace BoxFiles
                     DropBoxError("Token not initialized!");
                 return;
             }
+            gotError = false;
             restClient.Authority = @"https://api-content.dropbox.com";
             OAuthCredentials credentials = new OAuthCredentials
             {

@@ -438,7 +438,7 @@ namespace WP7Audiobook.Pages
                 List<BookFileInfo> bfis = bdc.GetFilesForBook(_book.BookId);
                 if (_book.CurrentFile > bfis.Count - 1)
                 {
-                    _book.CurrentFile = bfis.Count - 1;
+                    _book.CurrentFile = bdc.GetBook(_book.BookId).CurrentFile = bfis.Count - 1;
                     bdc.SubmitChanges();
                 }
                 BookFileInfo bfi = bfis[_book.CurrentFile];

@@ -53,7 +53,7 @@ namespace WP7Audiobook.Pages
                     list.Add(new TrackSelectionTrack(i + 1, bfis[i]));
                 }
                 lbFiles.DataContext = list;
-                lbFiles.SelectedIndex = bi.CurrentFile;
+                lbFiles.SelectedIndex = Math.Min(bi.CurrentFile, bfis.Count - 1);
                 lbFiles.SelectionChanged += new SelectionChangedEventHandler(lbFiles_SelectionChanged);
             }
         }
