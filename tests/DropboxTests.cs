@@ -272,6 +272,9 @@ namespace WP7Audiobook.Tests
             Answer<string>(answers, () => client().getToken(Email, Password));
             var signedIn = client();
             Assert.Equal("error: Not Found", Answer<string>(answers, () => signedIn.getFolderFiles("Nowhere")));
+            // the client marks its error handled just after raising it
+            var handled = typeof(DropBoxClient).GetField("gotError", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
+            Assert.True(PhoneHost.WaitUntil(() => (bool)handled.GetValue(signedIn)));
             var store = IsolatedStorageFile.GetUserStoreForApplication();
             store.CreateDirectory("up");
             using (var writer = new StreamWriter(store.CreateFile("up/a.txt")))
