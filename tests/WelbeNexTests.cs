@@ -14,6 +14,7 @@ using SkydriveSDK;
 using WelbeNex;
 using WelbeNex.WP7;
 using WelbeNex.WP7.Controls;
+using WelbeNex.WP7.Downloads;
 using Xunit;
 
 namespace WP7Audiobook.Tests
@@ -54,6 +55,12 @@ namespace WP7Audiobook.Tests
             // 1 of 100 done after t: 99 t remain
             var shown = TimeSpan.Parse(Text(eta, "tbETA"));
             Assert.InRange(shown.TotalSeconds, 9, 99 * outside.Elapsed.TotalSeconds);
+
+            // reset to zero for the next job: the bar empties, with no estimate yet
+            Dispatcher.UIThread.Invoke(() => { eta.Value = 0; });
+            PhoneHost.Flush();
+            Assert.Equal(0, UI(() => ((ProgressBar)eta.FindName("pb")).Value));
+            Assert.Equal("00:00:00", Text(eta, "tbETA"));
         }
 
         [Fact]
@@ -75,6 +82,35 @@ namespace WP7Audiobook.Tests
             Assert.Equal("Rewind HoldStarted", events.First());
             Assert.All(events.Skip(1).Take(events.Count - 2), e => Assert.Equal("Rewind HoldContinue", e));
             Assert.Equal("Rewind HoldCompleted", events.Last());
+        }
+
+        [Fact]
+        public void DownloadQueueFollowsTheSharedQueueWhileShown()
+        {
+            AppFixture.Library();
+            User.Click(PhoneHost.CurrentPage.ApplicationBar.Buttons[1]);
+            Assert.True(PhoneHost.WaitUntil(() => AppFixture.PageName == "HelpAndOptions"));
+            PhoneHost.Flush();
+            var queue = UI(() => new DownloadQueue());
+            Dispatcher.UIThread.Invoke(() => AppFixture.Named<Panel>("ContentPanel").Children.Add(queue));
+            Func<Visibility> noDownloads = () => UI(() => ((TextBlock)queue.FindName("tbNoDownloads")).Visibility);
+            Assert.Equal(Visibility.Visible, noDownloads());
+
+            // while another page is shown the queue left behind no longer follows the shared list
+            User.Tap(AppFixture.Named<UIElement>("btnAbout"));
+            Assert.True(PhoneHost.WaitUntil(() => AppFixture.PageName == "About"));
+            var item = new DownloadQueueItem("http://books.test/queued/part1.mp3") { Error = true };
+            Dispatcher.UIThread.Invoke(() => DownloadSettings.Instance.QueueItems.Add(item));
+            Assert.Equal(Visibility.Visible, noDownloads());
+
+            // back on its page it shows the list as it is and follows it again
+            User.BackKey();
+            Assert.True(PhoneHost.WaitUntil(() => AppFixture.PageName == "HelpAndOptions"));
+            PhoneHost.Flush();
+            Assert.Equal(Visibility.Collapsed, noDownloads());
+            Dispatcher.UIThread.Invoke(() => DownloadSettings.Instance.QueueItems.Remove(item));
+            Assert.Equal(Visibility.Visible, noDownloads());
+            User.BackKey();
         }
 
         [Fact]
@@ -182,6 +218,13 @@ namespace WP7Audiobook.Tests
         }
 
         [DataContract]
+        public class CorruptSettings : SettingsBase<CorruptSettings>
+        {
+            static CorruptSettings() { FileName = "welbenex-corrupt.xml"; }
+            [DataMember] public string Name { get; set; }
+        }
+
+        [DataContract]
         public class Item
         {
             [DataMember] public string Title { get; set; }
@@ -193,6 +236,15 @@ namespace WP7Audiobook.Tests
             new SavedSettings { Name = "kept" }.Save();
             Assert.Equal("kept", SavedSettings.Default.Name);
             Assert.Null(MissingSettings.Default.Name);
+
+            // a corrupt settings file gives the defaults, and saving over it works
+            var store = System.IO.IsolatedStorage.IsolatedStorageFile.GetUserStoreForApplication();
+            using (var corrupt = new StreamWriter(store.CreateFile("welbenex-corrupt.xml")))
+                corrupt.Write("<CorruptSettings");
+            Assert.Null(CorruptSettings.Default.Name);
+            new CorruptSettings { Name = "mended" }.Save();
+            using (var saved = new StreamReader(store.OpenFile("welbenex-corrupt.xml", FileMode.Open)))
+                Assert.Contains("mended", saved.ReadToEnd());
 
             string path = Path.Combine(Directory.CreateTempSubdirectory("welbenex-").FullName, "item.xml");
             var worker = new DataContractWorker<Item>();

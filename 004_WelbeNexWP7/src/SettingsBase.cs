@@ -46,11 +46,11 @@ namespace WelbeNex.WP7
 
                             if (myIsolatedStorage.FileExists(FileName))
                             {
-                                IsolatedStorageFileStream reader = myIsolatedStorage.OpenFile(FileName, FileMode.Open);
-
-                                object o = serializer.ReadObject(reader);
-                                reader.Close();
-                                _default = o as T;
+                                using (IsolatedStorageFileStream reader = myIsolatedStorage.OpenFile(FileName, FileMode.Open))
+                                {
+                                    object o = serializer.ReadObject(reader);
+                                    _default = o as T;
+                                }
                             }
                         }
                         catch (SerializationException)
@@ -71,11 +71,12 @@ namespace WelbeNex.WP7
         {
             DataContractSerializer serializer = new DataContractSerializer(this.GetType());
             IsolatedStorageFile myIsolatedStorage = IsolatedStorageFile.GetUserStoreForApplication();
-            // CreateFile truncates or replaces the file. The stream is not closed if WriteObject
+            // CreateFile truncates or replaces the file. The stream is closed even if WriteObject
             // throws.
-            IsolatedStorageFileStream writer = myIsolatedStorage.CreateFile(FileName);
-            serializer.WriteObject(writer, this);
-            writer.Close();
+            using (IsolatedStorageFileStream writer = myIsolatedStorage.CreateFile(FileName))
+            {
+                serializer.WriteObject(writer, this);
+            }
         }
     }
 }

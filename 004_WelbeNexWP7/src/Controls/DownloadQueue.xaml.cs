@@ -23,9 +23,10 @@ namespace WelbeNex.WP7.Controls
             {
                 DownloadSettings.Instance.QueueItems = new ObservableCollection<DownloadQueueItem>();
             }
-            // This handler is added for each DownloadQueue constructed, on the shared collection,
-            // and it is never removed.
-            DownloadSettings.Instance.QueueItems.CollectionChanged += new System.Collections.Specialized.NotifyCollectionChangedEventHandler(QueueItems_CollectionChanged);
+            // The handler is on the shared collection only while the control is shown; shown
+            // again, it catches up with the changes it missed.
+            Loaded += (s, e) => { _items.CollectionChanged += new System.Collections.Specialized.NotifyCollectionChangedEventHandler(QueueItems_CollectionChanged); showHideNoDownloads(); };
+            Unloaded += (s, e) => _items.CollectionChanged -= new System.Collections.Specialized.NotifyCollectionChangedEventHandler(QueueItems_CollectionChanged);
             // The captured reference goes stale if QueueItems is replaced later. The handler also
             // stays on the old collection.
             _items = WelbeNex.WP7.Downloads.DownloadSettings.Instance.QueueItems;

@@ -22,8 +22,8 @@ namespace WelbeNex.WP7.Controls
                 {
                     _isIndeterminate = value;
                     // Resetting the value when the mode changes stops a stale fill from showing in
-                    // the new mode.
-                    Dispatcher.BeginInvoke(() =>{ pb.Value = 0; pb.IsIndeterminate = value; });
+                    // the new mode; _value is reset with it so the next value is shown again.
+                    Dispatcher.BeginInvoke(() =>{ pb.Value = 0; _value = 0; pb.IsIndeterminate = value; });
                 }
             }
         }
@@ -85,14 +85,16 @@ namespace WelbeNex.WP7.Controls
                                 // the same value are still queued until then.
                                 _value = value;
 
-                                // Remaining time is elapsed time per unit times units left; 30000
-                                // ms at 25 of 100 gives 30000/25*75 = 90000 ms, shown as 00:01:30.
-                                iMS = Convert.ToInt64(_stopwatch.ElapsedMilliseconds / (_value) * (Maximum - _value));
+                                // Remaining time is elapsed time per unit done times units left;
+                                // 30000 ms at 25 of 0..100 gives 30000/25*75 = 90000 ms, shown as
+                                // 00:01:30. With nothing done yet there is no estimate.
+                                if (_value > Minimum)
+                                {
+                                    iMS = Convert.ToInt64(_stopwatch.ElapsedMilliseconds / (_value - Minimum) * (Maximum - _value));
+                                }
                             }
 
-                            // The estimate is cast to int milliseconds, so it must stay under
-                            // about 24 days to fit.
-                            TimeSpan ts = new TimeSpan(0, 0, 0, 0, (int)iMS);
+                            TimeSpan ts = TimeSpan.FromMilliseconds(iMS);
                             pb.Value = value;
                             tbETA.Text = FormatTimeSpan(ts);
                         });

@@ -24,9 +24,10 @@ namespace WelbeNex.WP7.Controls
             IsolatedStorageFile isf = IsolatedStorageFile.GetUserStoreForApplication();
             tbAvailStorage.Text = string.Format("{0:N}", isf.AvailableFreeSpace);
             tbUsedStorage.Text = string.Format("{0:N}", Helpers.GetUsedIsolatedStorage());
-            // The network type is refreshed every time the device's address changes, as well as
-            // once at start-up.
-            NetworkChange.NetworkAddressChanged += new NetworkAddressChangedEventHandler(NetworkChange_NetworkAddressChanged);
+            // The network type is refreshed every time the device's address changes while the
+            // control is shown, as well as once at start-up and each time it is shown again.
+            Loaded += (s, e) => { NetworkChange.NetworkAddressChanged += new NetworkAddressChangedEventHandler(NetworkChange_NetworkAddressChanged); setNetwork(); };
+            Unloaded += (s, e) => NetworkChange.NetworkAddressChanged -= new NetworkAddressChangedEventHandler(NetworkChange_NetworkAddressChanged);
             setNetwork();
         }
 
@@ -43,7 +44,9 @@ namespace WelbeNex.WP7.Controls
 
         private void NetworkChange_NetworkAddressChanged(object sender, EventArgs e)
         {
-            setNetwork();
+            // The event comes on a worker thread; setNetwork starts on the UI thread so that its
+            // await comes back there to set the text.
+            Dispatcher.BeginInvoke(() => setNetwork());
         }
     }
 }
