@@ -31,6 +31,7 @@ namespace WelbeNex.WP7
             {
                 // The count restarts at zero on every call.
                 backCount = 0;
+                _page.NavigationService.Navigated -= new NavigatedEventHandler(NavigationService_Navigated);
                 _page.NavigationService.Navigated += new NavigatedEventHandler(NavigationService_Navigated);
                 _page.NavigationService.GoBack();
             }

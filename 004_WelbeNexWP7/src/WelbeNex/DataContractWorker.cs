@@ -31,9 +31,11 @@ namespace WelbeNex
             // A missing file is not an error: the method returns null instead of throwing.
             if (File.Exists(path))
             {
-                FileStream stream = new FileStream(path, FileMode.Open);
-                object oetData = ser.ReadObject(stream);
-                stream.Close();
+                object oetData;
+                using (FileStream stream = new FileStream(path, FileMode.Open))
+                {
+                    oetData = ser.ReadObject(stream);
+                }
 
                 // If the stored object is not a T, the "as" cast yields null rather than throwing.
                 return oetData as T;
@@ -48,12 +50,12 @@ namespace WelbeNex
         /// <param name="objToSave">The object to save</param>
         public void Save(string path, T objToSave)
         {
-            FileStream stream = new FileStream(path, FileMode.Create);
-
             // FileMode.Create truncates an existing file, so the previous contents are replaced
             // rather than appended to.
-            ser.WriteObject(stream, objToSave);
-            stream.Close();
+            using (FileStream stream = new FileStream(path, FileMode.Create))
+            {
+                ser.WriteObject(stream, objToSave);
+            }
         }
 
         /// <summary>
