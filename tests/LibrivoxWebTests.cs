@@ -191,6 +191,41 @@ namespace WP7Audiobook.Tests
         }
 
         [Fact]
+        public void DownloadPageComingBackShowsEachPivotPageOnce()
+        {
+            var pivot = AppFixture.Named<DownloadPivotControl>("dldPivot");
+            Func<string[]> headers = () => Dispatcher.UIThread.Invoke(() => pivot.Items.Cast<PivotItem>().Select(i => (string)i.Header).ToArray());
+            PhoneHost.Flush();
+            var shown = headers();
+            Assert.Contains("Web", shown);
+            Dispatcher.UIThread.Invoke(() => PhoneHost.CurrentPage.NavigationService.Navigate(new Uri("/Pages/About.xaml", UriKind.Relative)));
+            Assert.True(PhoneHost.WaitUntil(() => AppFixture.PageName == "About"));
+            User.BackKey();
+            Assert.True(PhoneHost.WaitUntil(() => AppFixture.PageName == "DownloadPage"));
+            PhoneHost.Flush();
+            Assert.Equal(shown, headers());
+            Assert.Single(User.Find<LibrivoxBrowser>(PhoneHost.CurrentPage));
+            ServedPage(Home("Enter a url"));
+        }
+
+        [Fact]
+        public void DownloadPivotShowsTheHomePageItsHostSetBeforeItLoaded()
+        {
+            var pivot = Dispatcher.UIThread.Invoke(() => new DownloadPivotControl { HTML = "<html><body>Set by the host</body></html>" });
+            var root = AppFixture.Named<Grid>("LayoutRoot");
+            Dispatcher.UIThread.Invoke(() => root.Children.Add(pivot));
+            try
+            {
+                var web = User.Find<BrowserDownload>(pivot).Single();
+                Assert.True(PhoneHost.WaitUntil(() => Browser(web).SaveToString().Contains("Set by the host")));
+            }
+            finally
+            {
+                Dispatcher.UIThread.Invoke(() => root.Children.Remove(pivot));
+            }
+        }
+
+        [Fact]
         public void AboutDebugShowsDebugLinksAndQuickLinksWhoseBackSkipsDownloads()
         {
             try

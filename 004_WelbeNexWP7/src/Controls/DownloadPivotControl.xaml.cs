@@ -136,8 +136,8 @@ namespace WelbeNex.WP7.Controls
         public string HTML
         {
             get { return (string)GetValue(DownloadPivotControl.HTMLProperty); }
-            // The browser page exists only after Loaded, so HTML set earlier is stored in the
-            // property but not pushed to it.
+            // The browser page exists only after Loaded; HTML set earlier is stored in the
+            // property and handed to it when Loaded builds it.
             set
             {
                 SetValue(HTMLProperty, value);
@@ -171,7 +171,8 @@ namespace WelbeNex.WP7.Controls
 
         /// <summary>
         /// Page order is Info, before-web pages, Dropbox, SkyDrive, Web, after-web pages, then
-        /// Queue. Every item except Info, Web and Queue is added again on each Loaded that fires.
+        /// Queue. The pages are built on the first Loaded only; a later Loaded (e.g. after the page
+        /// is navigated back to) adds no more than an Info page set since.
         /// </summary>
         private void DownloadPivotControl_Loaded(object sender, RoutedEventArgs e)
         {
@@ -180,6 +181,9 @@ namespace WelbeNex.WP7.Controls
                 AddPivotItem(_infoPage, "Info");
                 infoPageSet = true;
             }
+
+            if (_browser != null)
+                return;
 
             if (PivotItemsBeforeWeb.Count > 0)
             {
@@ -208,6 +212,7 @@ namespace WelbeNex.WP7.Controls
             }
             
             _browser = new BrowserDownload();
+            _browser.HTML = HTML;
             AddPivotItem(_browser, "Web");
 
             if (PivotItemsAfterWeb.Count > 0)
