@@ -153,6 +153,33 @@ namespace WP7Audiobook.Tests
         }
 
         [Fact]
+        public void DropboxPivotWithSharpBoxChosenSignsInAndBrowsesThroughSharpBox()
+        {
+            DownloadSettings.Instance.WhichDropbox = DropboxClient.Sharpbox;
+            DownloadSettings.Current.DropBoxToken = null;
+            try
+            {
+                var dbc = OpenDropboxPivot();
+                SignIn(dbc, Email, Password);
+                Assert.True(Shows(dbc, "Jane Eyre", "Old (copy)", "about.xml"), string.Join("|", Listed(dbc)));
+                Assert.NotNull(DownloadSettings.Current.DropBoxToken);
+                Pick(dbc, "Jane Eyre");
+                Assert.True(Shows(dbc, "..", "Jane Eyre.xml"));
+                Pick(dbc, "..");
+                Assert.True(Shows(dbc, "Jane Eyre", "Old (copy)", "about.xml"));
+
+                // shown again with the token kept: the root is listed at once
+                AppFixture.Library();
+                Assert.True(Shows(OpenDropboxPivot(), "Jane Eyre", "Old (copy)", "about.xml"));
+            }
+            finally
+            {
+                DownloadSettings.Instance.WhichDropbox = DropboxClient.Dropboxy;
+                DownloadSettings.Current.DropBoxToken = null;
+            }
+        }
+
+        [Fact]
         public void CredentialsPageKeepsTheTokenAndSettingsDisconnectClearsIt()
         {
             Func<Button> openSettings = () =>

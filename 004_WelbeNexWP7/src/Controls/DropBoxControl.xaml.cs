@@ -65,7 +65,7 @@ namespace WelbeNex.WP7.Controls
 
         /// <summary>
         /// async void so it can be started from the constructor; errors are not seen by the caller,
-        /// and only the Dropboxy branch catches them.
+        /// and only those of the root listing are caught (the Sharpbox login's are not).
         /// </summary>
         public async void GetMetadataAtStartup()
         {
@@ -73,6 +73,14 @@ namespace WelbeNex.WP7.Controls
             {
                 await _sharpboxClient.login();
                 showProgressBar(true, true);
+                try
+                {
+                    await GetMetdata("");
+                }
+                catch (Exception)
+                {
+                    MessageBox.Show("Can't retrieve Dropbox Info");
+                }
             }
             else if (DownloadSettings.Instance.WhichDropbox == DropboxClient.Dropboxy)
             {
@@ -99,7 +107,12 @@ namespace WelbeNex.WP7.Controls
             }
             showProgressBar(true, true);
 
-            MetaData item = await _dropboxyClient.GetMetadata(path);
+            MetaData item = null;
+            ICloudFileSystemEntry entry = null;
+            if (DownloadSettings.Instance.WhichDropbox == DropboxClient.Sharpbox)
+                entry = await _sharpboxClient.GetMetadata(path);
+            else
+                item = await _dropboxyClient.GetMetadata(path);
 
             showProgressBar(false, true);//turn off progress bar for now. Update text.
 
@@ -111,14 +124,11 @@ namespace WelbeNex.WP7.Controls
             showProgressBar(false, true); //just in case we don't see any directories below and this is turned off... or it takes too long to get there
 
             ICloudDirectoryEntry dirEntry = null;
-            // GetMetdata always fetches through the Dropboxy client, so in the Sharpbox branch the
-            // cast of a MetaData result to ICloudDirectoryEntry may give null, and dirEntry is
-            // then dereferenced below inside the catch-all try.
+            // The Sharpbox entry is a folder unless the path names a file or nothing; then dirEntry
+            // is null and listing its children fails below.
             if (DownloadSettings.Instance.WhichDropbox == DropboxClient.Sharpbox)
             {
-                //I honestly don't know how else to do this.....
-                //in other methods it is just item cast as IBlahWhatever = item as IBlahWhatever.  That doesn1t work
-                dirEntry = item as ICloudDirectoryEntry;
+                dirEntry = entry as ICloudDirectoryEntry;
                 //if directory is "/" parent is null
                 if (dirEntry != null && dirEntry.Parent != null)
                 {
@@ -132,8 +142,8 @@ namespace WelbeNex.WP7.Controls
                 lbItems.Items.Add(item1);
             }
 
-            // Any failure while listing children is swallowed, leaving whatever rows were already
-            // added, and the method still returns true.
+            // A failure while listing children is reported, leaving whatever rows were already
+            // added, and the method returns false.
             try
             {
                 if (DownloadSettings.Instance.WhichDropbox == DropboxClient.Sharpbox)
@@ -182,7 +192,11 @@ namespace WelbeNex.WP7.Controls
                 }
 
             }
-            catch { }
+            catch
+            {
+                MessageBox.Show("Can't retrieve Dropbox Info");
+                return false;
+            }
             
             return true;
         }
@@ -357,7 +371,11 @@ namespace WelbeNex.WP7.Controls
             tbTokenStatus.Text = "Retrieving token";
             try
             {
-                bool loginResult = await _dropboxyClient.getToken(tbUsername.Text, tbPassword.Password);
+                bool loginResult;
+                if (DownloadSettings.Instance.WhichDropbox == DropboxClient.Sharpbox)
+                    loginResult = await _sharpboxClient.getToken(tbUsername.Text, tbPassword.Password);
+                else
+                    loginResult = await _dropboxyClient.getToken(tbUsername.Text, tbPassword.Password);
                 // A false result returns quietly, leaving the login panel shown and the status
                 // text at "Retrieving token".
                 if (loginResult == false)
@@ -375,7 +393,7 @@ namespace WelbeNex.WP7.Controls
                 if (DownloadSettings.Current.NavigateBackOnValidCredentials == false)
                 {
                     // we can't navigate back in our application since the user can click on a directory or file
-                    GetMetdata("");
+                    await GetMetdata("");
                 }
             }
             catch (Exception ex)
@@ -387,12 +405,12 @@ namespace WelbeNex.WP7.Controls
         }
 
         /// <summary>
-        /// Only the Dropboxy sign-in gives user feedback; with Sharpbox selected the exception is
-        /// dropped without a message or reset.
+        /// Either client's sign-in failure gives user feedback; only a Dropboxy DropboxException
+        /// carries a message of its own.
         /// </summary>
         private void HandleException(Exception ex)
         {
-            if (DownloadSettings.Instance.WhichDropbox == DropboxClient.Dropboxy)
+            if (DownloadSettings.Instance.WhichDropbox == DropboxClient.Dropboxy || DownloadSettings.Instance.WhichDropbox == DropboxClient.Sharpbox)
             {
                 DropboxException exception = ex as DropboxException;
                 if (exception != null)
