@@ -33,9 +33,8 @@ namespace WelbeNex.WP7.Controls
         {
             if ( ZipFileRequested != null )
             {
-                // The event carries the name from the previous download, not the Name argument,
-                // and has no stream or tag.
-                ZipFileRequested( this, new DownloadCompletedEventArgs( Source, "", this.name, null, null ) );
+                // The event carries the Name argument, and has no stream or tag.
+                ZipFileRequested( this, new DownloadCompletedEventArgs( Source, "", Name, null, null ) );
             }
         }
 
@@ -86,7 +85,7 @@ namespace WelbeNex.WP7.Controls
             // SendZipToQueue is set; null tells the caller nothing was downloaded.
             if ( u.AbsolutePath.EndsWith( "zip", StringComparison.OrdinalIgnoreCase ) && DownloadSettings.Current.SendZipToQueue )
             {
-                OnZipFileRequested( u, "" );
+                OnZipFileRequested( u, Path.GetFileName( u.AbsolutePath ) );
                 setETAVisibility( false );
                 return null;
             }
@@ -121,7 +120,8 @@ namespace WelbeNex.WP7.Controls
                     }
                 }
                 var response = await req.GetResponseAsync() as HttpWebResponse;
-                return handleWebResponse( req, response );
+                using ( response )
+                    return handleWebResponse( req, response );
 
             }
         }

@@ -225,8 +225,9 @@ namespace WelbeNex.WP7.Controls
 
                 DownloadSettings.Instance.CheckForValidExtension( tbUri.Text );
             }
-            catch ( Exception )
+            catch ( Exception ex )
             {
+                MessageBox.Show( ex.Message );
             }
         }
 
