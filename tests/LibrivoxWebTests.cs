@@ -104,6 +104,19 @@ namespace WP7Audiobook.Tests
             var byTitle = Search(librivox, "time", "", 1);
             Assert.Equal("The Time Machine", byTitle[0].Title);
             Assert.Equal("Number of Audio Files: 1", byTitle[0].Details);
+            // a search started while the one before is still fetching shows only its own books
+            Dispatcher.UIThread.Invoke(() =>
+            {
+                User.Type((TextBox)librivox.FindName("tbTitle"), "");
+                User.Type((TextBox)librivox.FindName("tbAuthor"), "austen");
+                User.Click(librivox.FindName("btnSearch"));
+                User.Type((TextBox)librivox.FindName("tbTitle"), "time");
+                User.Type((TextBox)librivox.FindName("tbAuthor"), "");
+                User.Click(librivox.FindName("btnSearch"));
+            });
+            Assert.True(PhoneHost.WaitUntil(() => User.Find<LibrivoxControl>(librivox).Count > 0));
+            Assert.False(PhoneHost.WaitUntil(() => User.Find<LibrivoxControl>(librivox).Count > 1, 2000));
+            Assert.Equal("The Time Machine", Dispatcher.UIThread.Invoke(() => ((LibrivoxBook)User.Find<LibrivoxControl>(librivox)[0].DataContext).Title));
             var byAuthor = Search(librivox, "", "austen", 2);
             Assert.Equal(new[] { "Emma|Jane Austen|Number of Audio Files: 3", "Persuasion|Jane Austen|Number of Audio Files: 2" },
                 byAuthor.Select(b => b.Title + "|" + b.Author + "|" + b.Details));
@@ -126,6 +139,7 @@ namespace WP7Audiobook.Tests
         public void LibrivoxSearchWithoutConnectionSaysIssueConnecting()
         {
             var librivox = User.Find<LibrivoxBrowser>(PhoneHost.CurrentPage).Single();
+            Search(librivox, "time", "", 1);
             var closed = new TcpListener(IPAddress.Loopback, 0);
             closed.Start();
             var proxy = WebRequest.DefaultWebProxy;
@@ -133,6 +147,8 @@ namespace WP7Audiobook.Tests
             closed.Stop();
             try
             {
+                // so does tapping a result whose feed cannot be fetched
+                Assert.Contains("issue connecting to Librivox", Says(() => User.Tap(User.Find<LibrivoxControl>(librivox)[0])).Single());
                 Assert.Contains("issue connecting to Librivox", Says(() => Search(librivox, "emma", "", 0)).Single());
             }
             finally

@@ -68,29 +68,38 @@ namespace WP7Audiobook.Controls
         {
             LibrivoxControl lc = sender as LibrivoxControl;
             LibrivoxBook book = lc.DataContext as LibrivoxBook;
-            // The search pass sets RSSUrl only when the details page has an "rss feed" link, so a
-            // book without one reaches this call with a null feed address.
-            DownloadCompletedEventArgs e = await startDownloadWithResult(book.RSSUrl, eta, book);
+            try
+            {
+                // The search pass sets RSSUrl only when the details page has an "rss feed" link, so a
+                // book without one reaches this call with a null feed address, reported below as a
+                // failed fetch.
+                DownloadCompletedEventArgs e = await startDownloadWithResult(book.RSSUrl, eta, book);
 
-            StreamReader reader = new StreamReader(e.Stream);
-            string rssContent = reader.ReadToEnd();
-            // The stream is rewound so it can be read a second time; the second read is the one
-            // passed to the feed parser.
-            e.Stream.Position = 0L;
-            StreamReader reader2 = new StreamReader(e.Stream);
-            string content = reader2.ReadToEnd();
+                StreamReader reader = new StreamReader(e.Stream);
+                string rssContent = reader.ReadToEnd();
+                // The stream is rewound so it can be read a second time; the second read is the one
+                // passed to the feed parser.
+                e.Stream.Position = 0L;
+                StreamReader reader2 = new StreamReader(e.Stream);
+                string content = reader2.ReadToEnd();
 
-            e.Stream.Close();
-            e.Handled = true;
-            var bookCopy = getBook(book);
-            var fromRSS = DownloadHelper.populateBookFromRss(e.Source, content);
+                e.Stream.Close();
+                e.Handled = true;
+                var bookCopy = getBook(book);
+                var fromRSS = DownloadHelper.populateBookFromRss(e.Source, content);
 
-            // Title, author and cover from the search pass overwrite what the feed reports; the
-            // cover is kept only when the details page offered one.
-            if (bookCopy.CoverImage != null) { fromRSS.CoverImage = bookCopy.CoverImage; }
-            fromRSS.Title = bookCopy.Title;
-            fromRSS.Author = bookCopy.Author;
-            downloadBook(fromRSS, e.Source.ToString());
+                // Title, author and cover from the search pass overwrite what the feed reports; the
+                // cover is kept only when the details page offered one.
+                if (bookCopy.CoverImage != null) { fromRSS.CoverImage = bookCopy.CoverImage; }
+                fromRSS.Title = bookCopy.Title;
+                fromRSS.Author = bookCopy.Author;
+                downloadBook(fromRSS, e.Source.ToString());
+            }
+            catch (Exception)
+            {
+                MessageBox.Show("There was an issue connecting to Librivox. Ensure you are connected to a wi-fi or cellular network.", "Web Error", MessageBoxButton.OK);
+                eta.Visibility = Visibility.Collapsed;
+            }
         }
 
         void LibrivoxBrowser_DownloadCompleted(object sender, DownloadCompletedEventArgs e)
@@ -208,6 +217,9 @@ namespace WP7Audiobook.Controls
         {
             // Clearing raises Reset, which removes the previous result controls from the panel.
             _books.Clear();
+            // Each search gets a queue of its own, so books of an earlier or failed search are not
+            // fetched for this one.
+            var queue = detailsToGet = new Queue<LibrivoxBook>();
             btnSearch.Focus();
             string title = System.Net.HttpUtility.UrlEncode(tbTitle.Text);
             string author = System.Net.HttpUtility.UrlEncode(tbAuthor.Text);
@@ -224,7 +236,7 @@ namespace WP7Audiobook.Controls
                 // put all books in the queue of books to get the info on
                foreach (LibrivoxBook book in books)
                 {
-                    detailsToGet.Enqueue(book);
+                    queue.Enqueue(book);
                 }
                 
 
@@ -232,10 +244,12 @@ namespace WP7Audiobook.Controls
 
                 // Details pages are fetched one at a time, and each book appears as soon as its
                 // own page has been parsed.
-                while (detailsToGet.Count > 0)
+                while (queue.Count > 0)
                 {
-                    var book = detailsToGet.Dequeue();
+                    var book = queue.Dequeue();
                     DownloadCompletedEventArgs e3 = await startDownloadWithResult(book.Url, eta, null);
+                    // A newer search has started meanwhile: its own list is shown, not this one's.
+                    if (queue != detailsToGet) { break; }
 
                     StreamReader reader2 = new StreamReader(e3.Stream);
                     content = reader2.ReadToEnd();
