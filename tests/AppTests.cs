@@ -217,6 +217,16 @@ namespace WP7Audiobook.Tests
                 Assert.True(row.DisableExitPrompt);
                 Assert.True(row.HideMediaPageTitle);
             }
+
+            // a stored bookmark spacing that the picker does not list leaves it unselected: kept, and the rest saved
+            BookDataContext.ActiveSettings.SkipLength = 90;
+            User.Tap(AppFixture.Named<Button>("btnSettings"));
+            Assert.True(PhoneHost.WaitUntil(() => PhoneHost.CurrentPage.GetType().Name == "SettingsPage"));
+            User.Check(AppFixture.Named<ToggleSwitch>("tsDisableExitConfirmation"), false);
+            User.BackKey();
+            using (var db = new BookDataContext())
+                Assert.Equal("90 False", db.Settings.Single().SkipLength + " " + db.Settings.Single().DisableExitPrompt);
+            BookDataContext.ActiveSettings.SkipLength = 0;
             BookDataContext.ActiveSettings.DisableExitPrompt = false;
             BookDataContext.UpdateSettings();
         }

@@ -81,9 +81,9 @@ namespace WP7Audiobook.Pages
             base.OnNavigatedFrom(e);
 
             // The selected item is assumed to be a DefaultMarkerInfo; if nothing is selected,
-            // markerInfo is null.
+            // markerInfo is null and the stored SkipLength is kept.
             DefaultMarkerInfo markerInfo = lpMarkers.SelectedItem as DefaultMarkerInfo;
-            BookDataContext.ActiveSettings.SkipLength = markerInfo.MarkerTime;
+            if (markerInfo != null) { BookDataContext.ActiveSettings.SkipLength = markerInfo.MarkerTime; }
             BookDataContext.ActiveSettings.HideMediaControls = tsLockControls.IsChecked ?? false;
             BookDataContext.ActiveSettings.DisableExitPrompt = tsDisableExitConfirmation.IsChecked ?? false;
             BookDataContext.ActiveSettings.HideMediaPageTitle = tsHideMediaPageTitle.IsChecked;
