@@ -135,6 +135,17 @@ namespace WP7Audiobook.Tests
             Open(book);
             Assert.True(PhoneHost.WaitUntil(() => Playing("Played/part1.mp3")));
             Assert.InRange(player.Position.TotalSeconds, saved, saved + 2);
+
+            // selected in the list, the book waits for play; taps on the cover or skips before any track is loaded do nothing
+            User.BackKey();
+            User.Select(AppFixture.Named<ListBox>("MainListBox"), 0);
+            Assert.True(PhoneHost.WaitUntil(() => PhoneHost.CurrentPage.GetType().Name == "MediaPage"));
+            Assert.Null(player.Track);
+            User.Tap(AppFixture.Named<UIElement>("imgCover"));
+            Press("btnFF");
+            Press("btnRw");
+            User.Click(PhoneHost.CurrentPage.ApplicationBar.Buttons[0]);
+            Assert.True(PhoneHost.WaitUntil(() => Playing("Played/part1.mp3")));
         }
 
         [Fact]
@@ -206,6 +217,10 @@ namespace WP7Audiobook.Tests
             Assert.True(PhoneHost.WaitUntil(() => player.PlayerState == PlayState.Paused && Stored(book).Position == 40));
             User.Click(((ApplicationBar)PhoneHost.CurrentPage.ApplicationBar).MenuItems[0]);
             Assert.True(PhoneHost.WaitUntil(() => PhoneHost.CurrentPage.GetType().Name == "SelectTrack"));
+            // back after an app switch, the same page is shown again
+            PhoneHost.Deactivate();
+            PhoneHost.Activate();
+            Assert.Equal("SelectTrack", AppFixture.PageName);
 
             var list = AppFixture.Named<ListBox>("lbFiles");
             var texts = User.Find<TextBlock>(list).Select(t => t.Text).ToList();

@@ -109,7 +109,7 @@ namespace WP7Audiobook.Pages
             using (BookDataContext bdc = new BookDataContext())
             {
                 BookInfo bi = bdc.GetCurrentBook();
-                if (bi == null)
+                if (bi == null || BackgroundAudioPlayer.Instance.Track == null)
                     return;
                 tbCurrentFile.Text = BackgroundAudioPlayer.Instance.Track.Title;
                 TimeSpan trackDuration = BackgroundAudioPlayer.Instance.Track.Duration;
@@ -225,7 +225,10 @@ namespace WP7Audiobook.Pages
                 ContentPanel.Children.Add(_ads);
             }
             Instance_PlayStateChanged(this, EventArgs.Empty);
+            // A return from a page opened from here comes to this same page, still subscribed.
+            BackgroundAudioPlayer.Instance.PlayStateChanged -= Instance_PlayStateChanged;
             BackgroundAudioPlayer.Instance.PlayStateChanged += new EventHandler(Instance_PlayStateChanged);
+            AppBase.Instance.BookPartDownloaded -= MediaPage_BookPartDownloaded;
             AppBase.Instance.BookPartDownloaded += new EventHandler<BookPartDownloadedEventArgs>(MediaPage_BookPartDownloaded);
             string selectedBook = "";
             if (CurrentInstanceSettings.Current.AutostartPlayback)
@@ -325,6 +328,9 @@ namespace WP7Audiobook.Pages
                 switch (e.Type)
                 {
                     case MediaControlType.Rewind:
+                        // Bookmarks are spaced once a track's length is known; until then there is
+                        // none to skip to.
+                        if (skipLen == 0) { break; }
                         TimeSpan ts = BackgroundAudioPlayer.Instance.Position;
                         double total = ts.TotalSeconds % skipLen;
                         int lenBack = Convert.ToInt32(ts.TotalSeconds - total);
@@ -364,11 +370,12 @@ namespace WP7Audiobook.Pages
                             break;
                         }
                     case MediaControlType.FastForward:
+                        if (skipLen == 0) { break; }
                         TimeSpan ts2 = BackgroundAudioPlayer.Instance.Position;
                         double total2 = ts2.TotalSeconds % skipLen;
                         int lenForward = Convert.ToInt32(ts2.TotalSeconds - total2 + skipLen);
                         ts2 = new TimeSpan(0, 0, lenForward);
-                        if (ts2 < BackgroundAudioPlayer.Instance.Track.Duration)
+                        if (BackgroundAudioPlayer.Instance.Track != null && ts2 < BackgroundAudioPlayer.Instance.Track.Duration)
                         {
                             BackgroundAudioPlayer.Instance.Position = ts2;
                         }

@@ -52,6 +52,9 @@ namespace WP7Audiobook.Pages
                 {
                     list.Add(new TrackSelectionTrack(i + 1, bfis[i]));
                 }
+                // A page navigated to again (after an app switch) is still subscribed; the new list
+                // and its selection are set without it.
+                lbFiles.SelectionChanged -= lbFiles_SelectionChanged;
                 lbFiles.DataContext = list;
                 lbFiles.SelectedIndex = Math.Min(bi.CurrentFile, bfis.Count - 1);
                 lbFiles.SelectionChanged += new SelectionChangedEventHandler(lbFiles_SelectionChanged);
