@@ -30,7 +30,7 @@ namespace WP7Audiobook
 
                     // The margin is applied only when the theme resource exists; otherwise the
                     // current margin is kept.
-                    object temp = Resources["PhoneHorizontalMargin"];
+                    object temp = Application.Current.Resources["PhoneHorizontalMargin"];
                     if (temp != null)
                     {
                         Margin = (Thickness)temp;
@@ -42,7 +42,7 @@ namespace WP7Audiobook
                     rect.Y -= 12;
                     rect.Height += 24;
 
-                    object temp = Resources["PhoneVerticalMargin"];
+                    object temp = Application.Current.Resources["PhoneVerticalMargin"];
                     if (temp != null)
                     {
                         Margin = (Thickness)temp;

@@ -75,6 +75,8 @@ namespace WP7Audiobook.Pages
             }
           }
         }
+        // Closing the zip file closes the download stream it owns.
+        zf.Close();
       }
 
     }
