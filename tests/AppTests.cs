@@ -77,6 +77,26 @@ namespace WP7Audiobook.Tests
         }
 
         [Fact]
+        public void WebErrorReachingTheAppIsShownAndHandled()
+        {
+            var errors = new StringWriter();
+            var stderr = Console.Error;
+            Console.SetError(errors);
+            try
+            {
+                Dispatcher.UIThread.BeginInvoke(() => throw new InvalidOperationException("Download failed", new System.Net.WebException("No network")));
+                Assert.True(PhoneHost.WaitUntil(() => PhoneHost.Messages.LastOrDefault() == "WebException: No network"));
+            }
+            finally
+            {
+                Console.SetError(stderr);
+            }
+            // the host reports an exception the app left unhandled, which ends the app on the phone
+            Assert.DoesNotContain("Unhandled exception", errors.ToString());
+            Assert.Equal("MainPage", AppFixture.PageName);
+        }
+
+        [Fact]
         public void LibraryListsNewestPlayedFirstWithUpgradeInfoOnceAndAdsInTrial()
         {
             Assert.Equal("UpgradeInfo", app.FirstPage);

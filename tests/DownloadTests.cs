@@ -200,7 +200,10 @@ namespace WP7Audiobook.Tests
                 Assert.Equal("Sea", part.Book.Name);
                 Assert.Empty(Rows());
                 using (var db = new BookDataContext())
+                {
                     Assert.True(db.BookFiles.Single().Downloaded);
+                    Assert.True(db.GetBook(part.Book.BookId).Downloaded);
+                }
 
                 User.Click(PhoneHost.CurrentPage.ApplicationBar.Buttons[0]);
                 Assert.False(DownloadManager.Manager.Active);
@@ -211,6 +214,18 @@ namespace WP7Audiobook.Tests
             {
                 AppBase.Instance.BookPartDownloaded -= seen;
             }
+        }
+
+        [Fact]
+        public void PartOfABookWhoseTitleHoldsASlashLands()
+        {
+            byte[] data = Mp3("Either");
+            var item = Part("Either/Or", "eo1.mp3", Serve("fg/EitherOr/eo1.mp3", data));
+            Dispatcher.UIThread.Invoke(() => DownloadManager.Manager.Start());
+
+            Assert.True(PhoneHost.WaitUntil(() => Landed(item)));
+            Assert.Equal(data, Stored("Either/Or/eo1.mp3"));
+            Assert.Empty(Rows());
         }
 
         [Fact]

@@ -101,12 +101,12 @@ namespace WP7Audiobook
             var webEx = e.ExceptionObject.InnerException as WebException;
             if (webEx != null)
             {
+                // Handled is set before this handler returns, so the app keeps running; the
+                // message is shown afterwards through the dispatcher.
+                e.Handled = true;
                 RootFrame.Dispatcher.BeginInvoke(new Action(() =>
                     {
                         MessageBox.Show(e.ExceptionObject.InnerException.Message, e.ExceptionObject.InnerException.GetType().Name, MessageBoxButton.OK);
-                        // Setting Handled inside the queued callback comes after this handler has
-                        // returned, so the runtime has already decided whether the app terminates.
-                        e.Handled = true;
                     }));
                 return;
             }
@@ -454,12 +454,15 @@ namespace WP7Audiobook
             {
                 case "mp3":
                 case "wma":
+                    // An audio file whose path matches no book has no parts to mark.
+                    if (info == null)
+                    {
+                        break;
+                    }
                     bool allDownloaded = true;
 
                     using (BookDataContext db = new BookDataContext())
                     {
-                        // This dereferences info, so an audio file whose path matches no book
-                        // throws here.
                         var files = db.GetFilesForBook(info.BookId);
 
                         for (int fileIndex = 0; fileIndex < files.Count(); fileIndex++)
@@ -488,9 +491,9 @@ namespace WP7Audiobook
 
                         if (allDownloaded)
                         {
-                            // info came from a different, already disposed context, so this
-                            // SubmitChanges does not track the change to it.
-                            info.Downloaded = true;
+                            // info came from a different, already disposed context, so the book
+                            // is marked through this context, which SubmitChanges tracks.
+                            db.GetBook(info.BookId).Downloaded = true;
                         }
 
                         db.SubmitChanges();

@@ -215,7 +215,11 @@ namespace WP7Audiobook
                                     storage.DeleteFile(download.Destination);
                                 }
                                 storage.MoveFile(request.DownloadLocation.ToString(), download.Destination);
-                                storage.DeleteFile(request.DownloadLocation.ToString()); //Occassionally seem to get an extra file
+                                // The moved source is normally gone, and deleting a missing file throws.
+                                if (storage.FileExists(request.DownloadLocation.ToString()))
+                                {
+                                    storage.DeleteFile(request.DownloadLocation.ToString()); //Occassionally seem to get an extra file
+                                }
                                 if (download.BookFileId != 0)
                                 {
                                     BookFileInfo fileInfo = dc.BookFiles.Where(f => f.BookFileId == download.BookFileId).FirstOrDefault();
