@@ -146,6 +146,46 @@ namespace WP7Audiobook.Tests
         }
 
         [Fact]
+        public void TransfersAddedWhileTheScreenIsBusyAreListedOnce()
+        {
+            OpenDownloadPage();
+            var queue = Dispatcher.UIThread.Invoke(() => (DownloadQueue_Mango)((DownloadPage)PhoneHost.CurrentPage).dldPivot.PivotItemsAfterWeb["Background Queue"]);
+            Power.External = false;
+            var busy = new System.Threading.ManualResetEventSlim();
+            Dispatcher.UIThread.BeginInvoke(() => busy.Wait());
+            try
+            {
+                var book = new book { Title = "Busy", Author = "Reader", Files = new[] { new bookFilesFile { Name = "busy1.mp3", Source = Serve("bg/Busy/busy1.mp3", Mp3("Busy 1")) },
+                    new bookFilesFile { Name = "busy2.mp3", Source = Serve("bg/Busy/busy2.mp3", Mp3("Busy 2")) } } };
+                DownloadHelper.downloadBook(Dispatcher.UIThread, book, new Uri("http://files.test/feeds/Busy"), null).Wait();
+                // both transfers are added, and their rows saved, before the screen can list the first
+                Assert.True(System.Threading.SpinWait.SpinUntil(() => Rows().All(r => r.Status == DownloadStatus.InProgress) && BackgroundTransferService.Requests.Count() == 2, 10000));
+                System.Threading.Thread.Sleep(200);
+            }
+            finally
+            {
+                busy.Set();
+            }
+            Assert.True(PhoneHost.WaitUntil(() => queue.tbInfo.Text == "Downloads: 2 Queued: 2"));
+            Assert.Equal(2, Dispatcher.UIThread.Invoke(() => queue.TransferListBox.Items.Count));
+        }
+
+        [Fact]
+        public void QueuePivotLeftBehindNoLongerFollowsTheQueue()
+        {
+            OpenDownloadPage();
+            var left = Dispatcher.UIThread.Invoke(() => (DownloadQueue_Mango)((DownloadPage)PhoneHost.CurrentPage).dldPivot.PivotItemsAfterWeb["Background Queue"]);
+            Assert.True(PhoneHost.WaitUntil(() => left.tbInfo.Text == "Downloads: 0 Queued: 0"));
+            AppFixture.Library();
+            Power.External = false;
+            Queue("Left", new bookFilesFile { Name = "left.mp3", Source = Serve("bg/Left/left.mp3", Mp3("Left")) });
+
+            Assert.True(PhoneHost.WaitUntil(() => Rows().Single().Status == DownloadStatus.InProgress && BackgroundTransferService.Requests.Count() == 1));
+            Assert.Equal("Downloads: 0 Queued: 0", left.tbInfo.Text);
+            Assert.Equal(0, Dispatcher.UIThread.Invoke(() => left.TransferListBox.Items.Count));
+        }
+
+        [Fact]
         public void AtMostFiveTransfersAndOnlyFilesUnder100MBMayUseBattery()
         {
             Power.External = false;

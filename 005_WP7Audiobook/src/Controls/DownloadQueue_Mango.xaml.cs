@@ -36,15 +36,23 @@ namespace WP7Audiobook.Controls
             this.Loaded += new RoutedEventHandler(DownloadQueue_Mango_Loaded);
             this.Unloaded += new RoutedEventHandler(DownloadQueue_Mango_Unloaded);
 
-            // The static event holds a reference to this control and is never unsubscribed.
-            BookDataContext.TableChanged += new EventHandler<ChangedTableEventArgs>(Context_TableChanged);
-
             TransferListBox.ItemsSource = _requests;
 
         }
 
+        /// <summary>
+        /// The static event and the frame's navigation service would keep this control alive, so
+        /// both handlers are removed here; Loaded adds them again.
+        /// </summary>
         void DownloadQueue_Mango_Unloaded(object sender, RoutedEventArgs e)
         {
+            timer.Stop();
+            BookDataContext.TableChanged -= Context_TableChanged;
+            var page = Helpers.FindPage(this);
+            if (page != null)
+            {
+                page.NavigationService.Navigating -= NavigationService_Navigating;
+            }
         }
 
         void NavigationService_Navigating(object sender, NavigatingCancelEventArgs e)
@@ -66,7 +74,9 @@ namespace WP7Audiobook.Controls
 
         void DownloadQueue_Mango_Loaded(object sender, RoutedEventArgs e)
         {
+            BookDataContext.TableChanged += new EventHandler<ChangedTableEventArgs>(Context_TableChanged);
             ResetItemsList();
+            timer.Start();
 
             TransferListBox.DataContext = _requests;
 
@@ -113,6 +123,10 @@ namespace WP7Audiobook.Controls
                             sendToAdd.Add(new NewTransferRequest(tr));
 
 
+                            // A request queued for adding by an earlier reset is not listed yet,
+                            // so its handlers are removed first to subscribe them only once.
+                            tr.TransferProgressChanged -= tr_TransferProgressChanged;
+                            tr.TransferStatusChanged -= tr_TransferStatusChanged;
                             tr.TransferProgressChanged += new EventHandler<BackgroundTransferEventArgs>(tr_TransferProgressChanged);
                             tr.TransferStatusChanged += new EventHandler<BackgroundTransferEventArgs>(tr_TransferStatusChanged);
                         }
@@ -126,12 +140,15 @@ namespace WP7Audiobook.Controls
 
                     // The items are added on the dispatcher, after the lock has been released. Two
                     // quick resets can therefore both queue the same new request before either add
-                    // runs.
+                    // runs, so each add skips a request that is listed by then.
                     Dispatcher.BeginInvoke(() =>
                         {
                             foreach (var request in sendToAdd)
                             {
-                                _requests.Add(request);
+                                if (!_requests.Any((ntr) => ntr.Tag == request.Tag))
+                                {
+                                    _requests.Add(request);
+                                }
                             }
                         });
 
