@@ -244,6 +244,17 @@ namespace WP7Audiobook.Tests
             Assert.Equal("downloaded down/c.txt", Answer<string>(answers, () => client.getFile("c.txt", "", "down")));
             using (var reader = new StreamReader(store.OpenFile("down/c.txt", FileMode.Open)))
                 Assert.Equal("chapter one", reader.ReadToEnd());
+            // an upload and two downloads started before the first answer: each keeps its own path
+            File.WriteAllText(Path.Combine(own, "Books", "b.txt"), "chapter two");
+            client.putFile("a.txt", "up", "Books");
+            client.getFile("b.txt", "Books", "up");
+            Assert.Equal(new[] { "downloaded down/c.txt", "downloaded up/b.txt", "uploaded /Books/a.txt" },
+                new[] { Answer<string>(answers, () => client.getFile("c.txt", "", "down")), Answer<string>(answers, () => { }), Answer<string>(answers, () => { }) }.OrderBy(a => a));
+            using (var reader = new StreamReader(store.OpenFile("up/b.txt", FileMode.Open)))
+                Assert.Equal("chapter two", reader.ReadToEnd());
+            File.Delete(Path.Combine(own, "Books", "b.txt"));
+            using (var reader = new StreamReader(store.OpenFile("down/c.txt", FileMode.Open)))
+                Assert.Equal("chapter one", reader.ReadToEnd());
             Assert.Equal("/c.txt", Answer<DropBoxItem>(answers, () => client.Delete("c.txt")).Path);
             Assert.False(File.Exists(Path.Combine(own, "c.txt")));
 

@@ -37,7 +37,6 @@ namespace BoxFiles
         /// request started.
         /// </summary>
         private Boolean gotError;
-        private string destination = "";
 
         public DropBoxClient(string API_KEY, string API_SECRET)
         {
@@ -104,7 +103,7 @@ namespace BoxFiles
                 {
                     if (response.StatusDescription.CompareTo("") != 0)
                         DropBoxError(response.StatusDescription);
-                    else if (response.InnerException.Message.CompareTo("") != 0)
+                    else if (response.InnerException != null && response.InnerException.Message.CompareTo("") != 0)
                         DropBoxError(response.InnerException.Message);
                         else
                             DropBoxError("There was an error trying to communicate with the dropbox server. Please retry!");
@@ -198,7 +197,7 @@ namespace BoxFiles
                 {
                     if (response.StatusDescription.CompareTo("")!=0)
                         DropBoxError(response.StatusDescription);
-                    else if (response.InnerException.Message.CompareTo("") != 0)
+                    else if (response.InnerException != null && response.InnerException.Message.CompareTo("") != 0)
                         DropBoxError(response.InnerException.Message);
                     else
                         DropBoxError("There was an error trying to communicate with the dropbox server. Please retry!");
@@ -275,7 +274,7 @@ namespace BoxFiles
                 {
                     if (response.StatusDescription.CompareTo("") != 0)
                         DropBoxError(response.StatusDescription);
-                    else if (response.InnerException.Message.CompareTo("") != 0)
+                    else if (response.InnerException != null && response.InnerException.Message.CompareTo("") != 0)
                         DropBoxError(response.InnerException.Message);
                     else
                         DropBoxError("There was an error trying to communicate with the dropbox server. Please retry!");
@@ -330,7 +329,7 @@ namespace BoxFiles
                 {
                     if (response.StatusDescription.CompareTo("") != 0)
                         DropBoxError(response.StatusDescription);
-                    else if (response.InnerException.Message.CompareTo("") != 0)
+                    else if (response.InnerException != null && response.InnerException.Message.CompareTo("") != 0)
                         DropBoxError(response.InnerException.Message);
                     else
                         DropBoxError("There was an error trying to communicate with the dropbox server. Please retry!");
@@ -360,10 +359,9 @@ namespace BoxFiles
             sourcePath = sourcePath + "/" + fileName;
             if (!sourcePath.StartsWith("/"))
                 sourcePath = "/" + sourcePath;
-            // The local target is kept in a field that getFileCallback reads later. A second
-            // getFile or putFile started before the first completes overwrites it, so the first
-            // callback would use the second path.
-            destination = destinationPath + "/" + fileName;
+            // The local target travels with this request to getFileCallback, so a second getFile
+            // or putFile started before the first completes does not change it.
+            string destination = destinationPath + "/" + fileName;
             if (login == null)
             {
                 if (DropBoxError != null)
@@ -386,11 +384,12 @@ namespace BoxFiles
                 ParameterHandling = OAuthParameterHandling.HttpAuthorizationHeader
             };
             RestRequest request = new RestRequest { Path = "files/dropbox" + sourcePath, VersionPath = "0", Credentials = credentials };
-            restClient.BeginRequest(request, new RestCallback(getFileCallback));
+            restClient.BeginRequest(request, new RestCallback((req, resp, state) => getFileCallback(req, resp, destination)));
         }
 
         private void getFileCallback(RestRequest request, RestResponse response, object userState)
         {
+            string destination = (string)userState;
             if (response.StatusCode == System.Net.HttpStatusCode.OK)
             {
                 IsolatedStorageFile store = IsolatedStorageFile.GetUserStoreForApplication();
@@ -413,7 +412,7 @@ namespace BoxFiles
                 {
                     if (response.StatusDescription.CompareTo("") != 0)
                         DropBoxError(response.StatusDescription);
-                    else if (response.InnerException.Message.CompareTo("") != 0)
+                    else if (response.InnerException != null && response.InnerException.Message.CompareTo("") != 0)
                         DropBoxError(response.InnerException.Message);
                     else
                         DropBoxError("There was an error trying to communicate with the dropbox server. Please retry!");
@@ -426,9 +425,8 @@ namespace BoxFiles
         {
             if (!destinationFolder.StartsWith("/"))
                 destinationFolder = "/" + destinationFolder;
-            // Shares the destination field with getFile. FileUploaded reports whatever value the
-            // field holds when the response arrives.
-            destination = destinationFolder + "/" + fileName;
+            // As in getFile, the path FileUploaded reports travels with this request.
+            string destination = destinationFolder + "/" + fileName;
             if (login == null)
             {
                 if (DropBoxError != null)
@@ -455,7 +453,7 @@ namespace BoxFiles
             // its field name.
             request.AddFile(fileName, fileName, sourceFolder + "/" + fileName);
             request.AddParameter("file", fileName);
-            restClient.BeginRequest(request, new RestCallback(putFileCallback));
+            restClient.BeginRequest(request, new RestCallback((req, resp, state) => putFileCallback(req, resp, destination)));
         }
 
         private void putFileCallback(RestRequest request, RestResponse response, object userState)
@@ -464,7 +462,7 @@ namespace BoxFiles
             {
                
                 if (FileUploaded != null)
-                    FileUploaded(destination);
+                    FileUploaded((string)userState);
             }
             else
             {
@@ -472,7 +470,7 @@ namespace BoxFiles
                 {
                     if (response.StatusDescription.CompareTo("") != 0)
                         DropBoxError(response.StatusDescription);
-                    else if (response.InnerException.Message.CompareTo("") != 0)
+                    else if (response.InnerException != null && response.InnerException.Message.CompareTo("") != 0)
                         DropBoxError(response.InnerException.Message);
                     else
                         DropBoxError("There was an error trying to communicate with the dropbox server. Please retry!");
@@ -526,7 +524,7 @@ namespace BoxFiles
                 {
                     if (response.StatusDescription.CompareTo("") != 0)
                         DropBoxError(response.StatusDescription);
-                    else if (response.InnerException.Message.CompareTo("") != 0)
+                    else if (response.InnerException != null && response.InnerException.Message.CompareTo("") != 0)
                         DropBoxError(response.InnerException.Message);
                     else
                         DropBoxError("There was an error trying to communicate with the dropbox server. Please retry!");
@@ -649,7 +647,7 @@ namespace BoxFiles
                 {
                      if (response.StatusDescription.CompareTo("") != 0)
                         DropBoxError(response.StatusDescription);
-                    else if (response.InnerException.Message.CompareTo("") != 0)
+                    else if (response.InnerException != null && response.InnerException.Message.CompareTo("") != 0)
                         DropBoxError(response.InnerException.Message);
                     else
                         DropBoxError("There was an error trying to communicate with the dropbox server. Please retry!");
@@ -724,7 +722,7 @@ namespace BoxFiles
                 {
                     if (response.StatusDescription.CompareTo("") != 0)
                         DropBoxError(response.StatusDescription);
-                    else if (response.InnerException.Message.CompareTo("") != 0)
+                    else if (response.InnerException != null && response.InnerException.Message.CompareTo("") != 0)
                         DropBoxError(response.InnerException.Message);
                     else
                         DropBoxError("There was an error trying to communicate with the dropbox server. Please retry!");
@@ -781,7 +779,7 @@ namespace BoxFiles
                 {
                     if (response.StatusDescription.CompareTo("") != 0)
                         DropBoxError(response.StatusDescription);
-                    else if (response.InnerException.Message.CompareTo("") != 0)
+                    else if (response.InnerException != null && response.InnerException.Message.CompareTo("") != 0)
                         DropBoxError(response.InnerException.Message);
                     else
                         DropBoxError("There was an error trying to communicate with the dropbox server. Please retry!");
@@ -852,7 +850,7 @@ namespace BoxFiles
                 {
                     if (response.StatusDescription.CompareTo("") != 0)
                         DropBoxError(response.StatusDescription);
-                    else if (response.InnerException.Message.CompareTo("") != 0)
+                    else if (response.InnerException != null && response.InnerException.Message.CompareTo("") != 0)
                         DropBoxError(response.InnerException.Message);
                     else
                         DropBoxError("There was an error trying to communicate with the dropbox server. Please retry!");
