@@ -1,4 +1,6 @@
 using System;
+using System.Data.Linq;
+using System.Data.Linq.Mapping;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -24,12 +26,22 @@ namespace WP7Audiobook.Tests
         public readonly bool NoBooksShown;
         /// <summary>The replacement server, on a folder of its own, that every request of the run goes to.</summary>
         public readonly Server Server = Server.Start(Directory.CreateTempSubdirectory("wp7-served-").FullName);
+        /// <summary>The settings row and the download rows of the older version's database as the start upgraded them.</summary>
+        public readonly AppSettings_New UpgradedSettings;
+        public readonly Download[] UpgradedDownloads;
 
         public AppFixture()
         {
             Environment.SetEnvironmentVariable("http_proxy", Server.Url.ToString());
             WebRequest.DefaultWebProxy = new WebProxy(Server.Url);
             Storage.Root = Root;
+            using (var old = new Version15.OldBooks())
+            {
+                old.CreateDatabase();
+                old.Settings.InsertOnSubmit(new Version15.AppSettings_New { SkipLength = 5 });
+                old.Downloads.InsertOnSubmit(new Version15.Download { Uri = "http://books.test/Old/part1.mp3", Destination = "Old/part1.mp3", BookId = 1, BookFileId = 1 });
+                old.SubmitChanges();
+            }
             File.WriteAllText(Path.Combine(Root, "temp.bin"), "x");
             File.WriteAllText(Path.Combine(Root, "temp.queue1"), "x");
             File.WriteAllText(Path.Combine(Root, "notes.txt"), "x");
@@ -41,6 +53,13 @@ namespace WP7Audiobook.Tests
 
             DownloadSettings.Current.LastUrl = SavedUrl;
             var settings = BookDataContext.ActiveSettings;
+            using (var db = new BookDataContext())
+            {
+                UpgradedSettings = db.Settings.Single();
+                UpgradedDownloads = db.Downloads.ToArray();
+                db.Downloads.DeleteAllOnSubmit(UpgradedDownloads);
+                db.SubmitChanges();
+            }
             settings.DownloadSettingsXml = DownloadSettings.Current.GetXmlString();
             DownloadSettings.Current.LastUrl = null;
             settings.DownloadsPaused = true;
@@ -130,5 +149,43 @@ namespace WP7Audiobook.Tests
     [CollectionDefinition("app")]
     public class AppCollection : ICollectionFixture<AppFixture>
     {
+    }
+
+    namespace Version15
+    {
+        /// <summary>The database of version 1.5 (schema version 0): settings and downloads without the columns added since.</summary>
+        class OldBooks : DataContext
+        {
+            public OldBooks() : base("Data Source=isostore:/Books.sdf") { }
+            public Table<AppSettings_New> Settings;
+            public Table<BookInfo> Books;
+            public Table<BookFileInfo> BookFiles;
+            public Table<Download> Downloads;
+        }
+
+        class AppSettings_New
+        {
+            [Column(IsDbGenerated = true, CanBeNull = false, IsPrimaryKey = true)] public int SettingsId { get; set; }
+            [Column(IsPrimaryKey = true, CanBeNull = false)] public int LocalDownloadSettingsId { get; set; }
+            [Column(CanBeNull = false)] public int SkipLength { get; set; }
+            [Column(CanBeNull = false)] public int BookToPlay { get; set; }
+            [Column(CanBeNull = false)] public bool DownloadsPaused { get; set; }
+            [Column(CanBeNull = false)] public bool HideMediaControls { get; set; }
+            [Column(CanBeNull = false)] public bool DisableExitPrompt { get; set; }
+            [Column(CanBeNull = false)] public bool DebugIsTrial { get; set; }
+            [Column(CanBeNull = false)] public bool DebugMode { get; set; }
+            [Column(CanBeNull = false)] public bool ScreenLocked { get; set; }
+            [Column] public string DownloadSettingsXml { get; set; }
+        }
+
+        class Download
+        {
+            [Column(IsDbGenerated = true, CanBeNull = false, IsPrimaryKey = true)] public int DownloadId { get; set; }
+            [Column(CanBeNull = false)] public string Uri { get; set; }
+            [Column(CanBeNull = false)] public string Destination { get; set; }
+            [Column(CanBeNull = false)] public DownloadStatus Status { get; set; }
+            [Column(CanBeNull = false)] public int BookFileId { get; set; }
+            [Column(CanBeNull = false)] public int BookId { get; set; }
+        }
     }
 }

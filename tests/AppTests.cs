@@ -50,6 +50,11 @@ namespace WP7Audiobook.Tests
             Assert.Equal(AppFixture.SavedUrl, DownloadSettings.Current.LastUrl);
             Assert.False(DownloadManager.Manager.Active);
             Assert.NotEqual("0", AppBase.Instance.phoneId);
+            // the older version's database: its settings and queued download read with the columns added since
+            Assert.Equal(5, app.UpgradedSettings.SkipLength);
+            Assert.Equal(7, app.UpgradedSettings.SkipBackDuration);
+            Assert.False(app.UpgradedSettings.HideMediaPageTitle);
+            Assert.Equal(("Old/part1.mp3", 0L), (app.UpgradedDownloads.Single().Destination, app.UpgradedDownloads.Single().Size));
 
             PhoneHost.Deactivate();
             Assert.True(BookDataContext.ActiveSettings.ScreenLocked);

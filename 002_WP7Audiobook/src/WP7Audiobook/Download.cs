@@ -91,14 +91,14 @@ namespace WP7Audiobook
         }
 
         /// <summary>
-        /// The column allows null but the property is a non-nullable long, so a null read from the
-        /// database cannot be held here; 0 is the default for a size not yet known.
+        /// 0 is the default for a size not yet known; rows that exist when the upgrade adds the
+        /// column get it too, as the property is a non-nullable long.
         /// </summary>
         private long _size = 0;
         /// <summary>
         /// The size of the file (bytes).
         /// </summary>
-        [Column(CanBeNull = true)]
+        [Column(DbType = "BIGINT NOT NULL DEFAULT 0", CanBeNull = false)]
         public long Size
         {
             get { return _size; }

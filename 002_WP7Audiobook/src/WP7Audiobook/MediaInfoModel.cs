@@ -63,12 +63,8 @@ namespace WP7Audiobook
                         du2.AddColumn<AppSettings_New>("HideMediaPageTitle");
                     }
                     catch { }
-                    AppSettings_New s = db.Settings.FirstOrDefault();
-                    if (s != null)
-                        s.HideMediaPageTitle = false;
-                    db.SubmitChanges();
                 }
-                if (ver == 3) //Updating database from 1.6 to 1.6.1
+                if (ver <= 3) //Updating database from 1.6 to 1.6.1
                 {
                     try
                     {
@@ -81,7 +77,8 @@ namespace WP7Audiobook
 
 
                 // Versions 0 to 4 all get these columns, and existing settings get a skip back of
-                // 7.
+                // 7 (and from version 0 a shown media page title). Settings are read only here, once
+                // every column they map exists.
                 if (ver <=4 ) //Updating database from 1.6.2 to 1.7
                 {
                     try
@@ -94,6 +91,8 @@ namespace WP7Audiobook
                     AppSettings_New s = db.Settings.FirstOrDefault();
                     if (s != null)
                         s.SkipBackDuration = 7;
+                    if (s != null && ver == 0)
+                        s.HideMediaPageTitle = false;
                     db.SubmitChanges();
                 }
                 

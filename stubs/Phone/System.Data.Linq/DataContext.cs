@@ -2,17 +2,20 @@
 // file named by "Data Source=isostore:/..." is one JSON document: schema version and, per table
 // ([Table] class name), its columns, next identity and rows (column name -> value). Each DataContext
 // materialises its own entities from the rows (one object per key), queries run as LINQ to Objects
-// over them, and SubmitChanges writes the whole file anew (temporary file, then move).
+// over them, and SubmitChanges writes the whole file anew (temporary file, then move). As in SQL CE,
+// a query or change fails while the table lacks a column the class maps.
 using System.Collections;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Data.Linq.Mapping;
+using System.Globalization;
 using System.IO;
 using System.IO.IsolatedStorage;
 using System.Linq;
 using System.Linq.Expressions;
 using System.Reflection;
 using System.Text.Json;
+using System.Text.RegularExpressions;
 
 namespace System.Data.Linq
 {
@@ -268,7 +271,7 @@ namespace System.Data.Linq
                 return Read().Version;
         }
 
-        /// <summary>DatabaseSchemaUpdater.Execute: adds the columns (null in existing rows), stamps the version.</summary>
+        /// <summary>DatabaseSchemaUpdater.Execute: adds the columns (in existing rows null, or a NOT NULL column's DEFAULT), stamps the version.</summary>
         internal void UpdateSchema(int version, IEnumerable<KeyValuePair<Type, string>> columns)
         {
             lock (fileGate)
@@ -276,12 +279,16 @@ namespace System.Data.Linq
                 Database db = Read();
                 foreach (KeyValuePair<Type, string> column in columns)
                 {
-                    DatabaseTable table = TableOf(db, column.Key);
+                    DatabaseTable table = TableOf(db, column.Key, false);
                     if (table.Columns.Contains(column.Value))
                         throw new InvalidOperationException("The column name " + column.Value + " already exists in table " + column.Key.Name + ".");
                     table.Columns.Add(column.Value);
+                    Column added = Map(column.Key).First(c => c.Name == column.Value);
+                    Match fallback = Regex.Match(added.Attribute.DbType ?? "", @"\bDEFAULT\s+(\S+)", RegexOptions.IgnoreCase);
+                    Type type = Nullable.GetUnderlyingType(added.Property.PropertyType) ?? added.Property.PropertyType;
+                    object value = added.NotNull && fallback.Success ? Convert.ChangeType(fallback.Groups[1].Value, type, CultureInfo.InvariantCulture) : null;
                     foreach (Dictionary<string, JsonElement> row in table.Rows)
-                        row[column.Value] = JsonSerializer.SerializeToElement<object>(null);
+                        row[column.Value] = JsonSerializer.SerializeToElement<object>(value);
                 }
                 db.Version = version;
                 Write(db);
@@ -357,11 +364,14 @@ namespace System.Data.Linq
             return row;
         }
 
-        private static DatabaseTable TableOf(Database db, Type type)
+        private static DatabaseTable TableOf(Database db, Type type, bool mapped = true)
         {
             DatabaseTable table;
             if (!db.Tables.TryGetValue(type.Name, out table))
                 throw new InvalidOperationException("The table " + type.Name + " does not exist in the database.");
+            Column missing = mapped ? Map(type).FirstOrDefault(c => !table.Columns.Contains(c.Name)) : null;
+            if (missing != null)
+                throw new InvalidOperationException("The column name is not valid. [ Node name (if any) = t0,Column name = " + missing.Name + " ]");
             return table;
         }
 
