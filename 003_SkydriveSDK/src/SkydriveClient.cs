@@ -70,14 +70,13 @@ namespace SkydriveSDK
 
         public Task<List<LiveFileObject>> GetFolder(string id)
         {
-            // The push happens before the check, so a rejected id still sits on the stack and GoUp
-            // will later pop it.
-            folders.Push(new SkydriveHistory(id, id));
             // Only ids starting with "folder" and the root "me/skydrive" are accepted.
             if (!id.StartsWith("folder") && id != "me/skydrive")
             {
                 throw new ArgumentException("id not a folder");
             }
+            // Pushed after the check, so a rejected id never sits on the stack for GoUp to pop.
+            folders.Push(new SkydriveHistory(id, id));
            
             LiveConnectClient client = new LiveConnectClient(_session);
 

@@ -97,6 +97,12 @@ namespace MangoAudiobookPlayback
 
         public static void PausePlaybackAndShutdown()
         {
+            // Already paused: no state change follows, so the player is closed now.
+            if (BackgroundAudioPlayer.Instance.PlayerState == PlayState.Paused)
+            {
+                BackgroundAudioPlayer.Instance.Close();
+                return;
+            }
             // The handler closes the player once the pause has taken effect, so closing waits for
             // the Paused state instead of racing the Pause call.
             BackgroundAudioPlayer.Instance.PlayStateChanged += new EventHandler(Instance_PlayStateChanged);
