@@ -42,6 +42,12 @@ namespace Servers
         /// <summary>Whether files answer byte ranges (true); false makes a server that ignores Range.</summary>
         public static bool Ranges { get; set; } = true;
 
+        /// <summary>
+        /// Set by a test: the file whose path ends with File is sent whole (no ranges) but held after
+        /// At bytes until Go completes: true sends the rest, false drops the connection.
+        /// </summary>
+        public static (string File, int At, TaskCompletionSource<bool> Go)? Stall { get; set; }
+
         /// <summary>Starts serving the folder on the port (0: a free one).</summary>
         public static Server Start(string folder, int port = 0)
         {
@@ -74,7 +80,25 @@ namespace Servers
                 context.Response.StatusCode = StatusCodes.Status404NotFound;
                 return Task.CompletedTask;
             }
+            var stall = Stall;
+            if (stall != null && path.EndsWith(stall.Value.File))
+                return SendStalled(context, path, stall.Value.At, stall.Value.Go.Task);
             return Results.File(path, ContentType(path), enableRangeProcessing: Ranges).ExecuteAsync(context);
+        }
+
+        static async Task SendStalled(HttpContext context, string path, int at, Task<bool> go)
+        {
+            byte[] data = File.ReadAllBytes(path);
+            context.Response.ContentLength = data.Length;
+            if (at > 0)
+            {
+                await context.Response.Body.WriteAsync(data.AsMemory(0, at));
+                await context.Response.Body.FlushAsync();
+            }
+            if (await go)
+                await context.Response.Body.WriteAsync(data.AsMemory(at));
+            else
+                context.Abort();
         }
 
         internal static string ContentType(string path)
