@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Text;
+using System.Threading.Tasks;
 using System.Windows.Threading;
 using AudiobookHelper.BookSchema;
 using Microsoft.Phone.BackgroundTransfer;
@@ -31,6 +32,8 @@ namespace WP7Audiobook.Tests
         {
             Power.External = true;
             Server.Ranges = true;
+            Server.Stall?.Go.TrySetResult(true);
+            Server.Stall = null;
             Dispatcher.UIThread.Invoke(() =>
             {
                 DownloadManager.Manager.Stop();
@@ -115,6 +118,19 @@ namespace WP7Audiobook.Tests
         static bool Landed(DownloadQueueItem item)
         {
             return !DownloadSettings.Instance.QueueItems.Contains(item);
+        }
+
+        static byte[] Copy(Stream stream)
+        {
+            var copy = new MemoryStream();
+            stream.CopyTo(copy);
+            stream.Close();
+            return copy.ToArray();
+        }
+
+        static void StartManager()
+        {
+            Dispatcher.UIThread.Invoke(() => DownloadManager.Manager.Start());
         }
 
         [Fact]
@@ -281,7 +297,11 @@ namespace WP7Audiobook.Tests
             byte[] held = Enumerable.Repeat((byte)0x55, 3000).ToArray();
             File.Delete(Path.Combine(app.Root, "temp.queue"));
             File.WriteAllBytes(Path.Combine(app.Root, "temp.queue"), held);
-            File.WriteAllBytes(Path.Combine(temp, "partialinfo.txt"), BitConverter.GetBytes((long)data.Length));
+            using (var record = new BinaryWriter(File.Create(Path.Combine(temp, "partialinfo.txt"))))
+            {
+                record.Write((long)data.Length);
+                record.Write(source);
+            }
 
             byte[] landed = null;
             var downloader = new FileDownloader_Resuming(new DownloadQueueItem(source) { Destination = "/Kept/kept1.mp3" }, PhoneHost.CurrentPage);
@@ -296,6 +316,129 @@ namespace WP7Audiobook.Tests
 
             Assert.True(PhoneHost.WaitUntil(() => landed != null));
             Assert.Equal(held.Take(2048).Concat(data.Skip(2048)).ToArray(), landed);
+        }
+
+        [Fact]
+        public void ResumingDownloaderDoesNotResumeAnotherItemsPart()
+        {
+            byte[] old = Mp3("Old", 12), data = Mp3("New", 12);
+            string temp = Path.Combine(app.Root, "temp.queue");
+            File.Delete(temp);
+            var go = new TaskCompletionSource<bool>();
+            Server.Stall = ("old1.mp3", 3000, go);
+            var aborted = new FileDownloader_Resuming(new DownloadQueueItem(Serve("fg/Old/old1.mp3", old)) { Destination = "/Old/old1.mp3" }, PhoneHost.CurrentPage);
+            aborted.startDownload();
+            Assert.True(PhoneHost.WaitUntil(() => File.Exists(temp) && new FileInfo(temp).Length >= 3000));
+            aborted.Abort();
+            go.SetResult(true);
+            Assert.True(PhoneHost.WaitUntil(() => aborted.Item.Status == "Stopped"));
+
+            byte[] landed = null;
+            var downloader = new FileDownloader_Resuming(new DownloadQueueItem(Serve("fg/New/new1.mp3", data)) { Destination = "/New/new1.mp3" }, PhoneHost.CurrentPage);
+            downloader.DownloadCompleted += (s, e) => landed = Copy(e.Stream);
+            downloader.startDownload();
+            Assert.True(PhoneHost.WaitUntil(() => landed != null));
+            Assert.Equal(data, landed);
+        }
+
+        [Fact]
+        public void AddressThatCannotBeFetchedFailsTheItem()
+        {
+            var item = Part("Far", "far1.mp3", "ftp://files.test/fg/Far/far1.mp3");
+            StartManager();
+            var resuming = new FileDownloader_Resuming(new DownloadQueueItem(item.Source) { Destination = item.Destination }, PhoneHost.CurrentPage);
+            resuming.startDownload();
+            Assert.True(PhoneHost.WaitUntil(() => item.Error && resuming.Item.Error));
+        }
+
+        [Fact]
+        public void SizeCheckOfALargeFileDownloadsIt()
+        {
+            byte[] data = Mp3("Size", 6000), landed = null;
+            var downloader = new FileDownloader(new DownloadQueueItem(Serve("fg/Size/size1.mp3", data)) { Destination = "/Size/size1.mp3" }, PhoneHost.CurrentPage);
+            downloader.DownloadCompleted += (s, e) => landed = Copy(e.Stream);
+            downloader.GetSize();
+            Assert.True(PhoneHost.WaitUntil(() => landed != null));
+            Assert.Equal(data, landed);
+        }
+
+        [Fact]
+        public void StalledReplyTimesOutInBothDownloaders()
+        {
+            string source = Serve("fg/Slow/slow1.mp3", Mp3("Slow", 100));
+            var item = Part("Slow", "slow1.mp3", source);
+            var resuming = new FileDownloader_Resuming(new DownloadQueueItem(source) { Destination = "/Slow/slow1.mp3" }, PhoneHost.CurrentPage);
+            foreach (var (queued, start) in new (DownloadQueueItem, Action)[] { (item, StartManager), (resuming.Item, resuming.startDownload) })
+            {
+                var go = new TaskCompletionSource<bool>();
+                Server.Stall = ("slow1.mp3", 3000, go);
+                int shown = PhoneHost.Messages.Count;
+                start();
+                Assert.True(PhoneHost.WaitUntil(() => queued.Error && PhoneHost.Messages.Skip(shown).Contains("Timeout occured"), 15000));
+                go.SetResult(true);
+                Assert.True(PhoneHost.WaitUntil(() => queued.Status == "Stopped"));
+            }
+        }
+
+        [Fact]
+        public void ReplyCutShortFailsTheItemAndTheNextOneLands()
+        {
+            var go = new TaskCompletionSource<bool>();
+            Server.Stall = ("short1.mp3", 3000, go);
+            var item = Part("Short", "short1.mp3", Serve("fg/Short/short1.mp3", Mp3("Short", 100)));
+            byte[] data = Mp3("Later");
+            var next = Part("Later", "later1.mp3", Serve("fg/Later/later1.mp3", data));
+            StartManager();
+            Assert.True(PhoneHost.WaitUntil(() => item.Status.StartsWith("Downloading: ")));
+            go.SetResult(false);
+
+            Assert.True(PhoneHost.WaitUntil(() => Landed(next)));
+            Assert.True(item.Error);
+            Assert.False(Landed(item));
+            Assert.Equal(data, Stored("Later/later1.mp3"));
+        }
+
+        [Fact]
+        public void ItemDeletedBeforeItsReplyFailsLetsTheNextOneLand()
+        {
+            var go = new TaskCompletionSource<bool>();
+            Server.Stall = ("cut1.mp3", 0, go);
+            var item = Part("Cut", "cut1.mp3", Serve("fg/Cut/cut1.mp3", Mp3("Cut")));
+            AppFixture.Library();
+            var button = User.Find<System.Windows.Controls.Button>(PhoneHost.CurrentPage, b => b.DataContext is BookInfo && ((BookInfo)b.DataContext).Name == "Cut").Single();
+            var delete = User.Hold(button).Items.OfType<Microsoft.Phone.Controls.MenuItem>().Single(m => (string)m.Header == "delete");
+            StartManager();
+            User.Click(delete);
+            Assert.True(PhoneHost.WaitUntil(() => PhoneHost.Messages.LastOrDefault() == "Removed!" && Landed(item)));
+
+            byte[] data = Mp3("Then");
+            var next = Part("Then", "then1.mp3", Serve("fg/Then/then1.mp3", data));
+            go.SetResult(false);
+            Assert.True(PhoneHost.WaitUntil(() => Landed(next)));
+            Assert.Equal(data, Stored("Then/then1.mp3"));
+        }
+
+        [Fact]
+        public void ResumedItemGoneFromTheServerFailsAndKeepsTheCopyAtItsDestination()
+        {
+            string source = "http://files.test/fg/Missing/missing1.mp3";
+            string temp = Path.Combine(app.Root, "temp.download");
+            Directory.CreateDirectory(temp);
+            File.WriteAllLines(Path.Combine(temp, "partialinfo.txt"), new[] { source, "2500000", "3" });
+            Directory.CreateDirectory(Path.Combine(app.Root, "Missing"));
+            File.WriteAllText(Path.Combine(app.Root, "Missing", "missing1.mp3"), "old copy");
+            var item = Part("Missing", "missing1.mp3", source);
+            StartManager();
+            Assert.True(PhoneHost.WaitUntil(() => item.Error));
+            Assert.Equal("old copy", File.ReadAllText(Path.Combine(app.Root, "Missing", "missing1.mp3")));
+
+            DownloadCompletedEventArgs failed = null;
+            var resuming = new FileDownloader_Resuming(new DownloadQueueItem(source) { Destination = item.Destination }, PhoneHost.CurrentPage);
+            resuming.DownloadCompleted += (s, e) => failed = e;
+            resuming.startDownload();
+            Assert.True(PhoneHost.WaitUntil(() => failed != null));
+            Assert.Null(failed.Stream);
+            Assert.Equal("old copy", File.ReadAllText(Path.Combine(app.Root, "Missing", "missing1.mp3")));
         }
     }
 }

@@ -49,8 +49,8 @@ namespace WelbeNex.WP7.Downloads
             if (handler != null)
             {
                 // The sender is the queue item, which is null when no queued item has the
-                // completed source.
-                handler(dqi, new DownloadCompletedEventArgs(Source, Path, Name, Stream, dqi.Tag));
+                // completed source; the tag is then null too.
+                handler(dqi, new DownloadCompletedEventArgs(Source, Path, Name, Stream, dqi == null ? null : dqi.Tag));
             }
         }
         #endregion

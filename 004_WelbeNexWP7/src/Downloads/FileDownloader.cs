@@ -85,7 +85,7 @@ namespace WelbeNex.WP7.Downloads
         #endregion
         #region Publics
 
-        public long DownloadSize { get { return _downloadSize; } set { setValue("Size",value,ref _downloadSize); } }
+        public long DownloadSize { get { return _downloadSize; } set { setValue("DownloadSize",value,ref _downloadSize); } }
         public double CurrentProgress { get { return _currentProgress; } set { setValue("CurrentProgress", value, ref _currentProgress); } }
         public DownloadQueueItem Item { get; private set; }
         public event EventHandler<DownloadMessageEventArgs> DownloadMessage;
@@ -139,7 +139,10 @@ namespace WelbeNex.WP7.Downloads
             {
                 HttpWebRequest req = asyncRes.AsyncState as HttpWebRequest;
                 HttpWebResponse res = req.EndGetResponse(asyncRes) as HttpWebResponse;
-                handlePartialResponse(res);
+                if (handlePartialResponse(res) == PartialCallbackResults.NotPartial)
+                {
+                    throw new WebException("The server sent the whole file for a chunk");
+                }
             }
             catch (Exception ex)
             {
@@ -154,6 +157,8 @@ namespace WelbeNex.WP7.Downloads
                 }
                 this.OnDownloadMessage("EX:" + ex);
                 clearChunkDir();
+                // The chunks are gone, so the download starts over rather than resuming.
+                alreadyStarted = false;
                 startFullDownload();
             }
         }
@@ -300,6 +305,7 @@ namespace WelbeNex.WP7.Downloads
                 }
             }
             //Abort the process
+            responseStream.Close();
             if (_stream != null)
             {
                 _stream.Dispose();
@@ -316,8 +322,9 @@ namespace WelbeNex.WP7.Downloads
             
         }
         /// <summary>
-        /// Files larger than one chunk go through checkForChunkedDownload. Smaller files, or
-        /// replies with no parsable Content-Length, are fetched with startFullDownload.
+        /// Files larger than one chunk go through checkForChunkedDownload, which resumes them when a
+        /// resume record matches. Other files, or replies with no parsable Content-Length, are
+        /// fetched with startFullDownload.
         /// </summary>
         private void GetSizeCallback(IAsyncResult asyncRes)
         {
@@ -333,8 +340,10 @@ namespace WelbeNex.WP7.Downloads
                     {
                         //We are better off using chunk Size. 
                         //Try Partial download
-                        checkForChunkedDownload();
-                        return;
+                        if (checkForChunkedDownload())
+                        {
+                            return;
+                        }
                     }
                     this.startFullDownload();
                 }
@@ -456,15 +465,15 @@ namespace WelbeNex.WP7.Downloads
             {
                 return;
             }
-            string url = await getActualUriAsync(Item.Source);
-            HttpWebRequest req = HttpWebRequest.CreateHttp(url);
-            req.AllowReadStreamBuffering = false;
-            // Every download first asks for only the first chunk. A server that honours Range
-            // sends the reply down the chunked path; one that ignores it sends the whole body,
-            // which is read below.
-            req.Headers["Range"] = string.Format("bytes={0}-{1}", 0, FileDownloaderHelper.ChunkSize - 1);
             try
             {
+                string url = await getActualUriAsync(Item.Source);
+                HttpWebRequest req = HttpWebRequest.CreateHttp(url);
+                req.AllowReadStreamBuffering = false;
+                // Every download first asks for only the first chunk. A server that honours Range
+                // sends the reply down the chunked path; one that ignores it sends the whole body,
+                // which is read below.
+                req.Headers["Range"] = string.Format("bytes={0}-{1}", 0, FileDownloaderHelper.ChunkSize - 1);
                 // The temp file is recreated empty, so a whole-file download never appends to
                 // leftovers.
                 if (iso.FileExists(FileDownloaderHelper.TempFileName))
@@ -514,6 +523,7 @@ namespace WelbeNex.WP7.Downloads
                 BackgroundWorker monitorBW = new BackgroundWorker();
                 monitorBW.WorkerSupportsCancellation = true;
                 monitorBW.DoWork += monitorBW_DoWork;
+                monitorBW.RunWorkerAsync();
                 while (!IsAborted && bytesRead > 0)
                 {
                     // Reset before each read and Set after it. monitorBW_DoWork treats 5 seconds
@@ -529,6 +539,7 @@ namespace WelbeNex.WP7.Downloads
                     _monitorEvent.Set();
                 }
                 this.downloadInProgress = false;
+                responseStream.Close();
                 if (!IsAborted)
                 {
                     // Completion is reported only when at least Content-Length bytes arrived.
@@ -565,6 +576,11 @@ namespace WelbeNex.WP7.Downloads
                         this.OnDownloadCompleted(new Uri(Item.Source), dir, name, destStream);
                         updateStatus("Done finalizing", 0);
                     }
+                    else
+                    {
+                        // A reply that ended early fails like a broken connection.
+                        throw new IOException("File was the wrong size after download");
+                    }
                 }
                 else
                 {
@@ -576,14 +592,14 @@ namespace WelbeNex.WP7.Downloads
                  
                 }
             }
-            catch(WebException wEx)
+            catch(Exception wEx)
             {
                 updateStatus("Error",0,true);
 
-                string dir;
-                // On a web error, completion is still raised, with a null stream, so listeners can
-                // end the item.
-                this.OnDownloadCompleted(new Uri(Item.Source), getPathForItem(out dir), name, null);
+                // On an error, completion is still raised, with a null stream and the item's
+                // folder, so listeners can end the item; a file already at the destination stays.
+                string dir = Item.Destination.Substring(0, Item.Destination.LastIndexOf('/'));
+                this.OnDownloadCompleted(new Uri(Item.Source), dir, name, null);
                 this.OnDownloadMessage("Web Exception:" + wEx.Message);
                 if(this._stream!=null)
                 {
@@ -626,7 +642,7 @@ namespace WelbeNex.WP7.Downloads
         void monitorBW_DoWork(object sender, DoWorkEventArgs e)
         {
             new TargetInvocationException(new Exception());
-            while (downloadInProgress)
+            while (downloadInProgress && !IsAborted)
             {
                 bool valVal = _monitorEvent.WaitOne(5000);
                 if (!valVal)

@@ -116,7 +116,8 @@ namespace WelbeNex.WP7.Downloads
             _url = item.Source;
 
             if (!iso.DirectoryExists(FileDownloaderHelper.TempDir)) iso.CreateDirectory(FileDownloaderHelper.TempDir);
-            // Holds the expected total size as one Int64, written only by a full download.
+            // Holds the expected total size as one Int64 and the source it belongs to, written only
+            // by a full download.
             partialFile = Path.Combine(FileDownloaderHelper.TempDir, "partialinfo.txt");
         }
 
@@ -138,22 +139,31 @@ namespace WelbeNex.WP7.Downloads
                 name = Item.Source;
             }
 
-            // A saved total means the temp file is a partial download of a file of that size.
+            // A saved total for this source means the temp file is a partial download of a file of
+            // that size; a record of another source, or a cut-off one, is not used.
             if (iso.FileExists(partialFile))
             {
                 var filestream = iso.OpenFile(partialFile, FileMode.OpenOrCreate);
                 BinaryReader br = new BinaryReader(filestream);
-                totalSize = br.ReadInt64();
+                try
+                {
+                    totalSize = br.ReadInt64();
+                    if (br.ReadString() != _url) totalSize = -1;
+                }
+                catch (EndOfStreamException)
+                {
+                    totalSize = -1;
+                }
                 filestream.Close();
             }
 
-            var actualUrl = await getActualUri(Item.Source);
-            var webReq = HttpWebRequest.CreateHttp(actualUrl);
-            webReq.AllowReadStreamBuffering = false;
-
             try
             {
-                if (iso.FileExists(FileDownloaderHelper.TempFileName))
+                var actualUrl = await getActualUri(Item.Source);
+                var webReq = HttpWebRequest.CreateHttp(actualUrl);
+                webReq.AllowReadStreamBuffering = false;
+
+                if (totalSize > 0 && iso.FileExists(FileDownloaderHelper.TempFileName))
                 {
                     _stream = iso.OpenFile(FileDownloaderHelper.TempFileName, FileMode.Open, FileAccess.ReadWrite);
                 }
@@ -161,8 +171,8 @@ namespace WelbeNex.WP7.Downloads
                 {
                     _stream = iso.OpenFile(FileDownloaderHelper.TempFileName, FileMode.Create, FileAccess.ReadWrite);
                 }
-                // Resume needs both existing bytes and a known total; otherwise the response is
-                // appended as is.
+                // Resume needs both existing bytes and a known total; otherwise the file was
+                // created empty above and the whole file is fetched.
                 if (_stream.Length > 0 && totalSize > 0)
                 {
                     //I ran into the imfamous "end of message corrupted" issue. After a bit of searching, it ended up being
@@ -225,11 +235,12 @@ namespace WelbeNex.WP7.Downloads
                     var filestream = iso.CreateFile(partialFile);
                     var bw = new BinaryWriter(filestream);
                     bw.Write(totalSize);
+                    bw.Write(_url);
                     bw.Close();
                 }
 
 
-                Stream mytempFileStorage = resp.GetResponseStream();
+                using (Stream mytempFileStorage = resp.GetResponseStream())
                 {
                     var buffer = new byte[1024];
                     // Non-zero so the loop is entered at least once.
@@ -238,6 +249,7 @@ namespace WelbeNex.WP7.Downloads
                     var monitorBW = new BackgroundWorker();
                     monitorBW.WorkerSupportsCancellation = true;
                     monitorBW.DoWork += new DoWorkEventHandler(monitorBW_DoWork);
+                    monitorBW.RunWorkerAsync();
                     while (!IsAborted && read > 0)
                     {
                         // Each chunk resets and then signals the event so the monitor sees
@@ -307,13 +319,13 @@ namespace WelbeNex.WP7.Downloads
                     }
                 }
             }
-            catch (WebException e)
+            catch (Exception e)
             {
                 updateStatus("Error", 0, true);
-                string dir;
-                // Completion is raised with a null stream so listeners can tell failure from
-                // success.
-                OnDownloadCompleted(new Uri(Item.Source), getPathForItem(out dir), name, null);
+                // Completion is raised with a null stream and the item's folder so listeners can
+                // tell failure from success; a file already at the destination stays.
+                string dir = Item.Destination.Substring(0, Item.Destination.LastIndexOf('/'));
+                OnDownloadCompleted(new Uri(Item.Source), dir, name, null);
                 OnDownloadMessage("Web Exception:" + e.Message);
                 if (_stream != null)
                 {
@@ -390,7 +402,7 @@ namespace WelbeNex.WP7.Downloads
         bool downloadInProgress = false;
         void monitorBW_DoWork(object sender, DoWorkEventArgs e)
         {
-            while (downloadInProgress)
+            while (downloadInProgress && !IsAborted)
             {
                 // Five seconds without a signalled chunk marks the download aborted and reports a
                 // timeout.

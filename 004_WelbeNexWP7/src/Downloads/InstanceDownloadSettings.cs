@@ -69,9 +69,8 @@ namespace WelbeNex.WP7.Downloads
                     return Microsoft.Phone.Net.NetworkInformation.NetworkInterface.NetworkInterfaceType.ToString();
                 });
            
-            // The lock is taken on the current string value, which the assignment then replaces,
-            // so concurrent updates do not share one lock object.
-            lock (Network)
+            // The lock is taken on this object, so concurrent updates share one lock.
+            lock (this)
             {
                 Network = name;
             }
