@@ -635,8 +635,9 @@ namespace WelbeNex.WP7.Downloads
         }
 
         /// <summary>
-        /// Runs while downloadInProgress is true. A 5-second wait without a signal marks the
-        /// download aborted and flags the item as an error. The message box is shown through the
+        /// Runs while downloadInProgress is true and the download is not aborted. A 5-second wait
+        /// without a signal, while the download still runs, marks it aborted and flags the item as
+        /// an error. The message box is shown through the
         /// page dispatcher because this code does not run on the UI thread.
         /// </summary>
         void monitorBW_DoWork(object sender, DoWorkEventArgs e)
@@ -645,7 +646,7 @@ namespace WelbeNex.WP7.Downloads
             while (downloadInProgress && !IsAborted)
             {
                 bool valVal = _monitorEvent.WaitOne(5000);
-                if (!valVal)
+                if (!valVal && downloadInProgress)
                 {
 
                     this.IsAborted = true;

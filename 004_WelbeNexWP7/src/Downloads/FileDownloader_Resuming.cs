@@ -404,10 +404,10 @@ namespace WelbeNex.WP7.Downloads
         {
             while (downloadInProgress && !IsAborted)
             {
-                // Five seconds without a signalled chunk marks the download aborted and reports a
-                // timeout.
+                // Five seconds without a signalled chunk, while the download still runs, marks it
+                // aborted and reports a timeout.
                 bool signalled = _monitorEvent.WaitOne(5000);
-                if (!signalled)
+                if (!signalled && downloadInProgress)
                 {
                     IsAborted = true;
                     updateStatus("Error", 0, true);
