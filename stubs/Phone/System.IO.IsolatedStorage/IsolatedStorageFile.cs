@@ -1,5 +1,5 @@
-// Stand-in for System.IO.IsolatedStorage.IsolatedStorageFile and IsolatedStorageFileStream of the
-// Windows Phone 7.1 SDK: the application's store is the folder PhoneStandIn.Storage.Root. Paths take
+// Stand-in for System.IO.IsolatedStorage.IsolatedStorageFile, IsolatedStorageFileStream and IsolatedStorageException of
+// the Windows Phone 7.1 SDK: the application's store is the folder PhoneStandIn.Storage.Root. Paths take
 // '\' and '/' alike, a leading '/' is allowed, names match regardless of case as on the phone.
 using System.Linq;
 using PhoneStandIn;
@@ -63,8 +63,11 @@ namespace System.IO.IsolatedStorage
             Directory.Delete(Map(dir));
         }
 
+        /// <summary>As on the phone, a file that isn't there can't be deleted.</summary>
         public void DeleteFile(string file)
         {
+            if (!File.Exists(Map(file)))
+                throw new IsolatedStorageException("Unable to delete file.");
             File.Delete(Map(file));
         }
 
@@ -130,6 +133,13 @@ namespace System.IO.IsolatedStorage
     {
         internal IsolatedStorageFileStream(string fullPath, FileMode mode, FileAccess access)
             : base(fullPath, mode, access, FileShare.None)
+        {
+        }
+    }
+
+    public class IsolatedStorageException : Exception
+    {
+        public IsolatedStorageException(string message) : base(message)
         {
         }
     }
