@@ -104,7 +104,7 @@ namespace WP7Audiobook
         /// </summary>
         public static void ClearDirectory(String path)
         {
-            var store = IsolatedStorageFile.GetUserStoreForApplication();
+            using (var store = IsolatedStorageFile.GetUserStoreForApplication())
             if (store.DirectoryExists(path))
             {
                 try

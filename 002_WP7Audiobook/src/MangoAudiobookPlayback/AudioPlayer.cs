@@ -426,7 +426,7 @@ namespace MangoAudiobookPlayback
                     BookFileInfo file = files[book2.CurrentFile];
 
                     string url = book2.Name + "/" + file.FileName;
-                    var iso = IsolatedStorageFile.GetUserStoreForApplication();
+                    using (var iso = IsolatedStorageFile.GetUserStoreForApplication())
                     if (iso.FileExists(url))
                     {
                         _currentFile = file;

@@ -6,7 +6,7 @@ using PhoneStandIn;
 
 namespace System.IO.IsolatedStorage
 {
-    public sealed class IsolatedStorageFile
+    public sealed class IsolatedStorageFile : IDisposable
     {
         private static readonly EnumerationOptions Matching = new EnumerationOptions { MatchCasing = MatchCasing.CaseInsensitive, MatchType = MatchType.Win32 };
 
@@ -18,6 +18,11 @@ namespace System.IO.IsolatedStorage
         {
             Storage.EnsureShared();
             return new IsolatedStorageFile();
+        }
+
+        /// <summary>The store holds no handle of its own; its streams close themselves.</summary>
+        public void Dispose()
+        {
         }
 
         public long AvailableFreeSpace
