@@ -146,6 +146,12 @@ namespace WP7Audiobook.Tests
             Press("btnRw");
             User.Click(PhoneHost.CurrentPage.ApplicationBar.Buttons[0]);
             Assert.True(PhoneHost.WaitUntil(() => Playing("Played/part1.mp3")));
+
+            // a shutdown asked for while already paused closes the player
+            User.Click(PhoneHost.CurrentPage.ApplicationBar.Buttons[0]);
+            Assert.True(PhoneHost.WaitUntil(() => player.PlayerState == PlayState.Paused));
+            MangoAudiobookPlayback.AudioPlayer.PausePlaybackAndShutdown();
+            Assert.Null(player.Track);
         }
 
         [Fact]

@@ -99,9 +99,10 @@ namespace WP7Audiobook.Tests
                 Assert.Equal(new[] { LiveObjectType.Parent, LiveObjectType.Folder, LiveObjectType.File }, inside.Select(i => i.Type));
                 Assert.Equal(new[] { true, true, false }, inside.Select(i => i.IsFolder()));
 
+                // a rejected id stays off the history: GoUp still goes to the parent
+                Assert.IsType<ArgumentException>(Record.Exception(() => { client.GetFolder("file.skydrive!x"); }));
                 Assert.Equal("Books", Assert.Single(await client.GoUp()).Name);
                 Assert.Null(client.GoUp());
-                Assert.IsType<ArgumentException>(Record.Exception(() => { client.GetFolder("file.skydrive!x"); }));
                 await Assert.ThrowsAsync<InvalidOperationException>(() => client.GetFolder("folder.skydrive!Gone"));
             }
             finally

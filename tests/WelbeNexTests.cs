@@ -56,6 +56,13 @@ namespace WP7Audiobook.Tests
             var shown = TimeSpan.Parse(Text(eta, "tbETA"));
             Assert.InRange(shown.TotalSeconds, 9, 99 * outside.Elapsed.TotalSeconds);
 
+            // a mode switch empties the bar; the same value set again fills it again
+            Dispatcher.UIThread.Invoke(() => { eta.IsIndeterminate = true; eta.IsIndeterminate = false; });
+            PhoneHost.Flush();
+            Dispatcher.UIThread.Invoke(() => { eta.Value = 1; });
+            PhoneHost.Flush();
+            Assert.Equal(1, UI(() => ((ProgressBar)eta.FindName("pb")).Value));
+
             // reset to zero for the next job: the bar empties, with no estimate yet
             Dispatcher.UIThread.Invoke(() => { eta.Value = 0; });
             PhoneHost.Flush();
