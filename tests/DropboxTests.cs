@@ -4,7 +4,9 @@ using System.Collections.Generic;
 using System.IO;
 using System.IO.IsolatedStorage;
 using System.Linq;
+using System.Net;
 using System.Net.Http;
+using System.Net.Sockets;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
@@ -170,7 +172,44 @@ namespace WP7Audiobook.Tests
 
                 // shown again with the token kept: the root is listed at once
                 AppFixture.Library();
-                Assert.True(Shows(OpenDropboxPivot(), "Jane Eyre", "Old (copy)", "about.xml"));
+                dbc = OpenDropboxPivot();
+                Assert.True(Shows(dbc, "Jane Eyre", "Old (copy)", "about.xml"));
+
+                // a folder removed on the server since it was listed cannot be listed, and that is said
+                int messages = PhoneHost.Messages.Count;
+                Directory.Delete(Path.Combine(account, "Jane Eyre"), true);
+                Pick(dbc, "Jane Eyre");
+                Assert.True(PhoneHost.WaitUntil(() => PhoneHost.Messages.Count > messages));
+                Assert.Equal("Can't retrieve Dropbox Info", PhoneHost.Messages.Last());
+
+                // signing in without a connection says so and clears the status
+                DownloadSettings.Current.DropBoxToken = null;
+                AppFixture.Library();
+                dbc = OpenDropboxPivot();
+                var closed = new TcpListener(IPAddress.Loopback, 0);
+                closed.Start();
+                string proxy = Environment.GetEnvironmentVariable("http_proxy");
+                Environment.SetEnvironmentVariable("http_proxy", "http://127.0.0.1:" + ((IPEndPoint)closed.LocalEndpoint).Port + "/");
+                closed.Stop();
+                messages = PhoneHost.Messages.Count;
+                try
+                {
+                    SignIn(dbc, Email, Password);
+                    Assert.True(PhoneHost.WaitUntil(() => PhoneHost.Messages.Count > messages));
+                }
+                finally
+                {
+                    Environment.SetEnvironmentVariable("http_proxy", proxy);
+                }
+                Assert.Equal("Can't retrieve token. Ensure you have a valid connection.", PhoneHost.Messages.Last());
+                Assert.Equal("", In<TextBlock>(dbc, "tbTokenStatus").Text);
+
+                // the account gone once the token is given: the listing after sign-in fails, and that is said
+                dbc.TokenRetrieved += (s, e) => Directory.Delete(account, true);
+                messages = PhoneHost.Messages.Count;
+                SignIn(dbc, Email, Password);
+                Assert.True(PhoneHost.WaitUntil(() => PhoneHost.Messages.Count > messages));
+                Assert.Equal("Can't retrieve token. Ensure you have a valid connection.", PhoneHost.Messages.Last());
             }
             finally
             {

@@ -183,6 +183,7 @@ namespace WP7Audiobook.Tests
         {
             var web = Home("Enter a url");
             Assert.DoesNotContain("Snark as RSS", Browser(web).SaveToString());
+            Assert.StartsWith("Invalid URI", Says(() => Go(web, "books test")).Single());
             var browser = ServedPage(web);
             Assert.Equal(new[] { "Queued Files: Adding 2 files to queue." }, Says(() => User.TapLink(browser, "Feed")));
             Assert.Equal(new[] { "Queued Files: Adding 3 files to queue." }, Says(() => User.TapLink(browser, "Manifest")));
