@@ -292,6 +292,8 @@ namespace WP7Audiobook.Tests
             using (var big = File.Create(full))
                 big.SetLength(100 * 1000000);
             var item = Part("Dropped", "big.mp3", "http://files.test/fg/Dropped/big.mp3");
+            byte[] data = Mp3("After");
+            var next = Part("After", "after1.mp3", Serve("fg/After/after1.mp3", data));
             AppFixture.Library();
             var button = User.Find<System.Windows.Controls.Button>(PhoneHost.CurrentPage, b => b.DataContext is BookInfo && ((BookInfo)b.DataContext).Name == "Dropped").Single();
             var delete = User.Hold(button).Items.OfType<Microsoft.Phone.Controls.MenuItem>().Single(m => (string)m.Header == "delete");
@@ -302,10 +304,11 @@ namespace WP7Audiobook.Tests
 
             User.Click(delete);
             Assert.True(PhoneHost.WaitUntil(() => PhoneHost.Messages.LastOrDefault() == "Removed!" && Landed(item)));
-            int held = chunks();
+            // the part queued behind it then starts, clearing the chunks held, and lands
+            Assert.True(PhoneHost.WaitUntil(() => Landed(next)));
+            Assert.Equal(data, Stored("After/after1.mp3"));
             // a download still running would store a chunk every few milliseconds
-            Assert.False(PhoneHost.WaitUntil(() => chunks() > held + 1, 500));
-            Assert.InRange(held, 2, 90);
+            Assert.False(PhoneHost.WaitUntil(() => chunks() > 1, 500));
             AppFixture.Library(); // Help and options opens every stored file: the aborted item holds none
         }
 
@@ -340,6 +343,14 @@ namespace WP7Audiobook.Tests
 
             Assert.True(PhoneHost.WaitUntil(() => Landed(item)));
             Assert.Equal(data, Stored("Whole/whole1.mp3"));
+
+            // a part resumed after its first chunk, when the server now ignores Range, starts over
+            string source = Serve("fg/Rest/rest1.mp3", data), temp = Path.Combine(app.Root, "temp.download");
+            File.WriteAllLines(Path.Combine(temp, "partialinfo.txt"), new[] { source, data.Length.ToString(), "3" });
+            File.WriteAllBytes(Path.Combine(temp, "chunk.000000.bin"), new byte[1000000]);
+            var rest = Part("Rest", "rest1.mp3", source);
+            Assert.True(PhoneHost.WaitUntil(() => Landed(rest)));
+            Assert.Equal(data, Stored("Rest/rest1.mp3"));
         }
 
         [Fact]
@@ -391,6 +402,13 @@ namespace WP7Audiobook.Tests
             byte[] landed = null;
             var downloader = new FileDownloader_Resuming(new DownloadQueueItem(Serve("fg/New/new1.mp3", data)) { Destination = "/New/new1.mp3" }, PhoneHost.CurrentPage);
             downloader.DownloadCompleted += (s, e) => landed = Copy(e.Stream);
+            downloader.startDownload();
+            Assert.True(PhoneHost.WaitUntil(() => landed != null));
+            Assert.Equal(data, landed);
+
+            // nor is an empty record
+            File.WriteAllBytes(Path.Combine(app.Root, "temp.download", "partialinfo.txt"), new byte[0]);
+            landed = null;
             downloader.startDownload();
             Assert.True(PhoneHost.WaitUntil(() => landed != null));
             Assert.Equal(data, landed);

@@ -293,9 +293,10 @@ namespace WelbeNex.WP7.Downloads
                 if (_downloader != null && _downloader.Item.Destination.StartsWith(find))
                 {
                     result = true;
-                    // The aborted downloader is not cleared here, so no new download starts until
-                    // it reports completion.
+                    // An aborted download reports no completion (unless its reply then fails), so it
+                    // is cleared here and the next item is started once the book's items are removed.
                     _downloader.Abort();
+                    _downloader = null;
                 }
 
                 //Find all the queued items and remove them
@@ -315,6 +316,7 @@ namespace WelbeNex.WP7.Downloads
                 {
                     _items.Remove(item);
                 }
+                startFirstAvailableDownload();
             });
 
             // True only if the running download belonged to the book; queued items are removed
