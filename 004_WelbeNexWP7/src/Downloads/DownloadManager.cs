@@ -263,6 +263,7 @@ namespace WelbeNex.WP7.Downloads
             if (_downloader != null)
             {
                 _downloader.Abort();
+                _downloader.DownloadCompleted -= _downloader_DownloadCompleted;
                 _downloader = null;
             }
         }
@@ -293,9 +294,10 @@ namespace WelbeNex.WP7.Downloads
                 if (_downloader != null && _downloader.Item.Destination.StartsWith(find))
                 {
                     result = true;
-                    // An aborted download reports no completion (unless its reply then fails), so it
-                    // is cleared here and the next item is started once the book's items are removed.
+                    // An aborted download is detached, since it reports no completion unless its reply
+                    // then fails; the next item is started once the book's items are removed.
                     _downloader.Abort();
+                    _downloader.DownloadCompleted -= _downloader_DownloadCompleted;
                     _downloader = null;
                 }
 
