@@ -68,6 +68,18 @@ namespace WP7Audiobook.Tests
             PhoneHost.Flush();
             Assert.Equal(0, UI(() => ((ProgressBar)eta.FindName("pb")).Value));
             Assert.Equal("00:00:00", Text(eta, "tbETA"));
+
+            // work is counted from Minimum, and an estimate past the 24 days an int of ms holds is kept
+            var big = UI(() => new ETAProgressBar());
+            outside.Restart();
+            Dispatcher.UIThread.Invoke(() => { big.Minimum = 50; big.Maximum = 1e9 + 50; big.StartTracking(); });
+            PhoneHost.Flush();
+            tracked.Restart();
+            Assert.True(PhoneHost.WaitUntil(() => tracked.ElapsedMilliseconds >= 100));
+            Dispatcher.UIThread.Invoke(() => { big.Value = 51; });
+            PhoneHost.Flush();
+            double seconds = Text(big, "tbETA").Split(':').Aggregate(0.0, (total, part) => total * 60 + int.Parse(part));
+            Assert.InRange(seconds, 0.09e9, 1e9 * outside.Elapsed.TotalSeconds);
         }
 
         [Fact]
