@@ -294,11 +294,9 @@ namespace WelbeNex.WP7.Downloads
                 if (_downloader != null && _downloader.Item.Destination.StartsWith(find))
                 {
                     result = true;
-                    // An aborted download is detached, since it reports no completion unless its reply
-                    // then fails; the next item is started once the book's items are removed.
+                    // The aborted downloader is not cleared here, so no new download starts until
+                    // it reports completion.
                     _downloader.Abort();
-                    _downloader.DownloadCompleted -= _downloader_DownloadCompleted;
-                    _downloader = null;
                 }
 
                 //Find all the queued items and remove them
@@ -318,7 +316,6 @@ namespace WelbeNex.WP7.Downloads
                 {
                     _items.Remove(item);
                 }
-                startFirstAvailableDownload();
             });
 
             // True only if the running download belonged to the book; queued items are removed

@@ -311,6 +311,8 @@ namespace WelbeNex.WP7.Downloads
                 _stream.Dispose();
                 _stream = null;
             }
+            // An aborted download still reports its end, with no stream, so the queue moves on.
+            OnDownloadCompleted(new Uri(Item.Source), null, name, null);
             return PartialCallbackResults.Error;
         }
         //Determine the size of the file we are trying to get.
@@ -589,6 +591,7 @@ namespace WelbeNex.WP7.Downloads
 
                     _stream.Dispose();
                     _stream = null;
+                    OnDownloadCompleted(new Uri(Item.Source), null, name, null);
                  
                 }
             }
