@@ -263,7 +263,8 @@ namespace WelbeNex.WP7.Downloads
             if (_downloader != null)
             {
                 _downloader.Abort();
-                _downloader.DownloadCompleted -= _downloader_DownloadCompleted;
+                // Cleared here, so its end report must not clear the download started after it.
+                _downloader.DownloadCompleted -= new EventHandler<DownloadCompletedEventArgs>(_downloader_DownloadCompleted);
                 _downloader = null;
             }
         }
