@@ -52,15 +52,15 @@ namespace WP7Audiobook
                 }
 
 
-                DatabaseSchemaUpdater du2 = db.CreateDatabaseSchemaUpdater();
-                int ver = du2.DatabaseSchemaVersion;
+                DatabaseSchemaUpdater updater = db.CreateDatabaseSchemaUpdater();
+                int ver = updater.DatabaseSchemaVersion;
                 // Upgrade steps are keyed on the version read once above; AddColumn failures are
                 // swallowed, so a column that already exists does not stop the upgrade.
                 if (ver == 0) //update from 1.5 to 1.6
                 {
                     try
                     {
-                        du2.AddColumn<AppSettings_New>("HideMediaPageTitle");
+                        updater.AddColumn<AppSettings_New>("HideMediaPageTitle");
                     }
                     catch { }
                 }
@@ -68,11 +68,11 @@ namespace WP7Audiobook
                 {
                     try
                     {
-                        du2.AddColumn<Download>("Size");
+                        updater.AddColumn<Download>("Size");
                     }
                     catch (Exception ex)
                     { }
-                    du2.Execute();
+                    updater.Execute();
                 }
 
 
@@ -83,11 +83,11 @@ namespace WP7Audiobook
                 {
                     try
                     {
-                        du2.AddColumn<AppSettings_New>("LastVersion");
-                        du2.AddColumn<AppSettings_New>("SkipBackDuration");
+                        updater.AddColumn<AppSettings_New>("LastVersion");
+                        updater.AddColumn<AppSettings_New>("SkipBackDuration");
                     }
-                    catch (Exception ex2) { }
-                    du2.Execute();
+                    catch (Exception ex) { }
+                    updater.Execute();
                     AppSettings_New s = db.Settings.FirstOrDefault();
                     if (s != null)
                         s.SkipBackDuration = 7;
@@ -99,11 +99,11 @@ namespace WP7Audiobook
 
                 // A fresh updater reads the version after the Execute calls above before stamping
                 // the latest one.
-                du2 = db.CreateDatabaseSchemaUpdater();
-                if (du2.DatabaseSchemaVersion < LatestSchemaVersion)
+                updater = db.CreateDatabaseSchemaUpdater();
+                if (updater.DatabaseSchemaVersion < LatestSchemaVersion)
                 {
-                    du2.DatabaseSchemaVersion = LatestSchemaVersion;
-                    du2.Execute();
+                    updater.DatabaseSchemaVersion = LatestSchemaVersion;
+                    updater.Execute();
                 }
 
                 //ADD in the settings table if it doesn't exist
@@ -184,12 +184,12 @@ namespace WP7Audiobook
                 return findBook;
 
             // The new book is not inserted; the caller must add it to the table before submitting.
-            BookInfo d = new BookInfo()
+            BookInfo book = new BookInfo()
             {
                 Source = Source,
                 LastPlayed = DateTime.Now
             };
-            return d;
+            return book;
 
 
 
