@@ -28,10 +28,10 @@ namespace MangoAudiobookPlayback
             this.State = State;
             TimeStamp = DateTime.Now;
         }
-        public AudioPlayerStateTracking(PlayState State, TimeSpan Duration)
+        public AudioPlayerStateTracking(PlayState State, TimeSpan Position)
         {
             this.State = State;
-            Position = Duration;
+            this.Position = Position;
             TimeStamp = DateTime.Now;
         }
     }
@@ -247,8 +247,8 @@ namespace MangoAudiobookPlayback
                         {
                             string[] parts = track.Tag.Split(new char[] { ':' });
                             int fileId = Convert.ToInt32(parts[1]);
-                            var f = db.BookFiles.Where(bf => bf.BookFileId == fileId).First();
-                            f.TotalSeconds = track.Duration.TotalSeconds;
+                            var file = db.BookFiles.Where(bf => bf.BookFileId == fileId).First();
+                            file.TotalSeconds = track.Duration.TotalSeconds;
                             db.SubmitChanges();
                         }
                     }
@@ -334,7 +334,7 @@ namespace MangoAudiobookPlayback
                                 break;
                         }
                     }
-                    player.Position = (TimeSpan)param;
+                    player.Position = toPosition;
                     break;
 
             }
@@ -403,29 +403,29 @@ namespace MangoAudiobookPlayback
                     }
                 }
 
-                BookInfo book2;
+                BookInfo currentBook;
 
                 var settings = db.Settings.Where(s => true).First();
-                book2 = (db.Books.Where(b => b.BookId == settings.BookToPlay).First());
+                currentBook = (db.Books.Where(b => b.BookId == settings.BookToPlay).First());
                 // Reload the book from the database so the file index and position written above
                 // are the ones used.
-                db.Refresh(RefreshMode.OverwriteCurrentValues, book2);
+                db.Refresh(RefreshMode.OverwriteCurrentValues, currentBook);
 
                 int trackBook = GetBookIdFromCurrentTrack();
                 // A track from another book is playing, so its position is saved before switching.
-                if (book2.BookId != trackBook && trackBook != -1)
+                if (currentBook.BookId != trackBook && trackBook != -1)
                 {
                     saveTrackInfo(player);
                 }
 
 
-                var files = db.GetFilesForBook(book2.BookId);
+                var files = db.GetFilesForBook(currentBook.BookId);
                 // Past the last file nothing is played, so playback ends at the end of the book.
-                if (book2.CurrentFile < files.Count)
+                if (currentBook.CurrentFile < files.Count)
                 {
-                    BookFileInfo file = files[book2.CurrentFile];
+                    BookFileInfo file = files[currentBook.CurrentFile];
 
-                    string url = book2.Name + "/" + file.FileName;
+                    string url = currentBook.Name + "/" + file.FileName;
                     using (var iso = IsolatedStorageFile.GetUserStoreForApplication())
                     if (iso.FileExists(url))
                     {
@@ -448,13 +448,13 @@ namespace MangoAudiobookPlayback
                             return;
 
                         }
-                        Uri cover = new Uri("shared/media/" + book2.Name + "_cover.jpg", UriKind.Relative);
+                        Uri cover = new Uri("shared/media/" + currentBook.Name + "_cover.jpg", UriKind.Relative);
                         // The tag carries book id, file id, index and recorded length;
                         // GetBookIdFromCurrentTrack and the TrackReady case depend on this order.
-                        AudioTrack track = new AudioTrack(uri, file.Description, book2.Author, book2.Title, cover, string.Format("{0}:{1}:{2}:{3}", file.BookId, file.BookFileId, file.Index, file.TotalSeconds), EnabledPlayerControls.Pause);
+                        AudioTrack track = new AudioTrack(uri, file.Description, currentBook.Author, currentBook.Title, cover, string.Format("{0}:{1}:{2}:{3}", file.BookId, file.BookFileId, file.Index, file.TotalSeconds), EnabledPlayerControls.Pause);
                         player.Track = track;
                         // Resume from the saved position of the current book.
-                        player.Position = book2.PositionAsTimeSpan;
+                        player.Position = currentBook.PositionAsTimeSpan;
                         player.Volume = 1.0;
                         player.Play();
 
