@@ -26,7 +26,7 @@ namespace SkydriveSDK
         private LiveObjectType type;
         private string name;
         private string id;
-        private JsonFolder f;
+        private JsonFolder jsonFolder;
 
         public LiveObjectType Type
         {
@@ -48,8 +48,8 @@ namespace SkydriveSDK
 
         public JsonFolder JsonFolder
         {
-            get { return f; }
-            set { f = value; }
+            get { return jsonFolder; }
+            set { jsonFolder = value; }
         }
 
         /// <summary>
