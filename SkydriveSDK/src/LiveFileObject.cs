@@ -56,10 +56,10 @@ namespace SkydriveSDK
         /// Builds the ".." entry for going up; it has no JSON behind it, so JsonFolder stays null
         /// and Id holds the given string.
         /// </summary>
-        internal LiveFileObject(string Root)
+        internal LiveFileObject(string FolderId)
         {
             JsonFolder = null;
-            Id = Root;
+            Id = FolderId;
             Name = "..";
             Type = LiveObjectType.Parent;
         }
