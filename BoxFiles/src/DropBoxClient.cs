@@ -78,8 +78,8 @@ namespace BoxFiles
             {
                 // Expects a flat JSON object with string values that contains both "token" and
                 // "secret".
-                var RestResponse = JsonConvert.DeserializeObject<Dictionary<string, string>>(response.Content);
-                login = new UserLogin() { Token = RestResponse["token"], Secret = RestResponse["secret"] };
+                var tokenResponse = JsonConvert.DeserializeObject<Dictionary<string, string>>(response.Content);
+                login = new UserLogin() { Token = tokenResponse["token"], Secret = tokenResponse["secret"] };
                 // Persisting the pair lets a later DropBoxClient start already signed in, through
                 // the constructor.
                 IsolatedStorageSettings.ApplicationSettings["UserToken"] = login.Token;
