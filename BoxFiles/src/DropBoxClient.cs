@@ -506,10 +506,10 @@ namespace BoxFiles
                 ParameterHandling = OAuthParameterHandling.HttpAuthorizationHeader
             };
             RestRequest request = new RestRequest { Path = "account/info", VersionPath = "0", Credentials = credentials };
-            restClient.BeginRequest(request, new RestCallback(gotaccountInfo));
+            restClient.BeginRequest(request, new RestCallback(gotAccountInfo));
         }
 
-        void gotaccountInfo(RestRequest request, RestResponse response, object userState)
+        void gotAccountInfo(RestRequest request, RestResponse response, object userState)
         {
             if (response.StatusCode == System.Net.HttpStatusCode.OK)
             {
