@@ -116,7 +116,7 @@ namespace WP7Audiobook
             // The count includes the cover download when there is one, so it can be one more than
             // the chapter count.
             count = items.Count;
-            NewDownloadQueue.QueueNextAvailalableDownload();
+            NewDownloadQueue.QueueNextAvailableDownload();
             Helpers.ShowInfoMessageBox("Queued Files", string.Format("Adding {0} files to queue.", count));
         }
 
@@ -223,7 +223,7 @@ namespace WP7Audiobook
             Download item = new Download();
             item.Uri = newSource;
             item.Destination = path;
-            // Queued on hold; QueueNextAvailalableDownload decides when a download starts.
+            // Queued on hold; QueueNextAvailableDownload decides when a download starts.
             item.Status = DownloadStatus.New;
             item.BookFileId = BookFileId;
             item.BookId = BookId;

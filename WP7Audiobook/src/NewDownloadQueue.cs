@@ -51,7 +51,7 @@ namespace WP7Audiobook
             }
             // Wakes the queue loop so free slots are refilled. This only sets the event; the loop
             // itself does not run until Start is called.
-            QueueNextAvailalableDownload();
+            QueueNextAvailableDownload();
             BookDataContext.TableChanged += new EventHandler<ChangedTableEventArgs>(BookDataContext_TableChanged);
         }
 
@@ -67,7 +67,7 @@ namespace WP7Audiobook
                 //we want to limit to 5 concurrent downloads
                 if (BackgroundTransferService.Requests.Count() < 5)
                 {
-                    QueueNextAvailalableDownload();
+                    QueueNextAvailableDownload();
                 }
             }
         }
@@ -76,7 +76,7 @@ namespace WP7Audiobook
         /// Sets an auto-reset event, so repeated calls made before the loop waits again collapse
         /// into a single pass.
         /// </summary>
-        public static void QueueNextAvailalableDownload()
+        public static void QueueNextAvailableDownload()
         {
             _resetEvent.Set();
         }
@@ -288,7 +288,7 @@ namespace WP7Audiobook
                     //and get rid of the download request
                     BackgroundTransferService.Remove(request);
                     // Called after Remove so the slot just freed is counted as available.
-                    NewDownloadQueue.QueueNextAvailalableDownload();
+                    NewDownloadQueue.QueueNextAvailableDownload();
 
                 }
                 else
