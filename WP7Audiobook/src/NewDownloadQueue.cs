@@ -140,7 +140,7 @@ namespace WP7Audiobook
                         // Rows with status 0 have not been handed to the transfer service yet.
                         // createDownloadRequest marks the row Downloading, so the next pass
                         // through this loop picks a different row.
-                        var next = requests.Where(down => (int)down.Status == 0).FirstOrDefault();
+                        var next = requests.Where(down => down.Status == DownloadStatus.New).FirstOrDefault();
                         if (next == null)
                         {
                             break;
