@@ -98,8 +98,8 @@ namespace WP7Audiobook
                                });
                 using (BookDataContext dc = new BookDataContext())
                 {
-                    var requests = dc.Downloads;
-                    foreach (var d in requests)
+                    var downloads = dc.Downloads;
+                    foreach (var d in downloads)
                     {
                         if (!transfersBlocked && d.Uri.StartsWith("dropbox"))
                         {
@@ -140,7 +140,7 @@ namespace WP7Audiobook
                         // Rows with status 0 have not been handed to the transfer service yet.
                         // createDownloadRequest marks the row Downloading, so the next pass
                         // through this loop picks a different row.
-                        var next = requests.Where(down => down.Status == DownloadStatus.New).FirstOrDefault();
+                        var next = downloads.Where(down => down.Status == DownloadStatus.New).FirstOrDefault();
                         if (next == null)
                         {
                             break;
@@ -322,16 +322,16 @@ namespace WP7Audiobook
         /// under shared/transfers. The handler is attached before Add so no status change is
         /// missed.
         /// </summary>
-        private static void addRequest(Uri Uri, string DownloadId, TransferPreferences Prefs)
+        private static void addRequest(Uri uri, string downloadId, TransferPreferences prefs)
         {
             BackgroundTransferRequest request = new BackgroundTransferRequest(
-                                                                    Uri,
-                                                                    new Uri("shared/transfers/" + DownloadId, UriKind.Relative)
+                                                                    uri,
+                                                                    new Uri("shared/transfers/" + downloadId, UriKind.Relative)
                                                                 );
             request.TransferStatusChanged += new EventHandler<BackgroundTransferEventArgs>(request_TransferStatusChanged);
             //hook the transfer status handler
-            request.Tag = DownloadId;
-            request.TransferPreferences = Prefs;
+            request.Tag = downloadId;
+            request.TransferPreferences = prefs;
             BackgroundTransferService.Add(request);
 
         }
