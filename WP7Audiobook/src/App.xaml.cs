@@ -164,15 +164,15 @@ namespace WP7Audiobook
 
         public string phoneId = "0";
 
-        private AppBase(Dispatcher Dispatcher, PhoneApplicationFrame _rootFrame)
+        private AppBase(Dispatcher dispatcher, PhoneApplicationFrame rootFrame)
         {
-            this.Dispatcher = Dispatcher;
+            this.Dispatcher = dispatcher;
             // The shared instance settings get the frame's dispatcher so other code can marshal
             // work onto the UI thread.
-            CurrentInstanceSettings.Current.Dispatcher = Dispatcher;
+            CurrentInstanceSettings.Current.Dispatcher = dispatcher;
 
-            _rootFrame.Obscured += RootFrame_Obscured;
-            _rootFrame.Unobscured += RootFrame_Unobscured;
+            rootFrame.Obscured += RootFrame_Obscured;
+            rootFrame.Unobscured += RootFrame_Unobscured;
 
             var downloadSettings = DownloadSettings.Current;
             downloadSettings.DebugMode = BookDataContext.ActiveSettings.DebugMode;
@@ -191,9 +191,9 @@ namespace WP7Audiobook
 
             var isolatedStorage = IsolatedStorageFile.GetUserStoreForApplication();
 
-            var wis = isolatedStorage.GetFileNames();
+            var fileNames = isolatedStorage.GetFileNames();
 
-            foreach (var file in wis)
+            foreach (var file in fileNames)
             {
                 // Files ending in sdf are skipped, so the local database file is never opened or
                 // deleted by this loop.
@@ -204,8 +204,8 @@ namespace WP7Audiobook
 
                 // Each file is opened with FileMode.Open and closed at once; a file that is locked
                 // or unreadable throws here and stops the constructor.
-                var status = isolatedStorage.OpenFile(file, System.IO.FileMode.Open);
-                status.Close();
+                var stream = isolatedStorage.OpenFile(file, System.IO.FileMode.Open);
+                stream.Close();
 
                 // Only these two exact names are removed; any other leftover file is kept.
                 if (file == "temp.bin" || file == "temp.queue1")
@@ -215,9 +215,9 @@ namespace WP7Audiobook
             }
 
 
-            var whichDirectories = isolatedStorage.GetDirectoryNames();
+            var directoryNames = isolatedStorage.GetDirectoryNames();
 
-            foreach (var dir in whichDirectories)
+            foreach (var dir in directoryNames)
             {
                 // A directory is cleared only when it holds a delete.txt marker file.
                 if (isolatedStorage.FileExists(dir + "/delete.txt"))
@@ -228,7 +228,7 @@ namespace WP7Audiobook
 
             // The frame is passed in, since RootVisual is not set yet when this runs from the App
             // constructor.
-            DownloadManager.CreateDownloadManager(_rootFrame);
+            DownloadManager.CreateDownloadManager(rootFrame);
 
             // The paused state saved by saveDownloadSettings is honoured, so the manager does not
             // start by itself if the user paused downloads.
