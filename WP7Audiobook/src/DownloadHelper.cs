@@ -26,7 +26,7 @@ namespace WP7Audiobook
         /// cover, then queues them and reports how many were added. The caller's stream is closed
         /// here once the work finishes.
         /// </summary>
-        internal static async Task downloadBook(Dispatcher _dispatcher, book b1, Uri source, Stream _stream)
+        internal static async Task downloadBook(Dispatcher dispatcher, book listing, Uri source, Stream stream)
         {
             List<Download> items = new List<Download>();
             int count = 0;
@@ -36,46 +36,46 @@ namespace WP7Audiobook
                 {
                     // CreateBook may return an existing row; a BookId of 0 means it is new and
                     // still has to be inserted.
-                    BookInfo id = context.CreateBook(source.AbsolutePath);
-                    id.Title = b1.Title;
-                    id.Author = b1.Author;
-                    id.Name = id.Title;
+                    BookInfo info = context.CreateBook(source.AbsolutePath);
+                    info.Title = listing.Title;
+                    info.Author = listing.Author;
+                    info.Name = info.Title;
                     // Colons are replaced because Name becomes the storage folder for the book's
                     // files.
-                    if (id.Name.Contains(":"))
+                    if (info.Name.Contains(":"))
                     {
-                        id.Name = id.Name.Replace(":", " ");
+                        info.Name = info.Name.Replace(":", " ");
                     }
 
-                    if (id.BookId == 0)
+                    if (info.BookId == 0)
                     {
-                        context.Books.InsertOnSubmit(id);
+                        context.Books.InsertOnSubmit(info);
                     }
 
                     // Submitted before building downloads so BookId holds the generated key they
                     // must reference.
                     context.SubmitChanges();
 
-                    if (b1.CoverImage != null && !string.IsNullOrEmpty(b1.CoverImage.Source))
+                    if (listing.CoverImage != null && !string.IsNullOrEmpty(listing.CoverImage.Source))
                     {
-                        String destination = string.Format("/{0}/{1}", id.Name, "cover.jpg");
-                        id.Cover = destination;
+                        String destination = string.Format("/{0}/{1}", info.Name, "cover.jpg");
+                        info.Cover = destination;
                         // The cover download uses BookFileId 0, since it belongs to no chapter
                         // row.
-                        Download d = CreateDownloadItem(id.BookId, 0, b1.CoverImage.Source, destination, source, b1.CoverImage.Size);
+                        Download d = CreateDownloadItem(info.BookId, 0, listing.CoverImage.Source, destination, source, listing.CoverImage.Size);
                         items.Add(d);
                     }
 
-                    for (int i = 0; i < b1.Files.Length; i++)
+                    for (int i = 0; i < listing.Files.Length; i++)
                     {
-                        bookFilesFile file = b1.Files[i];
+                        bookFilesFile file = listing.Files[i];
                         BookFileInfo bf = new BookFileInfo()
                         {
                             FileName = file.Name,
                             Source = file.Source,
                             Downloaded = false,
                             OriginalSource = source.ToString(),
-                            BookId = id.BookId,
+                            BookId = info.BookId,
                             Index = i + 1,
                             Description = file.Name
                         };
@@ -99,8 +99,8 @@ namespace WP7Audiobook
                         {
                             fullPath = fullPath.Substring(last + 1);
                         }
-                        string destinationPath = string.Format("/{0}/{1}", id.Name, fullPath);
-                        Download d = CreateDownloadItem(id.BookId, bf.BookFileId, file.Source, destinationPath, source, file.Size);
+                        string destinationPath = string.Format("/{0}/{1}", info.Name, fullPath);
+                        Download d = CreateDownloadItem(info.BookId, bf.BookFileId, file.Source, destinationPath, source, file.Size);
                         items.Add(d);
                     }
                     context.Downloads.InsertAllOnSubmit<Download>(items);
@@ -109,9 +109,9 @@ namespace WP7Audiobook
                 // completes.
                 context.SubmitChanges();
             }
-            if (_stream != null)
+            if (stream != null)
             {
-                _stream.Close();
+                stream.Close();
             }
             // The count includes the cover download when there is one, so it can be one more than
             // the chapter count.
@@ -124,14 +124,14 @@ namespace WP7Audiobook
         /// <summary>
         /// Greedy first group: in "A by B by C" the title is "A by B" and the author is "C".
         /// </summary>
-        private static Regex r = new Regex(@"(.*)\sby\s(.*)?", RegexOptions.IgnoreCase | RegexOptions.Compiled | RegexOptions.Singleline);
+        private static Regex titleAndAuthorRegex = new Regex(@"(.*)\sby\s(.*)?", RegexOptions.IgnoreCase | RegexOptions.Compiled | RegexOptions.Singleline);
         /// <summary>
         /// Returns null when the text has no whitespace-delimited "by"; otherwise both parts come
         /// back trimmed.
         /// </summary>
         internal static TitleAndAuthor GetTitleAndAuthor(string Title)
         {
-            Match match = r.Match(Title);
+            Match match = titleAndAuthorRegex.Match(Title);
             if (match.Success)
             {
                 return new TitleAndAuthor(match.Groups[1].Value, match.Groups[2].Value);
@@ -148,10 +148,10 @@ namespace WP7Audiobook
             
             XDocument doc = XDocument.Parse(rssText);
             var imageName = XName.Get("{http://www.itunes.com/dtds/podcast-1.0.dtd}image");
-            var itemElement = doc.Descendants(imageName).FirstOrDefault();
-            if (itemElement != null&&newBook.CoverImage==null)
+            var imageElement = doc.Descendants(imageName).FirstOrDefault();
+            if (imageElement != null&&newBook.CoverImage==null)
             {
-                var att = itemElement.Attribute("href");
+                var att = imageElement.Attribute("href");
                 newBook.CoverImage = new bookCoverImage() { Source = att.Value};
             }
             
@@ -173,17 +173,17 @@ namespace WP7Audiobook
                     title = title.Substring(9);
                 }
                 newBook.Title = title;
-                TitleAndAuthor TA = GetTitleAndAuthor(title);
-                if (TA != null)
+                TitleAndAuthor titleAndAuthor = GetTitleAndAuthor(title);
+                if (titleAndAuthor != null)
                 {
-                    newBook.Title = TA.Title;
-                    newBook.Author = TA.Author;
+                    newBook.Title = titleAndAuthor.Title;
+                    newBook.Author = titleAndAuthor.Author;
                 }
             }
 
             
-            var mediaElement = XName.Get("{http://search.yahoo.com/mrss/}content");
-            var files = doc.Descendants(mediaElement);
+            var contentName = XName.Get("{http://search.yahoo.com/mrss/}content");
+            var files = doc.Descendants(contentName);
                 Console.WriteLine("items:" + files.Count());
                 newBook.Files = new bookFilesFile[files.Count()];
                 for (int i = 0; i < files.Count();i++){
