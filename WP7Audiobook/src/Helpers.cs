@@ -22,10 +22,10 @@ namespace WP7Audiobook
         /// Returns the text before the last "/": "/Book/ch1.mp3" gives "/Book". A path with no "/"
         /// gives -1, and Substring throws.
         /// </summary>
-        public static string GetDirectory(string Path)
+        public static string GetDirectory(string path)
         {
-            int last = Path.LastIndexOf("/");
-            string dir = Path.Substring(0, last);
+            int last = path.LastIndexOf("/");
+            string dir = path.Substring(0, last);
             return dir;
         }
 
@@ -118,9 +118,9 @@ namespace WP7Audiobook
                 }
                 catch
                 {
-                    IsolatedStorageFileStream stream2 = store.CreateFile(path + "\\delete.txt");
-                    stream2.WriteByte(0);
-                    stream2.Close();
+                    IsolatedStorageFileStream markerStream = store.CreateFile(path + "\\delete.txt");
+                    markerStream.WriteByte(0);
+                    markerStream.Close();
                 }
             }
         }
