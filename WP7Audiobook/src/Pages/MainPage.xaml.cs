@@ -78,7 +78,7 @@ namespace WP7Audiobook.Pages
             NavigationService.Navigate(new Uri("/Pages/HelpAndOptions.xaml",UriKind.Relative));
         }
 
-        private void NewDownloadQueue()
+        private void StartNewDownloadQueue()
         {
             WP7Audiobook.NewDownloadQueue.Dispatcher = this.Dispatcher;
             WP7Audiobook.NewDownloadQueue.Start();
@@ -92,7 +92,7 @@ namespace WP7Audiobook.Pages
             Helpers.SetAdVisibility(_ads);
             // The queue is started off the UI thread. It gets this page's Dispatcher first so it
             // can reach the UI from there.
-            await TaskEx.Run(() => NewDownloadQueue());
+            await TaskEx.Run(() => StartNewDownloadQueue());
             // LastVersion is set before navigating, so the upgrade page appears only once per
             // upgrade. A null value counts as an older install.
             if (BookDataContext.ActiveSettings.LastVersion == null || BookDataContext.ActiveSettings.LastVersion < 1.7)
