@@ -52,7 +52,7 @@ namespace WP7Audiobook.Pages
                 _displayTimer.Start();
             }
             meControls.Locked = BookDataContext.ActiveSettings.HideMediaControls;
-            _timer_Tick(this, EventArgs.Empty);
+            _displayTimer_Tick(this, EventArgs.Empty);
         }
 
         public void StopTimer()
@@ -152,7 +152,7 @@ namespace WP7Audiobook.Pages
             meControls.Progress.Maximum = _currentDuration.TotalSeconds;
         }
 
-        void _timer_Tick(object sender, EventArgs e)
+        void _displayTimer_Tick(object sender, EventArgs e)
         {
             if (_currentDuration == noDuration && BackgroundAudioPlayer.Instance != null
                 && BackgroundAudioPlayer.Instance.Track != null && BackgroundAudioPlayer.Instance.Track.Duration != noDuration
@@ -215,7 +215,7 @@ namespace WP7Audiobook.Pages
             playMenuButton.IconUri = new Uri("/Images/dark/appbar.transport.play.rest.png", UriKind.Relative);
             _displayTimer = new DispatcherTimer();
             _displayTimer.Interval = new TimeSpan(0, 0, 0, 0, 500);
-            _displayTimer.Tick += new EventHandler(_timer_Tick);
+            _displayTimer.Tick += new EventHandler(_displayTimer_Tick);
             meControls.ShowPlayImage = true;
             _ads = Helpers.AddAdControl();
             if (_ads != null)
@@ -260,11 +260,11 @@ namespace WP7Audiobook.Pages
                         DataContext = _book;
                         string pathName = "/shared/media/" + _book.Name + "_cover.jpg";
                         string pathFileName = "/" + _book.Name + "/cover.jpg";
-                        var file = IsolatedStorageFile.GetUserStoreForApplication();
+                        var store = IsolatedStorageFile.GetUserStoreForApplication();
 
-                        if (!file.FileExists(pathName) && file.FileExists(pathFileName))
+                        if (!store.FileExists(pathName) && store.FileExists(pathFileName))
                         {
-                            file.CopyFile(pathFileName, pathName, true);
+                            store.CopyFile(pathFileName, pathName, true);
                         }
 
                         tbAuthor.Text = _book.Author;
@@ -371,13 +371,13 @@ namespace WP7Audiobook.Pages
                         }
                     case MediaControlType.FastForward:
                         if (skipLen == 0) { break; }
-                        TimeSpan ts2 = BackgroundAudioPlayer.Instance.Position;
-                        double total2 = ts2.TotalSeconds % skipLen;
-                        int lenForward = Convert.ToInt32(ts2.TotalSeconds - total2 + skipLen);
-                        ts2 = new TimeSpan(0, 0, lenForward);
-                        if (BackgroundAudioPlayer.Instance.Track != null && ts2 < BackgroundAudioPlayer.Instance.Track.Duration)
+                        TimeSpan tsForward = BackgroundAudioPlayer.Instance.Position;
+                        double totalForward = tsForward.TotalSeconds % skipLen;
+                        int lenForward = Convert.ToInt32(tsForward.TotalSeconds - totalForward + skipLen);
+                        tsForward = new TimeSpan(0, 0, lenForward);
+                        if (BackgroundAudioPlayer.Instance.Track != null && tsForward < BackgroundAudioPlayer.Instance.Track.Duration)
                         {
-                            BackgroundAudioPlayer.Instance.Position = ts2;
+                            BackgroundAudioPlayer.Instance.Position = tsForward;
                         }
                         break;
                     case MediaControlType.Next:
