@@ -64,7 +64,7 @@ namespace WP7Audiobook.Controls
             }
         }
 
-        async void lc_MouseLeftButtonUp(object sender, MouseButtonEventArgs e1)
+        async void lc_MouseLeftButtonUp(object sender, MouseButtonEventArgs args)
         {
             LibrivoxControl lc = sender as LibrivoxControl;
             LibrivoxBook book = lc.DataContext as LibrivoxBook;
@@ -80,8 +80,8 @@ namespace WP7Audiobook.Controls
                 // The stream is rewound so it can be read a second time; the second read is the one
                 // passed to the feed parser.
                 e.Stream.Position = 0L;
-                StreamReader reader2 = new StreamReader(e.Stream);
-                string content = reader2.ReadToEnd();
+                StreamReader feedReader = new StreamReader(e.Stream);
+                string content = feedReader.ReadToEnd();
 
                 e.Stream.Close();
                 e.Handled = true;
@@ -177,9 +177,9 @@ namespace WP7Audiobook.Controls
 
             // get the books section
             Regex regex = new Regex(@"<ol.*?>(.*?)</ol>", RegexOptions.IgnoreCase | RegexOptions.Multiline);
-            Match Match = regex.Match(lines);
+            Match listMatch = regex.Match(lines);
             string content = "";
-            if (Match.Success) { content = Match.Groups[1].Value; }
+            if (listMatch.Success) { content = listMatch.Groups[1].Value; }
 
             // get the list item elements
             regex = new Regex(@"<a href=""(?<url>.*?)"">(?<desc>.*?)</a>", RegexOptions.IgnoreCase | RegexOptions.Multiline);
@@ -227,9 +227,9 @@ namespace WP7Audiobook.Controls
 
             try
             {
-                DownloadCompletedEventArgs e2 = await startDownloadWithResult(url, eta, null);
+                DownloadCompletedEventArgs searchResult = await startDownloadWithResult(url, eta, null);
                 
-                StreamReader reader = new StreamReader(e2.Stream);
+                StreamReader reader = new StreamReader(searchResult.Stream);
                 string content = reader.ReadToEnd();
                 List<LibrivoxBook> books = findBooks(content);
                 
@@ -240,24 +240,24 @@ namespace WP7Audiobook.Controls
                 }
                 
 
-                e2.Stream.Close();
+                searchResult.Stream.Close();
 
                 // Details pages are fetched one at a time, and each book appears as soon as its
                 // own page has been parsed.
                 while (queue.Count > 0)
                 {
                     var book = queue.Dequeue();
-                    DownloadCompletedEventArgs e3 = await startDownloadWithResult(book.Url, eta, null);
+                    DownloadCompletedEventArgs detailsResult = await startDownloadWithResult(book.Url, eta, null);
                     // A newer search has started meanwhile: its own list is shown, not this one's.
                     if (queue != detailsToGet) { break; }
 
-                    StreamReader reader2 = new StreamReader(e3.Stream);
-                    content = reader2.ReadToEnd();
+                    StreamReader detailsReader = new StreamReader(detailsResult.Stream);
+                    content = detailsReader.ReadToEnd();
                     findFeedAndImage(ref book, content);
                     _books.Add(book);
 
-                    e3.Stream.Close();
-                    e3.Handled = true;
+                    detailsResult.Stream.Close();
+                    detailsResult.Handled = true;
                 }
                 eta.Visibility = Visibility.Collapsed;
             }
