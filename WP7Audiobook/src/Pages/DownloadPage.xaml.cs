@@ -120,7 +120,7 @@ Please see the info page for more details.
       /// HandleDownloadedFile through DownloadSettings.Instance. Anything else is read as text: it
       /// is treated as an RSS feed when it starts with &lt;rss, otherwise as an XML book manifest.
       /// </summary>
-      private async void dbControl_DownloadCompleted(object sender, DownloadCompletedEventArgs e)
+      private async void dldPivot_DownloadCompleted(object sender, DownloadCompletedEventArgs e)
       {
         // The indicator is hidden again at the end. The catch below does not rethrow, so failures
         // inside the try still reach that line.
@@ -137,7 +137,7 @@ Please see the info page for more details.
         else
         {
           var sr = new System.IO.StreamReader(e.Stream);
-          var file = sr.ReadToEnd();
+          var content = sr.ReadToEnd();
           // Rewinding lets the feed or manifest be parsed a second time from the same stream after
           // it was read as text.
           e.Stream.Position = 0;
@@ -145,9 +145,9 @@ Please see the info page for more details.
           {
             // Leading whitespace is ignored when looking for the RSS root. Any other text is tried
             // as a book manifest.
-            if (file.Trim().StartsWith("<rss"))
+            if (content.Trim().StartsWith("<rss"))
             {
-              var book = DownloadHelper.populateBookFromRss(e.Source, file);
+              var book = DownloadHelper.populateBookFromRss(e.Source, content);
               await DownloadHelper.downloadBook(Dispatcher, book, e.Source, e.Stream);
             }
             else
@@ -269,7 +269,7 @@ Please see the info page for more details.
     }
 
     /// <summary>
-    /// Carries a message meant for the user. dbControl_DownloadCompleted shows it in place of the
+    /// Carries a message meant for the user. dldPivot_DownloadCompleted shows it in place of the
     /// generic error text.
     /// </summary>
     public class DownloadFileException : Exception
