@@ -20,13 +20,13 @@ namespace WP7Audiobook.Pages
     protected override void OnNavigatedTo(NavigationEventArgs e)
     {
       base.OnNavigatedTo(e);
-      string indexString;
+      string bookIdString;
       // selectedItem carries the book id. int.Parse throws if it is not a whole number.
-      if (NavigationContext.QueryString.TryGetValue("selectedItem", out indexString))
+      if (NavigationContext.QueryString.TryGetValue("selectedItem", out bookIdString))
       {
-        int index = int.Parse(indexString);
+        int bookId = int.Parse(bookIdString);
         dc = new BookDataContext();
-        DataContext = dc.Books.Where(b=> b.BookId == index).FirstOrDefault();
+        DataContext = dc.Books.Where(b=> b.BookId == bookId).FirstOrDefault();
       }
     }
     protected override void OnNavigatedFrom(NavigationEventArgs e)
