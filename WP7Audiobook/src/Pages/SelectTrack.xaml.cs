@@ -12,20 +12,20 @@ namespace WP7Audiobook.Pages
 {
     public class TrackSelectionTrack
     {
-        public BookFileInfo Book { get; set; }
+        public BookFileInfo File { get; set; }
         public int Index { get; set; }
-        public TrackSelectionTrack(int Index, BookFileInfo Book)
+        public TrackSelectionTrack(int Index, BookFileInfo File)
         {
             this.Index = Index;
-            this.Book = Book;
+            this.File = File;
         }
 
         public override string ToString()
         {
             return string.Format("Track {0}", Index);
         }
-        public string FileName { get { return "Filename: " + Book.FileName; } }
-        public string Description { get { return "Desc: " + Book.Description; } }
+        public string FileName { get { return "Filename: " + File.FileName; } }
+        public string Description { get { return "Desc: " + File.Description; } }
 
     }
 
