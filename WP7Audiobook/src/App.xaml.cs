@@ -114,8 +114,7 @@ namespace WP7Audiobook
             // Handled is set synchronously here so the app keeps running; the OK test in the
             // dialog below has no further effect.
             e.Handled = true;
-            Dispatcher dis = RootFrame.Dispatcher;
-            dis.BeginInvoke(new Action(() =>
+            RootFrame.Dispatcher.BeginInvoke(new Action(() =>
                 {
                     var result = MessageBox.Show("Unhandled exception. You should restart the application as soon as possible." + e.ExceptionObject.Message, "Unhandled Exception", MessageBoxButton.OKCancel);
                     if (result == MessageBoxResult.OK)
@@ -361,9 +360,7 @@ namespace WP7Audiobook
                 return;
             }
 
-            Dispatcher dis = Application.Current.RootVisual.Dispatcher;
-
-            dis.BeginInvoke(new Action(() =>
+            Application.Current.RootVisual.Dispatcher.BeginInvoke(new Action(() =>
                 {
                     var result = MessageBox.Show("Unhandled exception. You should restart the application as soon as possible." + e.ExceptionObject.Message, "Unhandled Exception", MessageBoxButton.OKCancel);
                     if (result == MessageBoxResult.OK)

@@ -25,8 +25,7 @@ namespace WP7Audiobook
         public static string GetDirectory(string path)
         {
             int last = path.LastIndexOf("/");
-            string dir = path.Substring(0, last);
-            return dir;
+            return path.Substring(0, last);
         }
 
 
@@ -130,14 +129,12 @@ namespace WP7Audiobook
         /// </summary>
         public static PhoneApplicationPage FindPage(FrameworkElement e)
         {
-            PhoneApplicationPage acp = null;
             FrameworkElement current = e;
             while (current != null && !(current is PhoneApplicationPage))
             {
                 current = VisualTreeHelper.GetParent(current) as FrameworkElement;
             }
-            acp = current as PhoneApplicationPage;
-            return acp;
+            return current as PhoneApplicationPage;
         }
     }
 }

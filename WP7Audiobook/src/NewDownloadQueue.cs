@@ -162,7 +162,6 @@ namespace WP7Audiobook
         private static async Task createDownloadRequest(Download d)
         {
             var actualUri = await FileDownloader.getActualUriAsync(d.Uri.ToString());
-            string fileUri = actualUri;
             TransferPreferences prefs = TransferPreferences.None;
             // Larger or unknown sizes keep TransferPreferences.None, which means Wi-Fi and
             // external power only.
@@ -171,7 +170,7 @@ namespace WP7Audiobook
                 //we are allowed to use cellular for files less than 100megs
                 prefs = TransferPreferences.AllowCellularAndBattery;
             }
-            NewDownloadQueue.addRequest(new Uri(fileUri), d.DownloadId.ToString(), prefs);
+            NewDownloadQueue.addRequest(new Uri(actualUri), d.DownloadId.ToString(), prefs);
             d.Status = DownloadStatus.InProgress;
         }
         /// <summary>

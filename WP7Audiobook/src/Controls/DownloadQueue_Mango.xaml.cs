@@ -112,9 +112,7 @@ namespace WP7Audiobook.Controls
 
                     foreach (var tr in transferRequests)
                     {
-                        var _collection = _requests;
-
-                        var match = (_collection.Where((ntr) => ntr.Tag == tr.Tag)).FirstOrDefault();
+                        var match = (_requests.Where((ntr) => ntr.Tag == tr.Tag)).FirstOrDefault();
 
                         // A completed request is never added. A request that is already listed is
                         // not subscribed a second time, which prevents duplicate handlers.

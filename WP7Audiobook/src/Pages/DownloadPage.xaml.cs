@@ -155,8 +155,7 @@ Please see the info page for more details.
               var serializer = new XmlSerializer(typeof(book));
               if (e.Stream != null)
               {
-                var obj = serializer.Deserialize(e.Stream);
-                var b = obj as book;
+                var b = serializer.Deserialize(e.Stream) as book;
                 if (b != null)
                 {
                   // The manifest is rejected when it lists no files or when its first file has

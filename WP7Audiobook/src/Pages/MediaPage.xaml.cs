@@ -144,8 +144,7 @@ namespace WP7Audiobook.Pages
             {
                 skipLen = _currentDuration.TotalSeconds / 10;
             }
-            int iMarkerCount = Convert.ToInt32(_currentDuration.TotalSeconds / skipLen);
-            markerCount = iMarkerCount;
+            markerCount = Convert.ToInt32(_currentDuration.TotalSeconds / skipLen);
             if (markerCount == 0)
                 markerCount++;
             _lastTimeSpan = TimeSpan.MaxValue;
