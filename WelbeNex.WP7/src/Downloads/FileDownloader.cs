@@ -28,7 +28,7 @@ namespace WelbeNex.WP7.Downloads
         /// </summary>
         public FileDownloader(DownloadQueueItem item, UIElement Element)
         {
-            _page = Element;
+            _element = Element;
             this.Item = item;
             _url = item.Source;
             if (!iso.DirectoryExists(FileDownloaderHelper.TempDir))
@@ -80,7 +80,7 @@ namespace WelbeNex.WP7.Downloads
         private string name;
         private bool downloadInProgress;
         private AutoResetEvent _monitorEvent = new AutoResetEvent(false);
-        private UIElement _page;
+        private UIElement _element;
 
         #endregion
         #region Publics
@@ -641,7 +641,7 @@ namespace WelbeNex.WP7.Downloads
         /// Runs while downloadInProgress is true and the download is not aborted. A 5-second wait
         /// without a signal, while the download still runs, marks it aborted and flags the item as
         /// an error. The message box is shown through the
-        /// page dispatcher because this code does not run on the UI thread.
+        /// element's dispatcher because this code does not run on the UI thread.
         /// </summary>
         void monitorBW_DoWork(object sender, DoWorkEventArgs e)
         {
@@ -660,7 +660,7 @@ namespace WelbeNex.WP7.Downloads
                         
                     
                     };
-                    this._page.Dispatcher.BeginInvoke(act);
+                    this._element.Dispatcher.BeginInvoke(act);
 
                     
                    
@@ -673,7 +673,7 @@ namespace WelbeNex.WP7.Downloads
             updateStatus(status, progress, false);
         }
         /// <summary>
-        /// Item properties are set through the page dispatcher, so this can be called from network
+        /// Item properties are set through the element's dispatcher, so this can be called from network
         /// callbacks. Progress is a fraction from 0 to 1: 0.4567 displays as "Status: 45.7%", and 0
         /// shows the bare status text.
         /// </summary>
@@ -697,7 +697,7 @@ namespace WelbeNex.WP7.Downloads
                 }
             };
 
-            _page.Dispatcher.BeginInvoke(updateUI);
+            _element.Dispatcher.BeginInvoke(updateUI);
         }
         #endregion
         #endregion

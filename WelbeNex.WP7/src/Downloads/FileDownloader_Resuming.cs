@@ -99,7 +99,7 @@ namespace WelbeNex.WP7.Downloads
         #endregion Methods
 
         Stream _stream;
-        UIElement _page;
+        UIElement _element;
         string _url;
         string partialFile;
         /// <summary>
@@ -111,7 +111,7 @@ namespace WelbeNex.WP7.Downloads
 
         public FileDownloader_Resuming(DownloadQueueItem item, UIElement Element)
         {
-            _page = Element;
+            _element = Element;
             Item = item;
             _url = item.Source;
 
@@ -341,7 +341,7 @@ namespace WelbeNex.WP7.Downloads
         }
         private void updateStatus(string status, double progress, bool error)
         {
-            _page.Dispatcher.BeginInvoke(() =>
+            _element.Dispatcher.BeginInvoke(() =>
                 {
                     Item.Progress = progress;
                     // Zero progress shows the bare status with no percentage.
@@ -411,7 +411,7 @@ namespace WelbeNex.WP7.Downloads
                 {
                     IsAborted = true;
                     updateStatus("Error", 0, true);
-                    _page.Dispatcher.BeginInvoke(() => MessageBox.Show("Timeout occured"));
+                    _element.Dispatcher.BeginInvoke(() => MessageBox.Show("Timeout occured"));
                 }
             }
         }
