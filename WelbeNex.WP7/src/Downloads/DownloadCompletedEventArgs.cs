@@ -32,10 +32,10 @@ namespace WelbeNex.WP7.Downloads
                 if (this.Path.StartsWith("/"))
                     this.Path = this.Path.Substring(1);
 
-                int xi = this.Path.IndexOf("/");
-                if (xi != -1)
+                int slashIndex = this.Path.IndexOf("/");
+                if (slashIndex != -1)
                 {
-                    this.Path = this.Path.Substring(0, xi);
+                    this.Path = this.Path.Substring(0, slashIndex);
                 }
             }
         }

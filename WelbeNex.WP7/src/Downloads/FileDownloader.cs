@@ -419,8 +419,8 @@ namespace WelbeNex.WP7.Downloads
                 //Obviously, we were partially complete.
                 //Check, we have finished. 
 
-                string partialFile = FileDownloaderHelper.GetFullPath("lastchunk.txt");
-                FileDownloaderHelper.ReadFile(partialFile);
+                string lastChunkFile = FileDownloaderHelper.GetFullPath("lastchunk.txt");
+                FileDownloaderHelper.ReadFile(lastChunkFile);
 
 
                 //We could've downloaded part of the file. 
@@ -648,8 +648,8 @@ namespace WelbeNex.WP7.Downloads
             new TargetInvocationException(new Exception());
             while (downloadInProgress && !IsAborted)
             {
-                bool valVal = _monitorEvent.WaitOne(5000);
-                if (!valVal && downloadInProgress)
+                bool signalled = _monitorEvent.WaitOne(5000);
+                if (!signalled && downloadInProgress)
                 {
 
                     this.IsAborted = true;

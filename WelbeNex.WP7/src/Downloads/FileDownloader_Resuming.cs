@@ -240,7 +240,7 @@ namespace WelbeNex.WP7.Downloads
                 }
 
 
-                using (Stream mytempFileStorage = resp.GetResponseStream())
+                using (Stream responseStream = resp.GetResponseStream())
                 {
                     var buffer = new byte[1024];
                     // Non-zero so the loop is entered at least once.
@@ -255,7 +255,7 @@ namespace WelbeNex.WP7.Downloads
                         // Each chunk resets and then signals the event so the monitor sees
                         // progress within its 5 second wait.
                         _monitorEvent.Reset();
-                        if ((read = mytempFileStorage.Read(buffer, 0, buffer.Length)) != 0)
+                        if ((read = responseStream.Read(buffer, 0, buffer.Length)) != 0)
                         {
                             _stream.Write(buffer, 0, read);
                             // Flushing each chunk keeps the temp file length equal to what
@@ -390,8 +390,8 @@ namespace WelbeNex.WP7.Downloads
         {
             string path = Item.Destination;
             // The destination must contain '/', or Substring gets -1 and throws.
-            int bsIdx = Item.Destination.LastIndexOf('/');
-            dir = Item.Destination.Substring(0, bsIdx);
+            int slashIndex = Item.Destination.LastIndexOf('/');
+            dir = Item.Destination.Substring(0, slashIndex);
             // An existing file at the destination is deleted so CreateFile starts empty.
             if (!iso.DirectoryExists(dir))
                 iso.CreateDirectory(dir);
