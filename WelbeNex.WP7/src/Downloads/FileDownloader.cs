@@ -150,8 +150,8 @@ namespace WelbeNex.WP7.Downloads
                 if (webEx != null && webEx.Response != null)
                 {
                     Stream stream = webEx.Response.GetResponseStream();
-                    StreamReader tempFile = new StreamReader(stream);
-                    string eros = tempFile.ReadToEnd();
+                    StreamReader reader = new StreamReader(stream);
+                    reader.ReadToEnd();
                     
 
                 }
@@ -390,9 +390,8 @@ namespace WelbeNex.WP7.Downloads
                 {
                     dropBoxPath = dropBoxPath.Substring(0, indexOfQuestionMark);
                 }
-                MyDropBoxClient_DropBoxy mcs = new MyDropBoxClient_DropBoxy();
-                string downloadLink = mcs.GetPathForDownload(dropBoxPath);
-                return downloadLink;
+                MyDropBoxClient_DropBoxy dropboxy = new MyDropBoxClient_DropBoxy();
+                return dropboxy.GetPathForDownload(dropBoxPath);
             }
 
             return url;

@@ -123,7 +123,7 @@ namespace WelbeNex.WP7.Downloads
 
         public void startDownload()
         {
-            var inf = NetworkInterface.GetInternetInterface();
+            NetworkInterface.GetInternetInterface();
             startFullDownload();
         }
 

@@ -54,8 +54,7 @@ namespace WelbeNex.WP7.Downloads
 
 		public async Task<MetaData> GetMetadata(String Path)
 		{
-			MetaData md = await _engine.GetMetadataAwait(Path);
-			return md;
+			return await _engine.GetMetadataAwait(Path);
 		}
 
 		private string currentFile = "";
@@ -94,8 +93,7 @@ namespace WelbeNex.WP7.Downloads
 			{
 				throw new ArgumentException("Path must be relative to the root");
 			}
-			bool retVal = await _engine.UploadFileAwait(path, filename, content);
-			return retVal;
+			return await _engine.UploadFileAwait(path, filename, content);
 		}
 	}
 }

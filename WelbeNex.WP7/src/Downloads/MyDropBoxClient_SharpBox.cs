@@ -71,7 +71,7 @@ namespace WelbeNex.WP7.Downloads
             // Storage is opened only once, and Root is filled only when it is opened.
             if (!storage.IsOpened)
             {
-                var t = await storage.OpenAsync(config, token);
+                await storage.OpenAsync(config, token);
                 Root = await storage.GetRootAsync();
             }
         }
@@ -176,7 +176,7 @@ namespace WelbeNex.WP7.Downloads
         public async System.Threading.Tasks.Task<string> GetPathForDownloadAsync(string path)
         {
             var uri = await storage.GetFileSystemObjectUrlAsync(path, null);
-            return uri.ToString(); ;
+            return uri.ToString();
         }
 
         public bool UploadFile(string path, string filename, byte[] content)

@@ -50,8 +50,7 @@ namespace WelbeNex.WP7.Downloads
 
         public static async Task<ICloudDirectoryEntry> GetRootAsync(this CloudStorage storage)
         {
-            var ret = await TaskEx.Run(() => { return storage.GetRoot(); });
-            return ret;
+            return await TaskEx.Run(() => { return storage.GetRoot(); });
         }
 
         /// <summary>
@@ -60,7 +59,7 @@ namespace WelbeNex.WP7.Downloads
         /// </summary>
         public static async Task<List<ICloudFileSystemEntry>> GetChildrenAsync(this ICloudDirectoryEntry Directory)
         {
-            var ret = await TaskEx.Run(() => { 
+            return await TaskEx.Run(() => { 
                 var result = new List<ICloudFileSystemEntry>();
                 foreach (ICloudFileSystemEntry i in Directory)
                 {
@@ -68,7 +67,6 @@ namespace WelbeNex.WP7.Downloads
                 }
                 return result;
             });
-            return ret;
         }
 
         /// <summary>
@@ -90,8 +88,7 @@ namespace WelbeNex.WP7.Downloads
 
         public static async Task<Uri> GetFileSystemObjectUrlAsync(this CloudStorage storage, string path, ICloudDirectoryEntry parent)
         {
-            var uri = await TaskEx.Run(() => { return storage.GetFileSystemObjectUrl(path, parent); });
-            return uri;
+            return await TaskEx.Run(() => { return storage.GetFileSystemObjectUrl(path, parent); });
         }
 
         /// <summary>
@@ -104,8 +101,7 @@ namespace WelbeNex.WP7.Downloads
 
         public static async Task<ICloudDirectoryEntry> GetFolderAsync(this CloudStorage storage, string path)
         {
-            var folder = await TaskEx.Run(() => { return storage.GetFolder(path); });
-            return folder;
+            return await TaskEx.Run(() => { return storage.GetFolder(path); });
         }
     }
 }
