@@ -75,7 +75,7 @@ namespace WelbeNex.WP7.Controls
                 showProgressBar(true, true);
                 try
                 {
-                    await GetMetdata("");
+                    await GetMetadata("");
                 }
                 catch (Exception)
                 {
@@ -87,7 +87,7 @@ namespace WelbeNex.WP7.Controls
                 try
                 {
                     // An empty path asks for the root folder.
-                    bool result = await GetMetdata("");
+                    await GetMetadata("");
                 }
                 catch (Exception ex)
                 {
@@ -96,7 +96,7 @@ namespace WelbeNex.WP7.Controls
             }
         }
 
-        private async Task<bool> GetMetdata(string path)
+        private async Task<bool> GetMetadata(string path)
         {
             // Paths holding "(" or ")" are refused here with a message and false, before any
             // request or change to the list.
@@ -293,7 +293,7 @@ namespace WelbeNex.WP7.Controls
                             //if it's a directory, update it's contents
                             if (fileSystem is ICloudDirectoryEntry)
                             {
-                                bool result = await GetMetdata(fileSystem.GetFullPath());
+                                await GetMetadata(fileSystem.GetFullPath());
                             }
                             //else, it's a file, so try to download it
                             else
@@ -321,7 +321,7 @@ namespace WelbeNex.WP7.Controls
                                 front = containerName.Substring(0, i);
                             }
 
-                            bool result = await GetMetdata(front);
+                            await GetMetadata(front);
                         }
                     }
                     else if (DownloadSettings.Instance.WhichDropbox == DropboxClient.Dropboxy)
@@ -333,7 +333,7 @@ namespace WelbeNex.WP7.Controls
                             //if it's a directory, update it's contents
                             if (metadata.Is_Dir)
                             {
-                                bool result = await GetMetdata(metadata.Path);
+                                await GetMetadata(metadata.Path);
                             }
                                 //else, it's a file, so try to download it
                             else
@@ -351,7 +351,7 @@ namespace WelbeNex.WP7.Controls
 
                             string front = containerName.Substring(0, i);
 
-                            bool result = await GetMetdata(front);
+                            await GetMetadata(front);
                         }
                     }
                         
@@ -393,7 +393,7 @@ namespace WelbeNex.WP7.Controls
                 if (DownloadSettings.Current.NavigateBackOnValidCredentials == false)
                 {
                     // we can't navigate back in our application since the user can click on a directory or file
-                    await GetMetdata("");
+                    await GetMetadata("");
                 }
             }
             catch (Exception ex)
