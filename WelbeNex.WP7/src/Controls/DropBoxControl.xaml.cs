@@ -107,12 +107,12 @@ namespace WelbeNex.WP7.Controls
             }
             showProgressBar(true, true);
 
-            MetaData item = null;
+            MetaData metadata = null;
             ICloudFileSystemEntry entry = null;
             if (DownloadSettings.Instance.WhichDropbox == DropboxClient.Sharpbox)
                 entry = await _sharpboxClient.GetMetadata(path);
             else
-                item = await _dropboxyClient.GetMetadata(path);
+                metadata = await _dropboxyClient.GetMetadata(path);
 
             showProgressBar(false, true);//turn off progress bar for now. Update text.
 
@@ -132,14 +132,14 @@ namespace WelbeNex.WP7.Controls
                 //if directory is "/" parent is null
                 if (dirEntry != null && dirEntry.Parent != null)
                 {
-                    ListBoxItem item1 = this.createListBoxItem("..", "/images/dark/appbar.back.rest.png", path);
-                    lbItems.Items.Add(item1);
+                    ListBoxItem upItem = this.createListBoxItem("..", "/images/dark/appbar.back.rest.png", path);
+                    lbItems.Items.Add(upItem);
                 }
             }
-            else if (DownloadSettings.Instance.WhichDropbox == DropboxClient.Dropboxy && item.Path != "")
+            else if (DownloadSettings.Instance.WhichDropbox == DropboxClient.Dropboxy && metadata.Path != "")
             {
-                ListBoxItem item1 = this.createListBoxItem("..", "/images/dark/appbar.back.rest.png", path);
-                lbItems.Items.Add(item1);
+                ListBoxItem upItem = this.createListBoxItem("..", "/images/dark/appbar.back.rest.png", path);
+                lbItems.Items.Add(upItem);
             }
 
             // A failure while listing children is reported, leaving whatever rows were already
@@ -156,8 +156,8 @@ namespace WelbeNex.WP7.Controls
                     {
                         if (child is ICloudDirectoryEntry)
                         {
-                            ListBoxItem item1 = this.createListBoxItem(child.Name, "/images/dark/appbar.folder.rest.png", child);
-                            lbItems.Items.Add(item1);
+                            ListBoxItem folderItem = this.createListBoxItem(child.Name, "/images/dark/appbar.folder.rest.png", child);
+                            lbItems.Items.Add(folderItem);
                         }
                         else if (DownloadSettings.Instance.CheckForValidExtension(child.Name))
                         {
@@ -168,12 +168,12 @@ namespace WelbeNex.WP7.Controls
                 }
                 else if (DownloadSettings.Instance.WhichDropbox == DropboxClient.Dropboxy)
                 {
-                    foreach (MetaData child in item.Contents)
+                    foreach (MetaData child in metadata.Contents)
                     {
                         if (child.Is_Dir)
                         {
-                            ListBoxItem item1 = this.createListBoxItem(child.Path, "/images/dark/appbar.folder.rest.png", child);
-                            lbItems.Items.Add(item1);
+                            ListBoxItem folderItem = this.createListBoxItem(child.Path, "/images/dark/appbar.folder.rest.png", child);
+                            lbItems.Items.Add(folderItem);
                         }
                         else if (DownloadSettings.Instance.CheckForValidExtension(child.Path))
                         {
@@ -202,12 +202,12 @@ namespace WelbeNex.WP7.Controls
         }
 
 
-        private void showProgressBar(bool Visibility, bool IsIndeterminate)
+        private void showProgressBar(bool visible, bool isIndeterminate)
         {
-            if (Visibility)
+            if (visible)
             {
                 this.eta.Visibility = System.Windows.Visibility.Visible;
-                this.eta.IsIndeterminate = IsIndeterminate;
+                this.eta.IsIndeterminate = isIndeterminate;
             }
             else
             {
