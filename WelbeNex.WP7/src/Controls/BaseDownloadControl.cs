@@ -139,14 +139,14 @@ namespace WelbeNex.WP7.Controls
             // Reads in 1000-byte chunks; the bar's Value is updated after each chunk.
             byte[] buffer = new byte[ 1000 ];
 
-            int toRead;
+            int bytesRead;
             long totalRead = 0;
 
             MemoryStream mem = new MemoryStream();
-            while ( ( toRead = s.Read( buffer, 0, buffer.Length ) ) != 0 )
+            while ( ( bytesRead = s.Read( buffer, 0, buffer.Length ) ) != 0 )
             {
-                mem.Write( buffer, 0, toRead );
-                totalRead += toRead;
+                mem.Write( buffer, 0, bytesRead );
+                totalRead += bytesRead;
                 _eta.Value = totalRead;
             }
             _eta.EndTracking();

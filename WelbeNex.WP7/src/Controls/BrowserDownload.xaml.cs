@@ -174,14 +174,14 @@ namespace WelbeNex.WP7.Controls
         private void wbDownload_Loaded( object sender, RoutedEventArgs e )
         {
             //Find parent page
-            FrameworkElement dependancyObject = this;
+            FrameworkElement element = this;
             // Walks up the visual tree to the page that contains this control.
-            while ( dependancyObject != null && !( dependancyObject is Page ) )
+            while ( element != null && !( element is Page ) )
             {
-                dependancyObject = VisualTreeHelper.GetParent( dependancyObject ) as FrameworkElement;
+                element = VisualTreeHelper.GetParent( element ) as FrameworkElement;
             }
 
-            _parent = dependancyObject as PhoneApplicationPage;
+            _parent = element as PhoneApplicationPage;
             string startPage = "";
             if ( string.IsNullOrEmpty( startPage ) )
             {

@@ -78,7 +78,7 @@ namespace WelbeNex.WP7.Controls
                         // only touched there.
                         Dispatcher.BeginInvoke(() =>
                         {
-                            Int64 iMS = 0;
+                            Int64 remainingMs = 0;
                             if (_stopwatch != null)
                             {
                                 // _value only changes once tracking has started, so later sets of
@@ -90,11 +90,11 @@ namespace WelbeNex.WP7.Controls
                                 // 00:01:30. With nothing done yet there is no estimate.
                                 if (_value > Minimum)
                                 {
-                                    iMS = Convert.ToInt64(_stopwatch.ElapsedMilliseconds / (_value - Minimum) * (Maximum - _value));
+                                    remainingMs = Convert.ToInt64(_stopwatch.ElapsedMilliseconds / (_value - Minimum) * (Maximum - _value));
                                 }
                             }
 
-                            TimeSpan ts = TimeSpan.FromMilliseconds(iMS);
+                            TimeSpan ts = TimeSpan.FromMilliseconds(remainingMs);
                             pb.Value = value;
                             tbETA.Text = FormatTimeSpan(ts);
                         });

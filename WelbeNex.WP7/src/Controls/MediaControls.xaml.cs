@@ -150,14 +150,14 @@ namespace WelbeNex.WP7.Controls
         int shuttleDirection;
         void _shuttleTimer_Tick(object sender, EventArgs e)
         {
-            MediaControlType Type = MediaControlType.FastForward;
+            MediaControlType type = MediaControlType.FastForward;
             // Zero or positive counts as fast forward; only a negative direction rewinds.
             if (shuttleDirection < 0)
             {
-                Type = MediaControlType.Rewind;
+                type = MediaControlType.Rewind;
             }
 
-            OnMediaControlEvent(Type, MediaControlEventType.HoldContinue);
+            OnMediaControlEvent(type, MediaControlEventType.HoldContinue);
 
         }
 

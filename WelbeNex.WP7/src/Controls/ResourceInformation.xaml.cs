@@ -34,11 +34,11 @@ namespace WelbeNex.WP7.Controls
         private async void setNetwork()
         {
             // The interface type is read on a worker task, so the caller does not wait for it.
-            string v = await TaskEx.Run(() => Microsoft.Phone.Net.NetworkInformation.NetworkInterface.NetworkInterfaceType.ToString());
+            string networkType = await TaskEx.Run(() => Microsoft.Phone.Net.NetworkInformation.NetworkInterface.NetworkInterfaceType.ToString());
             
             lock (tbNetwork)
             {
-                tbNetwork.Text = v;
+                tbNetwork.Text = networkType;
             }
         }
 

@@ -40,10 +40,10 @@ namespace WelbeNex.WP7.Controls
         {
             eta.Show(true);
             // Loads the signed-in user's root folder.
-            var v = await _skydrive.GetFolder("me/skydrive");
+            var rootItems = await _skydrive.GetFolder("me/skydrive");
             // The root goes in through DataContext, which the ListBox's {Binding} picks up. Later
             // folders set ItemsSource directly and replace that binding.
-            lbItems.DataContext = v;
+            lbItems.DataContext = rootItems;
             eta.Hide();
         }
 
@@ -94,8 +94,8 @@ namespace WelbeNex.WP7.Controls
                 {
                     string source = lfoSelected.JsonFolder.source;
                     // Keeps the text before the last colon, so "x:y:z" becomes "x:y".
-                    int xi = source.LastIndexOf(':');
-                    source = source.Substring(0, xi);
+                    int colonIndex = source.LastIndexOf(':');
+                    source = source.Substring(0, colonIndex);
                     // The file's parent_id goes along with the source to the download.
                     startDownload(source, eta, lfoSelected.JsonFolder.parent_id);
                     // Clearing the selection lets the same file be picked again. The resulting
