@@ -51,14 +51,12 @@ namespace WelbeNex.WP7
         /// </summary>
         static PhoneApplicationPage FindPage(FrameworkElement e)
         {
-            PhoneApplicationPage pp = null;
             FrameworkElement fe = e;
             while (fe != null && !(fe is PhoneApplicationPage))
             {
                 fe = VisualTreeHelper.GetParent(fe) as FrameworkElement;
             }
-            pp = fe as PhoneApplicationPage;
-            return pp;
+            return fe as PhoneApplicationPage;
         }
         #endregion
     }
