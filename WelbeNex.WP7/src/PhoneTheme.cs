@@ -98,9 +98,9 @@ namespace WelbeNex.WP7
 
             // A missing resource counts as opacity 1, so the theme is treated as dark unless the
             // resource says otherwise.
-            double? darkTheme = Application.Current.Resources.Contains("PhoneDarkThemeOpacity") ? (double?)Application.Current.Resources["PhoneDarkThemeOpacity"] : 1;
+            double? darkThemeOpacity = Application.Current.Resources.Contains("PhoneDarkThemeOpacity") ? (double?)Application.Current.Resources["PhoneDarkThemeOpacity"] : 1;
             // Only an opacity of exactly 1 means dark; any other value, e.g. 0, means light.
-            DarkTheme = (darkTheme ?? 1) == 1;
+            DarkTheme = (darkThemeOpacity ?? 1) == 1;
 
             // The red channel alone decides light versus dark background: below 170 takes the
             // first pair of overlays, 170 or above the second.

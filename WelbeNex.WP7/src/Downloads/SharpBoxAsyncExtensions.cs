@@ -57,11 +57,11 @@ namespace WelbeNex.WP7.Downloads
         /// Copies the children into a list on a worker thread so enumerating the directory does not
         /// block the caller.
         /// </summary>
-        public static async Task<List<ICloudFileSystemEntry>> GetChildrenAsync(this ICloudDirectoryEntry Directory)
+        public static async Task<List<ICloudFileSystemEntry>> GetChildrenAsync(this ICloudDirectoryEntry directory)
         {
             return await TaskEx.Run(() => { 
                 var result = new List<ICloudFileSystemEntry>();
-                foreach (ICloudFileSystemEntry i in Directory)
+                foreach (ICloudFileSystemEntry i in directory)
                 {
                     result.Add(i);
                 }

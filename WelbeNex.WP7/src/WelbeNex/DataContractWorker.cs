@@ -31,14 +31,14 @@ namespace WelbeNex
             // A missing file is not an error: the method returns null instead of throwing.
             if (File.Exists(path))
             {
-                object oetData;
+                object loaded;
                 using (FileStream stream = new FileStream(path, FileMode.Open))
                 {
-                    oetData = ser.ReadObject(stream);
+                    loaded = ser.ReadObject(stream);
                 }
 
                 // If the stored object is not a T, the "as" cast yields null rather than throwing.
-                return oetData as T;
+                return loaded as T;
             }
             return default(T);
         }
