@@ -273,8 +273,8 @@ namespace WelbeNex.WP7.Downloads
         {
             // Expects a destination like "/Book/file", so index 1 is the book name; a path with no
             // slash throws.
-            var attributes = dqi.Destination.Split('/');
-            var bookName = attributes[1];
+            var segments = dqi.Destination.Split('/');
+            var bookName = segments[1];
 
             OnDownloadAborted(bookName);
 
