@@ -236,7 +236,7 @@ namespace WelbeNex.WP7.Downloads
             long chunkNum = (long)((double)start /(double)FileDownloaderHelper.ChunkSize);
             // Progress counts the bytes of the earlier chunks, so the bar continues from where the
             // previous chunk stopped.
-            double prog = (chunkNum * FileDownloaderHelper.ChunkSize); ;
+            double prog = (chunkNum * FileDownloaderHelper.ChunkSize);
             
             while (!IsAborted &&(bytesRead = responseStream.Read(data, 0, data.Length)) > 0)
             {
