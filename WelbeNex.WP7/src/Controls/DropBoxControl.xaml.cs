@@ -161,8 +161,8 @@ namespace WelbeNex.WP7.Controls
                         }
                         else if (DownloadSettings.Instance.CheckForValidExtension(child.Name))
                         {
-                            ListBoxItem savefile = this.createListBoxItem(child.Name, "/images/dark/appbar.save.rest.png", child);
-                            sortedItems.Add(savefile);
+                            ListBoxItem fileItem = this.createListBoxItem(child.Name, "/images/dark/appbar.save.rest.png", child);
+                            sortedItems.Add(fileItem);
                         }
                     }
                 }
@@ -177,8 +177,8 @@ namespace WelbeNex.WP7.Controls
                         }
                         else if (DownloadSettings.Instance.CheckForValidExtension(child.Path))
                         {
-                            ListBoxItem savefile = this.createListBoxItem(child.Path, "/images/dark/appbar.save.rest.png", child);
-                            sortedItems.Add(savefile);
+                            ListBoxItem fileItem = this.createListBoxItem(child.Path, "/images/dark/appbar.save.rest.png", child);
+                            sortedItems.Add(fileItem);
                         }
                     }
                 }
