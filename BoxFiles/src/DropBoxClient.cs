@@ -626,11 +626,10 @@ namespace BoxFiles
             // chain.
             if (response.StatusCode == System.Net.HttpStatusCode.OK)
             {
-                Dispatcher dispatcher = Deployment.Current.Dispatcher;
                 // The response arrives off the UI thread, and a BitmapImage has to be created and
                 // given its source on the dispatcher thread. So both the decode and the
                 // FileThumbnail event run there.
-                dispatcher.BeginInvoke(delegate
+                Deployment.Current.Dispatcher.BeginInvoke(delegate
                 {  
                 MemoryStream stream = new MemoryStream();
                 stream.Write(response.ResponseBytes, 0, response.ResponseBytes.Length); 
