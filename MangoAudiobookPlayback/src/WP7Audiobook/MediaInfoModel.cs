@@ -157,9 +157,7 @@ namespace WP7Audiobook
         /// <returns></returns>
         public BookInfo GetBook(int BookId)
         {
-            var book = Books.Where(b => b.BookId == BookId).FirstOrDefault();
-
-            return book;
+            return Books.Where(b => b.BookId == BookId).FirstOrDefault();
         }
 
         /// <summary>
@@ -184,12 +182,11 @@ namespace WP7Audiobook
                 return findBook;
 
             // The new book is not inserted; the caller must add it to the table before submitting.
-            BookInfo book = new BookInfo()
+            return new BookInfo()
             {
                 Source = Source,
                 LastPlayed = DateTime.Now
             };
-            return book;
 
 
 
@@ -206,8 +203,7 @@ namespace WP7Audiobook
             // book.
             AppSettings_New s = Settings.First();
 
-            BookInfo book = Books.Where(b => b.BookId == s.BookToPlay).FirstOrDefault();
-            return book;
+            return Books.Where(b => b.BookId == s.BookToPlay).FirstOrDefault();
 
         }
 
